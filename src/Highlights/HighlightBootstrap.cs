@@ -833,7 +833,7 @@ namespace JalriTor.Highlights
                     r.clipEndSeconds <= now)
                 {
                     r.uploadStatus = "PendingSubmission";
-                    _library.AddOrUpdate(r, save: false);
+                    _library.AddOrUpdate(r, reloadBeforeWrite: false);
                 }
             }
 
@@ -886,7 +886,7 @@ namespace JalriTor.Highlights
                 {
                     r.remoteProcessingStatus = "Failed";
                     r.remoteError = "Missing YouTube source video ID.";
-                    _library.AddOrUpdate(r, save: false);
+                    _library.AddOrUpdate(r, reloadBeforeWrite: false);
                 }
 
                 _isSubmitting = false;
@@ -928,7 +928,7 @@ namespace JalriTor.Highlights
                 {
                     r.remoteProcessingStatus = "Failed";
                     r.remoteError = string.IsNullOrWhiteSpace(registerError) ? "Failed to register match." : registerError;
-                    _library.AddOrUpdate(r, save: false);
+                    _library.AddOrUpdate(r, reloadBeforeWrite: false);
                 }
 
                 _isSubmitting = false;
@@ -964,7 +964,7 @@ namespace JalriTor.Highlights
                 {
                     r.remoteProcessingStatus = "Failed";
                     r.remoteError = string.IsNullOrWhiteSpace(saveError) ? "No server response." : saveError;
-                    _library.AddOrUpdate(r, save: false);
+                    _library.AddOrUpdate(r, reloadBeforeWrite: false);
                 }
 
                 _isSubmitting = false;
@@ -1020,7 +1020,7 @@ namespace JalriTor.Highlights
                         : "Highlight was not accepted by the server.";
                 }
 
-                _library.AddOrUpdate(record, save: false);
+                _library.AddOrUpdate(record, reloadBeforeWrite: false);
             }
 
             Debug.Log($"[HighlightBootstrap] SaveHighlights error: {saveError}");
@@ -1092,7 +1092,7 @@ namespace JalriTor.Highlights
                 record.clipEndSeconds = Math.Max(record.clipStartSeconds + 0.1, stopTime);
                 record.durationSeconds = Math.Max(0.1, record.clipEndSeconds - record.clipStartSeconds);
                 record.uploadStatus = "PendingSubmission";
-                _library.AddOrUpdate(record, save: false);
+                _library.AddOrUpdate(record, reloadBeforeWrite: false);
             }
         }
 

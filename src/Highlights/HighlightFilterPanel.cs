@@ -155,7 +155,7 @@ namespace JalriTor.Highlights
             eventTypeDropdown.ClearOptions();
 
             List<string> options = new List<string> { "All Event Types" };
-            options.AddRange(library.GetDistinctEventTypes(sport, includeEmpty: true));
+            options.AddRange(library.GetDistinctEventTypes(sport, reload: true));
 
             eventTypeDropdown.AddOptions(options);
 
@@ -180,7 +180,7 @@ namespace JalriTor.Highlights
             competitionDropdown.ClearOptions();
 
             List<string> options = new List<string> { "All Competitions" };
-            options.AddRange(library.GetDistinctCompetitions(includeEmpty: true));
+            options.AddRange(library.GetDistinctCompetitions(reload: true));
 
             competitionDropdown.AddOptions(options);
 

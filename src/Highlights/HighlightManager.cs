@@ -221,7 +221,7 @@ namespace JalriTor.Highlights
             var ctx = job.context ?? new MatchContextSnapshot();
             // An existing active record with the same id is reused so its highlightId and
             // createdUtc are kept.
-            var record = _library.GetById(job.id, includeInactive: false) ?? new HighlightRecord();
+            var record = _library.GetById(job.id, reload: false) ?? new HighlightRecord();
 
             // Identity
             record.id = job.id;
@@ -293,7 +293,7 @@ namespace JalriTor.Highlights
                 record.tags.Add(ctx.teamB);
 
             // Stored with save set to false, so this does not write the library to disk here.
-            _library.AddOrUpdate(record, save: false);
+            _library.AddOrUpdate(record, reloadBeforeWrite: false);
 
             return record;
         }

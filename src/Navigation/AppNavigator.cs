@@ -180,17 +180,17 @@ namespace JalriTor.Navigation
                     GlobalDropdownMenuController.Current.ShowLeavePrompt(
                         title: $"Leave {ActiveSection.SectionDisplayName}?",
                         message: "You have unsaved changes. What would you like to do?",
-                        saveText: "Save & Leave",
-                        discardText: "Leave Without Saving",
-                        cancelText: "Cancel",
-                        onSave: () =>
+                        primaryButtonLabel: "Save & Leave",
+                        secondaryButtonLabel: "Leave Without Saving",
+                        cancelButtonLabel: "Cancel",
+                        onConfirmPrimary: () =>
                         {
                             // This saves first and then loads. If SaveState returns early, for
                             // example with no match, the scene still changes.
                             ActiveSection.SaveState();
                             LoadPendingScene();
                         },
-                        onDiscard: () =>
+                        onConfirmSecondary: () =>
                         {
                             LoadPendingScene();
                         },

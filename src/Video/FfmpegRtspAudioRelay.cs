@@ -345,7 +345,7 @@ namespace JalriTor.Video
                     {
                         // Forwards the same decoded block to the streamer as well as local
                         // playback when that option is set.
-                        CalmeLor.Video.Streamer.QueueExternalAudio(samples, sampleCount, channels);
+                        AdmiraalIT.Video.Streamer.QueueExternalAudio(samples, sampleCount, channels);
                     }
 
                     EnqueueSamples(samples, sampleCount);

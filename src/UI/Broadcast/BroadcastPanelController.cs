@@ -240,7 +240,7 @@ namespace JalriTor.UI.Broadcast
             if (!streamer) Debug.LogWarning("[BroadcastPanelController] Streamer not found in scene.");
             if (!microphoneCaptureController) Debug.LogWarning("[BroadcastPanelController] MicrophoneCaptureController not found in scene.");
             if (!youtubeApi) Debug.LogWarning("[BroadcastPanelController] YouTubeApi not found in scene.");
-            if (!globalSettingsCanvas) globalSettingsCanvas = GlobalSettingsCanvasController.Resolve(createIfMissing: true);
+            if (!globalSettingsCanvas) globalSettingsCanvas = GlobalSettingsCanvasController.Resolve(includeInactive: true);
             if (!sourceSettingsController) Debug.LogWarning("[BroadcastPanelController] SourceSettingsModalController not assigned.");
             if (!sourceQuickSelectController) Debug.LogWarning("[BroadcastPanelController] SourceQuickSelectController not assigned.");
             if (!sourceSettingsModal) Debug.LogWarning("[BroadcastPanelController] Source settings modal not assigned.");
@@ -800,7 +800,7 @@ namespace JalriTor.UI.Broadcast
 
         private bool TryOpenGlobalSettingsCanvas()
         {
-            if (!globalSettingsCanvas) globalSettingsCanvas = GlobalSettingsCanvasController.Resolve(createIfMissing: true);
+            if (!globalSettingsCanvas) globalSettingsCanvas = GlobalSettingsCanvasController.Resolve(includeInactive: true);
             if (!globalSettingsCanvas) return false;
 
             globalSettingsCanvas.Open(GetCurrentSettingsCopy(), (savedSettings) => ApplyExternalSettings(savedSettings, reloadSources: true), () => {
@@ -1564,7 +1564,7 @@ namespace JalriTor.UI.Broadcast
                     "• Your previous broadcast has ended.\n" +
                     "• Viewers will need the new link.\n\n" +
                     "Continue?",
-                    onYes: async () =>
+                    onContinue: async () =>
                     {
                         try
                         {
@@ -1661,7 +1661,7 @@ namespace JalriTor.UI.Broadcast
                             RefreshOverlayControlsState();
                         }
                     },
-                    onNo: () =>
+                    onCancel: () =>
                     {
                         SetStreamStartupInProgress(false);
                         view.SetStatus("Start cancelled.");
@@ -2086,8 +2086,8 @@ namespace JalriTor.UI.Broadcast
 
             view.ShowConfirm(
                 msg,
-                onYes: () => StopBroadcast(),
-                onNo: () =>
+                onContinue: () => StopBroadcast(),
+                onCancel: () =>
                 {
                     view.SetStatus("Stop cancelled.");
                     RefreshButtons();

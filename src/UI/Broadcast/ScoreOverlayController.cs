@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using JalriTor.Core.ClubTeam;
 using JalriTor.Core.Model;
+using MatchType = JalriTor.Core.Model.MatchType;
 using JalriTor.Core.Services;
 using JalriTor.Core.Utils;
 using JalriTor.UI.Scoring;

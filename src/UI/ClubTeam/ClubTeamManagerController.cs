@@ -2271,7 +2271,7 @@ namespace JalriTor.UI.ClubTeam
                 db.players.AddRange((incoming.players ?? new List<PlayerRecord>()).Where(p => p != null));
             }
 
-            ClubTeamRepository.SaveDatabase(db, notifyChanged: false);
+            ClubTeamRepository.SaveDatabase(db, notify: false);
         }
 
         private void PopulateTeamDropdown(string preferredId)

@@ -1102,7 +1102,7 @@ namespace JalriTor.UI.Setup
 
             // The save passes raiseDatabaseChanged false so HandleClubTeamDatabaseChanged does not
             // run a second refresh; the caller refreshes the options itself right after.
-            ClubTeamRepository.SaveDatabase(database, raiseDatabaseChanged: false);
+            ClubTeamRepository.SaveDatabase(database, notify: false);
         }
 
         /// <summary>

@@ -1,0 +1,62 @@
+// Engine stand-in: what the start (the host program) and the tests call to do the engine's part:
+// register scenes and Resources prefabs, load the first scene, run frames, type keys, quit.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+    public static class EngineHost
+    {
+        /// <summary>Registers a scene: its builder creates the scene's objects; references are filled after it.</summary>
+        public static void RegisterScene(string name, Action build) => Engine.SceneBuilders[name] = build;
+
+        /// <summary>Registers a prefab that Resources.Load(path) returns; it lives outside every scene.</summary>
+        public static void RegisterResource(string path, Func<GameObject> build)
+        {
+            Resources.Builders[path] = () =>
+            {
+                Engine.Suspend();
+                try { return SceneReferences.MakeAsset(build()); }
+                finally { Engine.Resume(Array.Empty<GameObject>()); }
+            };
+        }
+
+        /// <summary>Loads a scene now, as the player does with its first scene.</summary>
+        public static void LoadScene(string name)
+        {
+            Engine.EnsureMainThread();
+            Engine.LoadNow(name);
+        }
+
+        public static void Frame() => Engine.Frame();
+
+        /// <summary>Destroys every object and forgets scenes and prefabs, as a new session would start.</summary>
+        public static void Reset() => Engine.Reset();
+
+        /// <summary>Runs frames until the condition holds or the time passes; true when the condition held.</summary>
+        public static bool RunUntil(Func<bool> condition, float seconds, int frameMilliseconds = 10)
+        {
+            double end = Engine.Realtime + seconds;
+            while (Engine.Realtime < end && !Engine.HasQuit)
+            {
+                Frame();
+                if (condition != null && condition()) return true;
+                System.Threading.Thread.Sleep(frameMilliseconds);
+            }
+            return condition != null && condition();
+        }
+
+        public static void PressKey(KeyCode key) => Input.Press(key);
+
+        public static bool QuitRequested => Engine.QuitRequested;
+
+        public static bool HasQuit => Engine.HasQuit;
+
+        public static void Quit() => Engine.Quit();
+
+        /// <summary>The root objects of the loaded scenes, then those kept across loads.</summary>
+        public static IEnumerable<GameObject> Roots() => Engine.AllRoots();
+    }
+}

@@ -76,7 +76,7 @@ namespace JalriTor.Core.Services
             string venue = match.Venue ?? "";
             string date = match.MatchDateIso ?? "";
             // An explicit ResultText wins; otherwise the text reflects only the completed flag.
-            string result = match.ResultText ?? (match.IsCompleted ? "Match completed." : "In progress");
+            string result = !string.IsNullOrWhiteSpace(match.ResultText) ? match.ResultText : (match.IsCompleted ? "Match completed." : "In progress");
 
             var inningsRows = new System.Collections.Generic.List<string>();
             // A null innings list yields an empty summary table rather than an exception.

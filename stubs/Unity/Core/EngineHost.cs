@@ -23,6 +23,12 @@ namespace UnityEngine
             };
         }
 
+        /// <summary>Registers a project asset (e.g. a ScriptableObject) that fills the scene fields of its type.</summary>
+        public static void RegisterAsset(Object asset) => SceneReferences.SharedAssets.Add(asset);
+
+        /// <summary>Leaves a serialized reference unset when scenes are built (the code looks it up itself).</summary>
+        public static void KeepEmpty(Type type, string field) => SceneReferences.KeptEmpty.Add((type, field));
+
         /// <summary>Loads a scene now, as the player does with its first scene.</summary>
         public static void LoadScene(string name)
         {

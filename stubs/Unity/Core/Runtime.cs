@@ -103,7 +103,8 @@ namespace UnityEngine
         public static void OpenURL(string url)
         {
             Debug.Log($"[Application.OpenURL] {url}");
-            if (url == null || !(url.StartsWith("http://") || url.StartsWith("https://"))) return;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri) || (uri.Scheme != "http" && uri.Scheme != "https")) return;
+            if (!uri.IsLoopback) return; // The stand-in browser only reaches this machine.
             Task.Run(async () =>
             {
                 try { using HttpResponseMessage r = await Browser.GetAsync(url); }

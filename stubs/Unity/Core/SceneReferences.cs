@@ -2,7 +2,8 @@
 // registered prefab) is built, each unset serialized reference of its scripts is filled as the
 // scene's Inspector would: with the scene's object of that type that the start placed, else with a
 // new child GameObject named after the field that carries that component, whose own references are
-// filled the same way to a bounded depth. A field used as a prefab (named "...Prefab") gets a
+// filled the same way to a bounded depth (a button gets a label child that reads the field's name).
+// Fields typed as a bare MonoBehaviour, and those the start keeps empty, stay unset. A field used as a prefab (named "...Prefab") gets a
 // template object that lives outside every scene, as a prefab asset does.
 using System;
 using System.Collections.Generic;
@@ -16,8 +17,15 @@ namespace UnityEngine
     {
         private const int MaxDepth = 4;
         private static readonly List<GameObject> Templates = new List<GameObject>();
+        internal static readonly List<Object> SharedAssets = new List<Object>();
+        internal static readonly HashSet<(Type, string)> KeptEmpty = new HashSet<(Type, string)>();
 
-        internal static void Clear() => Templates.Clear();
+        internal static void Clear()
+        {
+            Templates.Clear();
+            SharedAssets.Clear();
+            KeptEmpty.Clear();
+        }
 
         internal static IEnumerable<Object> Assets(Type type)
             => Templates.Where(t => !t.m_Destroyed).SelectMany(t => t.Walk(true))
@@ -55,7 +63,9 @@ namespace UnityEngine
             foreach (FieldInfo f in fields)
             {
                 if (f.GetValue(owner) is Object current && current) continue;
-                bool shared = fields.Count(o => o.FieldType.IsAssignableFrom(f.FieldType) || f.FieldType.IsAssignableFrom(o.FieldType)) > 1;
+                if (KeptEmpty.Contains((f.DeclaringType, f.Name)) || f.FieldType == typeof(MonoBehaviour) || f.FieldType == typeof(Behaviour)
+                    || f.FieldType == typeof(Component) || f.FieldType == typeof(Object)) continue;
+                bool shared = fields.Count(o => o.FieldType == f.FieldType) > 1;
                 Object value = Resolve(owner, f, placed, depth, shared);
                 if (value != null) f.SetValue(owner, value);
             }
@@ -70,6 +80,8 @@ namespace UnityEngine
                 return NewChild(owner, f.Name).gameObject;
             if (type == typeof(Transform) || type == typeof(RectTransform))
                 return NewChild(owner, f.Name);
+            Object asset = SharedAssets.FirstOrDefault(type.IsInstanceOfType);
+            if (asset != null) return asset;
             if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract)
                 return ScriptableObject.CreateInstance(type);
             if (!typeof(Component).IsAssignableFrom(type)) return null;
@@ -86,6 +98,8 @@ namespace UnityEngine
             if (concrete == null) return null;
             GameObject child = NewChild(owner, f.Name).gameObject;
             Component added = child.AddComponent(concrete);
+            if (added is UnityEngine.UI.Button)
+                NewChild(added, "Text").gameObject.AddComponent<TMPro.TextMeshProUGUI>().text = f.Name;
             Fill(added, placed, depth + 1);
             return added;
         }

@@ -149,8 +149,10 @@ namespace JalriTor.App
         private static GameObject Find(string path)
             => ActiveObjects().FirstOrDefault(g => PathOf(g.transform) == path) ?? throw new ArgumentException($"no active object: {path}");
 
+        /// <summary>The active objects that are not faded out by a CanvasGroup (alpha 0) above them.</summary>
         private static IEnumerable<GameObject> ActiveObjects()
-            => EngineHost.Roots().SelectMany(r => r.GetComponentsInChildren<Transform>(false)).Select(t => t.gameObject);
+            => EngineHost.Roots().SelectMany(r => r.GetComponentsInChildren<Transform>(false)).Select(t => t.gameObject)
+                .Where(g => g.GetComponentsInParent<CanvasGroup>().All(c => c.alpha > 0f));
 
         // ---- actions ----
 
@@ -202,7 +204,7 @@ namespace JalriTor.App
             foreach (GameObject go in ActiveObjects())
             {
                 string state = Describe(go);
-                if (state.Length > 0) _out.WriteLine($"{PathOf(go.transform)} {state}");
+                if (state.Length > 0) _out.WriteLine(PathOf(go.transform) + state);
             }
             _out.WriteLine(".");
         }

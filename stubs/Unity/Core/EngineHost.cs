@@ -23,6 +23,12 @@ namespace UnityEngine
             };
         }
 
+        /// <summary>Turns an object the start built into a prefab template that lives outside every scene.</summary>
+        public static GameObject MakeTemplate(GameObject root) => SceneReferences.MakeAsset(root);
+
+        /// <summary>Gives a button the start made for an owner's field its label child, as the scene fill does.</summary>
+        public static void AddButtonLabel(Component owner, string field, Component button) => SceneReferences.AddLabel(owner, field, button);
+
         /// <summary>Registers a project asset (e.g. a ScriptableObject) that fills the scene fields of its type.</summary>
         public static void RegisterAsset(Object asset) => SceneReferences.SharedAssets.Add(asset);
 

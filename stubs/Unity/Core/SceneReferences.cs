@@ -3,8 +3,9 @@
 // scene's Inspector would: with the scene's object of that type that the start placed, else with a
 // new child GameObject named after the field that carries that component, whose own references are
 // filled the same way to a bounded depth (a button gets a label child that reads the field's name).
-// Fields typed as a bare MonoBehaviour, and those the start keeps empty, stay unset. A field used as a prefab (named "...Prefab") gets a
-// template object that lives outside every scene, as a prefab asset does.
+// Fields typed as a bare MonoBehaviour, and those the start keeps empty, stay unset. A field used
+// as a prefab (named "...Prefab") gets a template object that lives outside every scene, as a
+// prefab asset does.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -98,10 +99,22 @@ namespace UnityEngine
             if (concrete == null) return null;
             GameObject child = NewChild(owner, f.Name).gameObject;
             Component added = child.AddComponent(concrete);
-            if (added is UnityEngine.UI.Button)
-                NewChild(added, "Text").gameObject.AddComponent<TMPro.TextMeshProUGUI>().text = f.Name;
+            if (added is UnityEngine.UI.Button) AddLabel(owner, f.Name, added);
             Fill(added, placed, depth + 1);
             return added;
+        }
+
+        /// <summary>
+        /// Gives a button the label child that reads its field's name, and hands the label to the
+        /// owner's field named after the button with "Text" (e.g. saveButton and saveButtonText).
+        /// </summary>
+        internal static void AddLabel(Component owner, string field, Component button)
+        {
+            var label = NewChild(button, "Text").gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+            label.text = field;
+            FieldInfo textField = owner.GetType().GetField(field + "Text", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            if (textField != null && textField.FieldType.IsAssignableFrom(label.GetType()) && textField.GetValue(owner) == null)
+                textField.SetValue(owner, label);
         }
 
         private static Transform NewChild(Component owner, string name)

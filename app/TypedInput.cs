@@ -69,7 +69,7 @@ namespace JalriTor.App
             _out.Flush();
         }
 
-        private void Run(string line)
+        public void Run(string line)
         {
             if (line.Length == 0 || line.StartsWith("#")) return;
             string[] parts = line.Split(' ', 2);

@@ -142,6 +142,7 @@ namespace JalriTor.App
             {
                 string path = PathOf(go.transform);
                 if (text.StartsWith(path + " ", StringComparison.Ordinal)) return (go, text.Substring(path.Length + 1));
+                if (text == path) return (go, "");
             }
             throw new ArgumentException($"no active object at the start of: {text}");
         }

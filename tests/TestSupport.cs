@@ -20,6 +20,7 @@ namespace JalriTor.Tests
             Directory.CreateDirectory(DataPath);
             Environment.SetEnvironmentVariable("JALRITOR_DATA", DataPath);
             EngineHost.Reset();
+            JalriTor.Beta.Networking.LicenseRuntime.ResetValidationState(true);
         }
 
         /// <summary>Runs frames until the condition holds; fails the test when it doesn't within the time.</summary>

@@ -11,6 +11,7 @@ namespace JalriTor.Beta.Networking
     public class ServerBootstrap : MonoBehaviour
     {
         [Header("TNet Server")]
+        public string serverAddress = "203.0.113.10";
         public int tcpPort = 5127;
         public int udpPort = 5128;
         public string saveFile = "JalriTor_Server.dat";
@@ -34,7 +35,7 @@ namespace JalriTor.Beta.Networking
                 : "[ServerBootstrap] Failed to start TNet server (port in use?)");
 
             // 2. Connect to the server.
-            TNManager.Connect("203.0.113.10", tcpPort);
+            TNManager.Connect(serverAddress, tcpPort);
 
             // Each wait uses real time, so a paused or scaled timeScale cannot stretch or freeze
             // the 8 second limit.

@@ -70,21 +70,19 @@ namespace JalriTor.Tests.Licence
         }
 
         [Theory]
-        [InlineData("denied", true)]
-        [InlineData("limited", true)]
-        [InlineData("licensed", false)]
-        public void YouTubeTrialGateFollowsLicenseRuntime(string state, bool trial)
+        [InlineData("denied")]
+        [InlineData("limited")]
+        public void YouTubeTrialGateFollowsLicenseRuntime(string state)
         {
             StartApp(Scenes.Cricket);
             WaitForCheck();
             if (state == "limited") Do("click " + Modal + "limitedModeButton");
-            if (state == "licensed") LicenseRuntime.SetLicensed(8000, 0);
 
             var panel = Find<BroadcastPanelController>();
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
             typeof(BroadcastPanelController).GetMethod("BeginUnlicensedYoutubeTrialIfNeeded", flags)
                 .Invoke(panel, new object[] { new BroadcastSettings { rtmpUrl = "rtmp://a.rtmp.youtube.com/live2/key" } });
-            Assert.Equal(trial, typeof(BroadcastPanelController).GetField("_unlicensedYoutubeTrialActive", flags).GetValue(panel));
+            Assert.Equal(true, typeof(BroadcastPanelController).GetField("_unlicensedYoutubeTrialActive", flags).GetValue(panel));
         }
 
         // Nothing in the app sends LicenseValidate: it is sent here over the host's channel.

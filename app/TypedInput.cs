@@ -2,7 +2,7 @@
 //   show                  the active objects' paths with their texts, input values, dropdown
 //                         choices, toggles and interactable state
 //   click PATH            presses and releases the pointer on the object (a button's onClick)
-//   type PATH TEXT        types into an input field and ends the edit
+//   type PATH TEXT        types into an input field and ends the edit (\n in TEXT: a line break)
 //   pick PATH INDEX       picks a dropdown choice
 //   toggle PATH on|off    sets a toggle
 //   key KEY               presses a key (a KeyCode name) for one frame
@@ -178,7 +178,7 @@ namespace JalriTor.App
             RequireInteractable(go);
             TMP_InputField input = go.GetComponent<TMP_InputField>() ?? throw new ArgumentException($"{PathOf(go.transform)} is not an input field");
             input.Select();
-            input.text = text;
+            input.text = text.Replace("\\n", "\n");
             input.DeactivateInputField();
         }
 
@@ -216,7 +216,8 @@ namespace JalriTor.App
             var sb = new StringBuilder();
             if (go.GetComponent<TMP_Text>() is TMP_Text label) sb.Append(" text=").Append(Quote(label.text));
             if (go.GetComponent<Text>() is Text legacy) sb.Append(" text=").Append(Quote(legacy.text));
-            if (go.GetComponent<TMP_InputField>() is TMP_InputField input) sb.Append(" input=").Append(Quote(input.text));
+            if (go.GetComponent<TMP_InputField>() is TMP_InputField input)
+                sb.Append(" input=").Append(Quote(input.contentType == TMP_InputField.ContentType.Password ? new string('*', input.text.Length) : input.text));
             if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown dropdown)
             {
                 sb.Append(" dropdown=[");

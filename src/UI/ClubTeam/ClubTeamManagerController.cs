@@ -5051,6 +5051,7 @@ namespace JalriTor.UI.ClubTeam
             }
 
             SetBoolField(club, true, "isDirty", "IsDirty");
+            ClubTeamRepository.SaveDatabase(ClubTeamRepository.LoadDatabase(), false);
         }
 
         /// <summary>
@@ -5066,6 +5067,7 @@ namespace JalriTor.UI.ClubTeam
             SetBoolField(club, false, "isDirty", "IsDirty");
             var timestamp = DateTime.UtcNow.ToString("o");
             SetStringField(club, timestamp, "lastSyncedUtc", "LastSyncedUtc");
+            ClubTeamRepository.SaveDatabase(ClubTeamRepository.LoadDatabase(), false);
         }
 
         /// <summary>

@@ -115,6 +115,7 @@ namespace JalriTor.Tests.Club
             Do($"click {T}deleteTeamButton");
             Do($"click {P}deleteConfirmRoot/deleteConfirmYesButton");
             Assert.Equal((0, ""), (Repo.GetTeamsForClub(Club.id).Count, Players()));
+            Wait("Sync complete");
             string id = Club.id;
             Do($"click {P}deleteClubButton");
             Do($"click {P}deleteConfirmRoot/deleteConfirmYesButton");

@@ -125,7 +125,7 @@ namespace JalriTor.Navigation
 
             string json = JsonUtility.ToJson(data);
             SectionSaveStore.SaveJson(SaveKey, json);
-            SessionFlowService.Track(data.matchId, "Cricket", "CricketScoring");
+            SessionFlowService.Track(data.matchId, "Cricket", SessionFlowService.ResolveSceneName("Cricket"));
 
             // The section is marked clean only after the pointer is written, so any earlier return
             // keeps the leave prompt active.
@@ -172,7 +172,7 @@ namespace JalriTor.Navigation
             // The saved state is applied only after the repository resumes the match. Any failure
             // above leaves the current match and dirty flag untouched.
             scoringController.LoadExternalMatch(resumed);
-            SessionFlowService.Track(data.matchId, "Cricket", "CricketScoring");
+            SessionFlowService.Track(data.matchId, "Cricket", SessionFlowService.ResolveSceneName("Cricket"));
 
             hasUnsavedChanges = false;
             Debug.Log("[CricketSectionController] Loaded cricket section state.");

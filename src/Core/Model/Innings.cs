@@ -22,7 +22,7 @@ namespace JalriTor.Core.Model
         [SerializeField] private string nonStrikerId;
         [SerializeField] private string currentBowlerId;
         /// <summary>
-        /// Written once only, by SetOpeners or SetBowler, and never overwritten once non-blank.
+        /// Set by SetOpeners or SetBowler until the first delivery is recorded, then kept.
         /// </summary>
         [SerializeField] private string initialStrikerId;
         [SerializeField] private string initialNonStrikerId;
@@ -63,20 +63,20 @@ namespace JalriTor.Core.Model
         // -----------------------
         public void SetOpeners(string strikerId, string nonStrikerId)
         {
-            // The current pair is always replaced, even with blanks, while the initial ids keep
-            // their first non-blank values.
+            // The current pair is always replaced, even with blanks, while the initial ids follow
+            // non-blank values only until the first delivery.
             this.strikerId = strikerId;
             this.nonStrikerId = nonStrikerId;
-            if (string.IsNullOrWhiteSpace(initialStrikerId) && !string.IsNullOrWhiteSpace(strikerId))
+            if ((string.IsNullOrWhiteSpace(initialStrikerId) || deliveries.Count == 0) && !string.IsNullOrWhiteSpace(strikerId))
                 initialStrikerId = strikerId;
-            if (string.IsNullOrWhiteSpace(initialNonStrikerId) && !string.IsNullOrWhiteSpace(nonStrikerId))
+            if ((string.IsNullOrWhiteSpace(initialNonStrikerId) || deliveries.Count == 0) && !string.IsNullOrWhiteSpace(nonStrikerId))
                 initialNonStrikerId = nonStrikerId;
         }
 
         public void SetBowler(string bowlerId)
         {
             this.currentBowlerId = bowlerId;
-            if (string.IsNullOrWhiteSpace(initialBowlerId) && !string.IsNullOrWhiteSpace(bowlerId))
+            if ((string.IsNullOrWhiteSpace(initialBowlerId) || deliveries.Count == 0) && !string.IsNullOrWhiteSpace(bowlerId))
                 initialBowlerId = bowlerId;
         }
 

@@ -498,9 +498,19 @@ namespace JalriTor.UI.Scoring
                 return;
             }
 
+            HideTransientUI();
             inn = match.CurrentInnings;
             lastLoadedMatchId = id;
             EnsureSessionMarkedLiveForScoring();
+
+            awaitingNewBowler = false;
+            inningsComplete = false;
+            awaitingMatchCompleteConfirm = false;
+            pendingResultText = "";
+            wicketDialogNoBattersAvailable = false;
+
+            _undoStack.Clear();
+            _redoStack.Clear();
 
             // Keep MatchContext coherent for Stats/Highlights, but only write the
             // persistent active match for live matches.
@@ -2136,6 +2146,8 @@ namespace JalriTor.UI.Scoring
             if (view.resultBannerText != null)
                 view.resultBannerText.gameObject.SetActive(false);
 
+            if (view.setOnFieldButton != null) view.setOnFieldButton.interactable = true;
+
             // The setup panel stays visible until the first ball, so openers can still be changed.
             // After that it is hidden while the on-field players are set.
             if (view.setupOnFieldPanel)
@@ -2884,10 +2896,9 @@ namespace JalriTor.UI.Scoring
             awaitingMatchCompleteConfirm = false;
             pendingResultText = "";
 
-            ShowNextInningsOverlay("Match complete.\n" + match.ResultText + "\n(You can still review.)");
-
             RefreshUI();
             RefreshLowerPanels();
+            ShowNextInningsOverlay("Match complete.\n" + match.ResultText + "\n(You can still review.)");
             RefreshHistoryButtons();
             PublishLiveMatchContext();
         }

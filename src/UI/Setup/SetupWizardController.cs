@@ -797,6 +797,9 @@ namespace JalriTor.UI.Setup
 
             RefreshTopBarState();
 
+            selectedPlayingXIByTeamId.Clear();
+            InitDefaults();
+            GoToStep(0);
             view.SetStatus("Match created! MatchId: " + match.MatchId);
         }
 
@@ -1403,15 +1406,15 @@ namespace JalriTor.UI.Setup
                 emptyLabel.text = $"Click players to choose the squad ({selectedXI.Count}/{minimumPlayersRequired}).";
             }
 
-            // Inactive players get no card. Selection is matched on the same display name that the
-            // toggle stores, so the two must be built the same way.
+            // Inactive players get no card. Selection is matched on the roster's resolved display
+            // name, the one the squad list holds.
             var orderedPlayers = players
                 .Where(player => player != null && player.isActive)
                 .Select(player => new
                 {
                     Record = player,
-                    DisplayName = SimplePlayerCardView.BuildDisplayName(player.firstName, player.lastName, player.GetResolvedDisplayName()),
-                    IsSelected = selectedXI.Contains(SimplePlayerCardView.BuildDisplayName(player.firstName, player.lastName, player.GetResolvedDisplayName()), StringComparer.OrdinalIgnoreCase)
+                    DisplayName = player.GetResolvedDisplayName(),
+                    IsSelected = selectedXI.Contains(player.GetResolvedDisplayName(), StringComparer.OrdinalIgnoreCase)
                 })
                 .ToList();
 

@@ -68,6 +68,7 @@ namespace JalriTor.Tests.Scoring
         protected CricketMatch Saved(string id)
         {
             CricketMatch match = null;
+            Settle();
             RunUntil(() => SaveService.TryLoadFromPath(Path.Combine(DataPath, "matches", id + ".json"), out match), 5f, "match file");
             return match;
         }

@@ -51,7 +51,8 @@ namespace JalriTor.Tests
             string dll = Path.Combine(RepoRoot, "stubs", "Services", "bin", "Debug", "net10.0", "Services.dll");
             var psi = new ProcessStartInfo("dotnet")
             {
-                ArgumentList = { dll, "--urls", Url, "--rtmp-port", RtmpPort.ToString(), "--data", DataPath },
+                ArgumentList = { dll, "--urls", Url, "--rtmp-port", RtmpPort.ToString(), "--data", DataPath, "--exit-on-stdin-eof", "true" },
+                RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
@@ -61,7 +62,6 @@ namespace JalriTor.Tests
             s_Process.ErrorDataReceived += (_, e) => { };
             s_Process.BeginOutputReadLine();
             s_Process.BeginErrorReadLine();
-            AppDomain.CurrentDomain.ProcessExit += (_, e) => { try { s_Process.Kill(true); } catch (Exception) { } };
             using var http = new HttpClient();
             for (int i = 0; i < 100; i++)
             {

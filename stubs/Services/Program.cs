@@ -1,6 +1,6 @@
 // Stand-in for the outside services the app reaches over HTTP: one loopback server that keeps the
 // state it is sent. Start: dotnet run --project stubs/Services -- --urls http://127.0.0.1:5080
-// [--rtmp-port 1935] [--data DIR] [--discovery-bind ADDR] [--camera-rtsp URL]
+// [--rtmp-port 1935] [--data DIR] [--discovery-bind ADDR] [--camera-rtsp URL] [--exit-on-stdin-eof true]
 using System;
 using System.IO;
 using System.Linq;
@@ -61,6 +61,10 @@ namespace StandInServices
             ingest?.Start();
             string discoveryBind = builder.Configuration["discovery-bind"] ?? "127.0.0.1";
             OnvifCamera.StartDiscovery(discoveryBind, app.Urls.Select(u => new Uri(u).Port).FirstOrDefault());
+
+            // A test run hands its end on as the end of standard input.
+            if (builder.Configuration["exit-on-stdin-eof"] == "true")
+                _ = Task.Run(() => { Console.In.ReadToEnd(); app.StopAsync(); });
 
             await app.WaitForShutdownAsync();
             ingest?.Stop();

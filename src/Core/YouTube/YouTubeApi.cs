@@ -32,8 +32,11 @@ namespace JalriTor.Core.YouTube
         /// This single scope covers both live broadcasts and video upload and delete.
         /// </summary>
         private const string Scope = "https://www.googleapis.com/auth/youtube";
-        private const string AuthEndpoint = "https://accounts.google.com/o/oauth2/v2/auth";
-        private const string TokenEndpoint = "https://oauth2.googleapis.com/token";
+
+        [Header("Endpoints")]
+        [SerializeField] private string authEndpoint = "https://accounts.google.com/o/oauth2/v2/auth";
+        [SerializeField] private string tokenEndpoint = "https://oauth2.googleapis.com/token";
+        [SerializeField] private string apiBaseUrl = "https://www.googleapis.com";
         
         // YouTube titles must be 1-128 chars and avoid < >.
         private const string DefaultBroadcastTitle = "PriveNor Live";
@@ -140,7 +143,7 @@ namespace JalriTor.Core.YouTube
             // part must include cdn, because the ingestion address and stream name are read from
             // that section of the response.
             string liveStreamResp = await PostJsonAsync(
-                "https://www.googleapis.com/youtube/v3/liveStreams?part=snippet,cdn,status",
+                apiBaseUrl + "/youtube/v3/liveStreams?part=snippet,cdn,status",
                 liveStreamBody,
                 ct
             );
@@ -190,7 +193,7 @@ namespace JalriTor.Core.YouTube
                 "}";
 
             string broadcastResp = await PostJsonAsync(
-                "https://www.googleapis.com/youtube/v3/liveBroadcasts?part=snippet,status,contentDetails",
+                apiBaseUrl + "/youtube/v3/liveBroadcasts?part=snippet,status,contentDetails",
                 broadcastBody,
                 ct
             );
@@ -202,7 +205,7 @@ namespace JalriTor.Core.YouTube
             // 3) liveBroadcasts.bind (bind broadcastId to streamId)
             // Google expects bind to include the stream id. We pass as query params.
             string bindUrl =
-                "https://www.googleapis.com/youtube/v3/liveBroadcasts/bind" +
+                apiBaseUrl + "/youtube/v3/liveBroadcasts/bind" +
                 "?part=" + Uri.EscapeDataString("id,contentDetails,status") +
                 "&id=" + Uri.EscapeDataString(broadcastId) +
                 "&streamId=" + Uri.EscapeDataString(streamId);
@@ -288,7 +291,7 @@ namespace JalriTor.Core.YouTube
             await EnsureSignedInAsync(ct);
 
             string url =
-                "https://www.googleapis.com/youtube/v3/liveBroadcasts/transition" +
+                apiBaseUrl + "/youtube/v3/liveBroadcasts/transition" +
                 "?part=" + Uri.EscapeDataString("status") +
                 "&id=" + Uri.EscapeDataString(broadcastId) +
                 "&broadcastStatus=live";
@@ -302,7 +305,7 @@ namespace JalriTor.Core.YouTube
             await EnsureSignedInAsync(ct);
 
             string url =
-                "https://www.googleapis.com/youtube/v3/liveBroadcasts/transition" +
+                apiBaseUrl + "/youtube/v3/liveBroadcasts/transition" +
                 "?part=" + Uri.EscapeDataString("status") +
                 "&id=" + Uri.EscapeDataString(broadcastId) +
                 "&broadcastStatus=complete";
@@ -319,7 +322,7 @@ namespace JalriTor.Core.YouTube
             await EnsureSignedInAsync(ct);
 
             string url =
-                "https://www.googleapis.com/youtube/v3/liveStreams" +
+                apiBaseUrl + "/youtube/v3/liveStreams" +
                 "?part=" + Uri.EscapeDataString("status") +
                 "&id=" + Uri.EscapeDataString(streamId);
 
@@ -335,7 +338,7 @@ namespace JalriTor.Core.YouTube
             await EnsureSignedInAsync(ct);
 
             string url =
-                "https://www.googleapis.com/youtube/v3/liveBroadcasts" +
+                apiBaseUrl + "/youtube/v3/liveBroadcasts" +
                 "?part=" + Uri.EscapeDataString("status") +
                 "&id=" + Uri.EscapeDataString(broadcastId);
 
@@ -384,7 +387,7 @@ namespace JalriTor.Core.YouTube
                 + "}";
 
             string startUrl =
-                "https://www.googleapis.com/upload/youtube/v3/videos" +
+                apiBaseUrl + "/upload/youtube/v3/videos" +
                 "?uploadType=resumable" +
                 "&part=snippet,status";
 
@@ -459,7 +462,7 @@ namespace JalriTor.Core.YouTube
                 throw new Exception("YouTubeApi: Missing OAuth access token. Sign-in did not complete.");
 
             string url =
-                "https://www.googleapis.com/youtube/v3/videos" +
+                apiBaseUrl + "/youtube/v3/videos" +
                 "?id=" + Uri.EscapeDataString(videoId.Trim());
 
             using (var req = new UnityWebRequest(url, "DELETE"))
@@ -611,7 +614,7 @@ namespace JalriTor.Core.YouTube
             form.AddField("grant_type", "refresh_token");
             form.AddField("refresh_token", _tokens.refresh_token);
 
-            using (var req = UnityWebRequest.Post(TokenEndpoint, form))
+            using (var req = UnityWebRequest.Post(tokenEndpoint, form))
             {
                 req.downloadHandler = new DownloadHandlerBuffer();
 
@@ -681,7 +684,7 @@ namespace JalriTor.Core.YouTube
             string state = Guid.NewGuid().ToString("N");
 
             string authUrl =
-                AuthEndpoint +
+                authEndpoint +
                 "?client_id=" + Uri.EscapeDataString(clientId) +
                 "&redirect_uri=" + Uri.EscapeDataString(redirectUri) +
                 "&response_type=code" +
@@ -776,7 +779,7 @@ namespace JalriTor.Core.YouTube
             form.AddField("redirect_uri", redirectUri);
             form.AddField("grant_type", "authorization_code");
 
-            using (var req = UnityWebRequest.Post(TokenEndpoint, form))
+            using (var req = UnityWebRequest.Post(tokenEndpoint, form))
             {
                 req.downloadHandler = new DownloadHandlerBuffer();
                 await SendAsync(req, ct);

@@ -1542,11 +1542,12 @@ namespace JalriTor.UI.Broadcast
                 await PrepareForFreshYouTubeBroadcastStartAsync();
             }
 
-            // Missing broadcast or stream IDs take the user to a confirmation that creates a new
-            // broadcast. If both IDs exist, the stream starts straight away against the existing
-            // broadcast.
-            if (string.IsNullOrWhiteSpace(settings.youtubeBroadcastId) ||
-                string.IsNullOrWhiteSpace(settings.youtubeStreamId))
+            // For a YouTube RTMP URL, missing broadcast or stream IDs take the user to a
+            // confirmation that creates a new broadcast. If both IDs exist, the stream starts
+            // straight away against the existing broadcast.
+            if (LooksLikeYouTubeRtmp(settings.rtmpUrl) &&
+                (string.IsNullOrWhiteSpace(settings.youtubeBroadcastId) ||
+                string.IsNullOrWhiteSpace(settings.youtubeStreamId)))
             {
                 if (youtubeApi == null)
                 {
@@ -2797,13 +2798,14 @@ namespace JalriTor.UI.Broadcast
 
         /// <summary>
         /// This is a loose substring match on the Streamer's connection-state name. Any name
-        /// containing "connected", "stream", "live" or "broadcast" counts as connected, so a name
-        /// such as "disconnected" also matches.
+        /// containing "connected", "stream", "live" or "broadcast" counts as connected, except
+        /// "disconnected".
         /// </summary>
         private static bool IsConnectedState(string state)
         {
             if (string.IsNullOrWhiteSpace(state)) return false;
             state = state.Trim();
+            if (state.IndexOf("disconnected", StringComparison.OrdinalIgnoreCase) >= 0) return false;
 
             return state.IndexOf("connected", StringComparison.OrdinalIgnoreCase) >= 0
                    || state.IndexOf("stream", StringComparison.OrdinalIgnoreCase) >= 0

@@ -329,9 +329,10 @@ namespace UnityEngine
             if (QuitRequested) Quit();
         }
 
+        // Runs what was posted before this frame; what those post runs next frame, as the engine does.
         internal static void RunPosted()
         {
-            while (Posted.TryDequeue(out Action a)) Guard(a);
+            for (int n = Posted.Count; n > 0 && Posted.TryDequeue(out Action a); n--) Guard(a);
         }
 
         private static void Guard(Action a)

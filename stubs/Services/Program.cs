@@ -1,6 +1,6 @@
 // Stand-in for the outside services the app reaches over HTTP: one loopback server that keeps the
 // state it is sent. Start: dotnet run --project stubs/Services -- --urls http://127.0.0.1:5080
-// [--rtmp-port 1935] [--data DIR] [--discovery-bind ADDR] [--camera-rtsp URL]
+// [--rtmp-port 1935] [--data DIR] [--discovery-bind ADDR] [--camera-rtsp URL] [--rtsp-port PORT]
 using System;
 using System.IO;
 using System.Linq;
@@ -61,9 +61,12 @@ namespace StandInServices
             ingest?.Start();
             string discoveryBind = builder.Configuration["discovery-bind"] ?? "127.0.0.1";
             OnvifCamera.StartDiscovery(discoveryBind, app.Urls.Select(u => new Uri(u).Port).FirstOrDefault());
+            RtspCamera camera = int.TryParse(builder.Configuration["rtsp-port"], out int rtsp) ? new RtspCamera() : null;
+            camera?.Start(app.Urls.Select(u => System.Net.IPAddress.Parse(new Uri(u).Host)).Distinct(), rtsp);
 
             await app.WaitForShutdownAsync();
             ingest?.Stop();
+            camera?.Stop();
         }
 
         public static string BaseUrl(HttpRequest r) => r.Scheme + "://" + r.Host;

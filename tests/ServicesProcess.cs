@@ -20,6 +20,8 @@ namespace JalriTor.Tests
 
         public static int RtmpPort { get; private set; }
 
+        public static int RtspPort { get; private set; }
+
         public static string DataPath { get; private set; }
 
         public static string RepoRoot
@@ -47,11 +49,12 @@ namespace JalriTor.Tests
             if (s_Process != null) return Url;
             Url = $"http://127.0.0.1:{FreePort()}";
             RtmpPort = FreePort();
+            RtspPort = FreePort();
             DataPath = Path.Combine(Path.GetTempPath(), "jalritor-services-" + Guid.NewGuid().ToString("N"));
             string dll = Path.Combine(RepoRoot, "stubs", "Services", "bin", "Debug", "net10.0", "Services.dll");
             var psi = new ProcessStartInfo("dotnet")
             {
-                ArgumentList = { dll, "--urls", Url, "--rtmp-port", RtmpPort.ToString(), "--data", DataPath },
+                ArgumentList = { dll, "--urls", Url, "--rtmp-port", RtmpPort.ToString(), "--data", DataPath, "--rtsp-port", RtspPort.ToString() },
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,

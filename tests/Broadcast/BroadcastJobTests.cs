@@ -1,0 +1,205 @@
+using System;
+using System.IO;
+using JalriTor.App;
+using JalriTor.UI.Broadcast;
+using JalriTor.Video;
+using UnityEngine;
+using Xunit;
+
+namespace JalriTor.Tests.Broadcast
+{
+    /// <summary>The broadcast and camera jobs, run in the Cricket scene by typed input against the services stand-in.</summary>
+    public class BroadcastJobTests : AppTest
+    {
+        private const string Window = "GlobalSettingsCanvas/Settings/";
+        private const string Live = Window + "liveTabRoot/";
+
+        public BroadcastJobTests() : base(withServices: true) { }
+
+        private static string RtspUrl(string path) => $"rtsp://127.0.0.1:{ServicesProcess.RtspPort}/{path}";
+
+        private void Restart()
+        {
+            EngineHost.Reset();
+            Scenes.Register();
+            StartApp(Scenes.Cricket);
+        }
+
+        private void WaitFor(string text, float seconds = 20f) => RunUntil(() => Show().Contains(text), seconds, text);
+
+        private void ConnectYouTube()
+        {
+            Do("click Broadcast/btnSettings");
+            Do($"pick {Live}rtmpConnectionModeDropdown 1");
+            Do($"click {Live}connectYouTubeButton");
+            WaitFor("YouTube RTMP connected and applied.");
+            Do($"click {Window}saveButton");
+        }
+
+        private void UseCamera()
+        {
+            var sources = SourceConfigStore.Load();
+            sources.sources[0].url = RtspUrl("stream");
+            SourceConfigStore.Save(sources);
+        }
+
+        /// <summary>Makes the settings canvas unavailable, so the panel falls back to its own modals.</summary>
+        private void WithoutSettingsCanvas()
+        {
+            EngineHost.RegisterResource("GlobalSettingsCanvas", () => new GameObject("NotACanvas"));
+            UnityEngine.Object.Destroy(GlobalSettingsCanvasController.Current.gameObject);
+            RunFrames(2);
+        }
+
+        [Fact]
+        public void SettingsSavedOnTheCanvasComeBackAfterARestart()
+        {
+            StartApp(Scenes.Cricket);
+            Do("click Broadcast/btnSettings");
+            Do($"pick {Live}rtmpConnectionModeDropdown 1");
+            Do($"pick {Live}youtubePrivacyStatusRoot/youtubePrivacyStatusDropdown 2");
+            Do($"pick {Live}rtmpConnectionModeDropdown 0");
+            Do($"type {Live}rtmpUrlInput rtmp://127.0.0.1:1935/live/club");
+            Do($"type {Live}widthInput 1280");
+            Do($"type {Live}heightInput 720");
+            Do($"type {Live}fpsInput 25");
+            Do($"type {Live}bitrateInput 4000");
+            Do($"toggle {Live}vFlipToggle on");
+            Do($"click {Window}Tabs/socialTabButton");
+            Do($"type {Window}socialTabRoot/socialFacebookInput https://facebook.example/club");
+            Do($"click {Window}Tabs/clubTeamTabButton");
+            Do($"type {Window}clubTeamTabRoot/clubTeamApiBaseUrlInput {ServicesProcess.Url}");
+            Do($"click {Window}Tabs/licenseTabButton");
+            Do($"type {Window}licenseTabRoot/licenseKeyInput KEY-FROM-CLUB");
+            Do($"click {Window}Tabs/camerasTabButton");
+            Do($"type {Window}camerasTabRoot/Source2/source2NameInput Pavilion");
+            Do($"click {Window}Tabs/micsTabButton");
+            Do($"pick {Window}micsTabRoot/micSourceDropdown1 1");
+            Do($"click {Window}Tabs/liveTabButton");
+            Do($"click {Window}saveButton");
+
+            Restart();
+            Do("click Broadcast/btnSettings");
+            string live = Show();
+            Do($"click {Window}Tabs/socialTabButton");
+            string social = Show();
+            Do($"click {Window}Tabs/camerasTabButton");
+            string cameras = Show();
+            Do($"click {Window}Tabs/micsTabButton");
+            string mics = Show();
+
+            Assert.Contains(Live + "rtmpUrlInput input=\"rtmp://127.0.0.1:1935/live/club\"", live);
+            Assert.Contains(Live + "widthInput input=\"1280\"", live);
+            Assert.Contains(Live + "fpsInput input=\"25\"", live);
+            Assert.Contains(Live + "bitrateInput input=\"4000\"", live);
+            Assert.Contains(Live + "vFlipToggle toggle=on", live);
+            Assert.Equal("private", BroadcastSettingsStore.Load().youtubePrivacyStatus);
+            Assert.Contains("socialFacebookInput input=\"https://facebook.example/club\"", social);
+            Assert.Contains("source2NameInput input=\"Pavilion\"", cameras);
+            Assert.Contains("micSourceDropdown1 dropdown=[0:\"None\", *1:\"Stand-in Microphone\"]", mics);
+            var global = GlobalSettingsStore.Load();
+            Assert.Equal(("KEY-FROM-CLUB", ServicesProcess.Url), (global.licenseKey, global.clubTeamApiBaseUrl));
+        }
+
+        [Fact]
+        public void ConnectingYouTubeSignsInThroughTheBrowserAndAppliesTheNewBroadcastsIngestUrl()
+        {
+            string ingest = $"rtmp://127.0.0.1:{ServicesProcess.RtmpPort}/live2/";
+            StartApp(Scenes.Cricket);
+            ConnectYouTube();
+            BroadcastSettings saved = BroadcastSettingsStore.Load();
+
+            WithoutSettingsCanvas();
+            Do("click Broadcast/btnSettings");
+            Do("click Broadcast/BroadcastSettings/YouTubeConnect/btn");
+            WaitFor("Now press Start Broadcast");
+            BroadcastSettings second = BroadcastSettingsStore.Load();
+
+            Assert.StartsWith(ingest, saved.rtmpUrl);
+            Assert.Equal("https://www.youtube.com/watch?v=" + saved.youtubeBroadcastId, saved.youtubeWatchUrl);
+            Assert.StartsWith(ingest, second.rtmpUrl);
+            Assert.NotEqual(saved.youtubeStreamId, second.youtubeStreamId);
+            Assert.Contains($"Broadcast/BroadcastSettings/rtmpUrlInput input=\"{second.rtmpUrl}\"", Show());
+        }
+
+        private void SetTrialSeconds(float seconds)
+            => typeof(BroadcastPanelController).GetField("unlicensedYoutubeTrialSeconds", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .SetValue(Find<BroadcastPanelController>(), seconds);
+
+        private void StartBroadcast()
+        {
+            WaitFor("Broadcast/btnStart button\n");
+            Do("click Broadcast/btnStart");
+        }
+
+        private void StopBroadcast()
+        {
+            Do("click Broadcast/btnStop");
+            Do("click Broadcast/confirmModalRoot/confirmModalContinue");
+            WaitFor("Broadcast/statusText text=\"Ready to start broadcast.\"");
+        }
+
+        [Fact]
+        public void AStandardRtmpUrlGoesLiveToThatServerWithNoTrialLimit()
+        {
+            string key = "club-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            UseCamera();
+            StartApp(Scenes.Cricket);
+            SetTrialSeconds(1f);
+            Do("click Broadcast/btnSettings");
+            Do($"type {Live}rtmpUrlInput rtmp://127.0.0.1:{ServicesProcess.RtmpPort}/live2/{key}");
+            Do($"click {Live}connectYouTubeButton");
+            Do($"click {Window}saveButton");
+            StartBroadcast();
+            WaitFor("Streamer=Connected");
+            EngineHost.RunUntil(null, 2.5f);
+            string streaming = Show();
+            StopBroadcast();
+
+            Assert.Contains("Broadcast/btnStop button", streaming);
+            Assert.DoesNotContain("confirmModalText", streaming);
+            Assert.Empty(BroadcastSettingsStore.Load().youtubeBroadcastId);
+            RunUntil(() => File.Exists(Path.Combine(ServicesProcess.DataPath, "rtmp", key + "-1.flv")) || Directory.GetFiles(Path.Combine(ServicesProcess.DataPath, "rtmp"), key + "-*.flv").Length > 0, 10f, "the ingest's recording");
+        }
+
+        [Fact]
+        public void AYouTubeBroadcastGoesLiveOnceItsStreamIsActiveAndResumesAfterARestart()
+        {
+            UseCamera();
+            StartApp(Scenes.Cricket);
+            ConnectYouTube();
+            string watchUrl = BroadcastSettingsStore.Load().youtubeWatchUrl;
+            StartBroadcast();
+            WaitFor("Transition=live", 30f);
+            string live = Show();
+            Do("click Broadcast/shareButtonObject");
+            string shared = GUIUtility.systemCopyBuffer;
+
+            Restart();
+            StartBroadcast();
+            WaitFor("YT life=live | Transition=live", 30f);
+            string resumed = Show();
+            StopBroadcast();
+
+            Assert.Contains($"Broadcast/youtubeUrlText text=\"{watchUrl}\"", live);
+            Assert.Equal(watchUrl, shared);
+            Assert.Contains("Streamer=Connected", resumed);
+            Assert.Contains($"Broadcast/youtubeUrlText text=\"{watchUrl}\"", resumed);
+            Assert.Empty(PlayerPrefs.GetString("BroadcastRecoveryState", ""));
+        }
+
+        [Fact]
+        public void WithoutALicenceYouTubeStreamingStopsAfterTheTrialTime()
+        {
+            UseCamera();
+            StartApp(Scenes.Cricket);
+            SetTrialSeconds(2f);
+            ConnectYouTube();
+            StartBroadcast();
+            WaitFor("Streamer=Connected");
+
+            WaitFor("YouTube streaming trial for this session has ended.", 10f);
+            Assert.Contains("Broadcast/btnStart button", Show());
+        }
+    }
+}

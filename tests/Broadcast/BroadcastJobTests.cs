@@ -1,6 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using JalriTor.App;
+using JalriTor.Core.Model;
+using JalriTor.Core.Services;
+using JalriTor.Core.Utils;
 using JalriTor.UI.Broadcast;
 using JalriTor.Video;
 using UnityEngine;
@@ -200,6 +204,53 @@ namespace JalriTor.Tests.Broadcast
 
             WaitFor("YouTube streaming trial for this session has ended.", 10f);
             Assert.Contains("Broadcast/btnStart button", Show());
+        }
+
+        [Fact]
+        public void TheScoreOverlayShowsTheLiveScoreOfTheMatchBeingScored()
+        {
+            var match = MatchRepository.CreateNewMatch(JalriTor.Core.Model.MatchType.LimitedOvers, "Oval", DateTime.Today,
+                "Lions", Enumerable.Range(1, 11).Select(i => "Lion " + i).ToList(), "Tigers", Enumerable.Range(1, 11).Select(i => "Tiger " + i).ToList(), 20);
+            match.AddInnings(new Innings(match.TeamA.Id, match.TeamB.Id));
+            match.SetCurrentInningsIndex(0);
+            match.MarkLive();
+            MatchRepository.SaveImmediate(match);
+            ActiveMatchService.SetActive(match.MatchId);
+            MatchContext.SetCurrent(match.MatchId);
+            StartApp(Scenes.Cricket);
+            Do("click Pages/PageEmptyState/btnResumeLast");
+            Do("pick Pages/PageScoring/setupOnFieldPanel/nonStrikerDropdown 1");
+            Do("click Pages/PageScoring/setupOnFieldPanel/setOnFieldButton");
+            Do("click Pages/PageScoring/btn4");
+            Do("click Pages/PageScoring/btn1");
+            WaitFor("ScoreOverlay/teamScoreText text=\"Lions 5/0\"", 5f);
+            string overlay = Show();
+
+            Assert.Contains("ScoreOverlay/scoreText text=\"5-0\"", overlay);
+            Assert.Contains("ScoreOverlay/strikerScoreText text=\"5 (2)\"", overlay);
+            Assert.Contains("ScoreOverlay/oversText[0] text=\"0.2 OVER\"", overlay);
+            Assert.Contains("ScoreOverlay/bowlerFiguresText text=\"5-0   0.2\"", overlay);
+            Assert.Contains("ScoreOverlay/ballTickerRoot/Ball2 text=\"1\"", overlay);
+            Assert.Contains("ScoreOverlay/battersText text=\"Lion 2* 0(0)   Lion 1 5(2)\"", overlay);
+        }
+
+        [Fact]
+        public void TheMicrophonePickedOnTheSettingsCanvasIsCapturedWhileTheMicIsOn()
+        {
+            StartApp(Scenes.Cricket);
+            Do("click Broadcast/btnSettings");
+            Do($"click {Window}Tabs/micsTabButton");
+            Do($"pick {Window}micsTabRoot/micSourceDropdown1 1");
+            Do($"click {Window}saveButton");
+            Do("toggle Broadcast/micToggle on");
+            string on = Show();
+            bool recording = Microphone.IsRecording("Stand-in Microphone");
+            Do("toggle Broadcast/micToggle off");
+
+            Assert.Contains("Broadcast/statusText text=\"Microphone enabled.\"", on);
+            Assert.True(recording);
+            Assert.False(Microphone.IsRecording("Stand-in Microphone"));
+            Assert.Contains("Broadcast/statusText text=\"Microphone disabled.\"", Show());
         }
     }
 }

@@ -252,5 +252,35 @@ namespace JalriTor.Tests.Broadcast
             Assert.False(Microphone.IsRecording("Stand-in Microphone"));
             Assert.Contains("Broadcast/statusText text=\"Microphone disabled.\"", Show());
         }
+
+        [Fact]
+        public void ThreeSourcesSetInTheSourceModalAreSwitchedLiveWithTheQuickSelect()
+        {
+            string clip = Path.Combine(DataPath, "clip.mp4");
+            System.Diagnostics.Process.Start("/usr/bin/ffmpeg", $"-loglevel error -f lavfi -i testsrc=duration=1:size=320x240:rate=10 -pix_fmt yuv420p {clip}").WaitForExit();
+            const string Modal = "Broadcast/SourceSettings/";
+            StartApp(Scenes.Cricket);
+            WithoutSettingsCanvas();
+            Do("click Broadcast/btnSourceSettings");
+            foreach ((int n, string name, string url) in new[] { (1, "Main", RtspUrl("stream")), (2, "Clip", clip), (3, "Wide", RtspUrl("wide")) })
+            {
+                Do($"type {Modal}source{n}NameInput {name}");
+                Do($"type {Modal}source{n}UrlInput {url}");
+            }
+            Do($"click {Modal}applyButton");
+            string sources = Show();
+            Do("pick Sources/SourceQuickSelect/sourceDropdown 1");
+            WaitFor($"Sources/SourceQuickSelect/statusText text=\"Playing {clip}\"");
+            string clipUrl = Find<AvProSourceProvider>().SourceUrl;
+            Do("pick Sources/SourceQuickSelect/sourceDropdown 2");
+            WaitFor("Sources/SourceQuickSelect/statusText text=\"Playing 127.0.0.1\"");
+            EngineHost.RunUntil(null, 2f);
+
+            Assert.Contains("Sources/SourceQuickSelect/sourceDropdown dropdown=[*0:\"Main\", 1:\"Clip\", 2:\"Wide\"]", sources);
+            Assert.Equal(clip, clipUrl);
+            Assert.Equal(RtspUrl("wide"), Find<AvProSourceProvider>().SourceUrl);
+            Assert.True(Find<FfmpegRtspAudioRelay>().IsRunning);
+            Assert.Equal(2, SourceConfigStore.Load().selectedIndex);
+        }
     }
 }

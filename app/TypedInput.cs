@@ -166,7 +166,10 @@ namespace JalriTor.App
         {
             RequireInteractable(go);
             var pointer = new PointerEventData(EventSystem.current);
-            foreach (IPointerDownHandler h in go.GetComponents<IPointerDownHandler>()) h.OnPointerDown(pointer);
+            IPointerDownHandler[] pressed = go.GetComponents<IPointerDownHandler>();
+            foreach (IPointerDownHandler h in pressed) h.OnPointerDown(pointer);
+            // What listens to the press gets it held for a moment, as a hand holds it.
+            if (pressed.Length > 0) EngineHost.RunUntil(null, 0.25f);
             foreach (IPointerUpHandler h in go.GetComponents<IPointerUpHandler>()) h.OnPointerUp(pointer);
             foreach (IPointerClickHandler h in go.GetComponents<IPointerClickHandler>()) h.OnPointerClick(pointer);
             if (go.GetComponent<Button>() is Button button) button.onClick.Invoke();

@@ -192,6 +192,30 @@ namespace JalriTor.Tests.Broadcast
             Assert.Empty(PlayerPrefs.GetString("BroadcastRecoveryState", ""));
         }
 
+        [Theory]
+        [InlineData(5, true)]
+        [InlineData(7, false)]
+        public void ABroadcastInterruptedUnderSixHoursAgoIsResumedAndAnOlderOneStartsAfresh(int hoursAgo, bool resumed)
+        {
+            UseCamera();
+            StartApp(Scenes.Cricket);
+            ConnectYouTube();
+            StartBroadcast();
+            WaitFor("Transition=live", 30f);
+            EngineHost.Reset();
+            var record = JsonUtility.FromJson<BroadcastRecoveryState>(PlayerPrefs.GetString("BroadcastRecoveryState", ""));
+            record.startedUtcTicks = DateTime.UtcNow.AddHours(-hoursAgo).Ticks;
+            PlayerPrefs.SetString("BroadcastRecoveryState", JsonUtility.ToJson(record));
+            Scenes.Register();
+            StartApp(Scenes.Cricket);
+            StartBroadcast();
+            WaitFor("Streamer=Connected");
+            long started = JsonUtility.FromJson<BroadcastRecoveryState>(PlayerPrefs.GetString("BroadcastRecoveryState", "")).startedUtcTicks;
+            StopBroadcast();
+
+            Assert.Equal(resumed, started == record.startedUtcTicks);
+        }
+
         [Fact]
         public void WithoutALicenceYouTubeStreamingStopsAfterTheTrialTime()
         {

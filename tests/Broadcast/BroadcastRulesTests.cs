@@ -48,6 +48,13 @@ namespace JalriTor.Tests.Broadcast
         }
 
         [Theory]
+        [InlineData("Connected", true)]
+        [InlineData("Disconnected", false)]
+        [InlineData("Connecting", false)]
+        public void OnlyAConnectedStreamerCountsAsConnected(string state, bool connected)
+            => Assert.Equal(connected, typeof(BroadcastPanelController).GetMethod("IsConnectedState", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { state }));
+
+        [Theory]
         [InlineData("Oval", "Lions versus Tigers at Oval")]
         [InlineData("  ", "Lions vs Tigers")]
         public void BroadcastTitlesNameBothTeamsAndTheVenue(string venue, string title)

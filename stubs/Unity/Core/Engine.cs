@@ -63,9 +63,10 @@ namespace UnityEngine
 
         internal static double Realtime => Clock.Elapsed.TotalSeconds;
 
+        // The thread that drives the frames is the main thread, with the engine's context current on it.
         internal static void EnsureMainThread()
         {
-            if (MainThread != null) return;
+            if (MainThread == Thread.CurrentThread && SynchronizationContext.Current is MainThreadContext) return;
             MainThread = Thread.CurrentThread;
             SynchronizationContext.SetSynchronizationContext(new MainThreadContext());
         }

@@ -306,5 +306,19 @@ namespace JalriTor.Tests.Broadcast
             Assert.True(Find<FfmpegRtspAudioRelay>().IsRunning);
             Assert.Equal(2, SourceConfigStore.Load().selectedIndex);
         }
+
+        [Fact]
+        public void SavingSettingsAgainWhileTheSourcePlaysLeavesTheQuickSelectFree()
+        {
+            UseCamera();
+            StartApp(Scenes.Cricket);
+            for (int save = 0; save < 2; save++)
+            {
+                Do("click Broadcast/btnSettings");
+                Do($"click {Window}saveButton");
+                WaitFor("Sources/SourceQuickSelect/statusText text=\"Playing 127.0.0.1\"", 10f);
+            }
+            Assert.DoesNotContain("sourceDropdown dropdown=[*0:\"Source 1\", 1:\"Source 2\", 2:\"Source 3\"] (disabled)", Show());
+        }
     }
 }

@@ -447,6 +447,8 @@ namespace JalriTor.UI.Sources
 
                 SaveSelectedIndexOnly(idx);
                 SetStatus($"Playing {name}");
+                // Yielding once lets StartCoroutine store the routine before it is cleared here.
+                yield return null;
                 FinishApplyRoutine();
                 yield break;
             }

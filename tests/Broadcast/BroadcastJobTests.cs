@@ -163,7 +163,7 @@ namespace JalriTor.Tests.Broadcast
             Assert.Contains("Broadcast/btnStop button", streaming);
             Assert.DoesNotContain("confirmModalText", streaming);
             Assert.Empty(BroadcastSettingsStore.Load().youtubeBroadcastId);
-            RunUntil(() => File.Exists(Path.Combine(ServicesProcess.DataPath, "rtmp", key + "-1.flv")) || Directory.GetFiles(Path.Combine(ServicesProcess.DataPath, "rtmp"), key + "-*.flv").Length > 0, 10f, "the ingest's recording");
+            RunUntil(() => Directory.GetFiles(Path.Combine(ServicesProcess.DataPath, "rtmp"), key + "-*.flv").Length > 0, 10f, "the ingest's recording");
         }
 
         [Fact]

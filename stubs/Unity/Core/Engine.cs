@@ -63,9 +63,10 @@ namespace UnityEngine
 
         internal static double Realtime => Clock.Elapsed.TotalSeconds;
 
+        // The thread that drives the frames is the main thread, with the engine's context current on it.
         internal static void EnsureMainThread()
         {
-            if (MainThread != null) return;
+            if (MainThread == Thread.CurrentThread && SynchronizationContext.Current is MainThreadContext) return;
             MainThread = Thread.CurrentThread;
             SynchronizationContext.SetSynchronizationContext(new MainThreadContext());
         }
@@ -329,9 +330,10 @@ namespace UnityEngine
             if (QuitRequested) Quit();
         }
 
+        // Runs what was posted before this frame; what those post runs next frame, as the engine does.
         internal static void RunPosted()
         {
-            while (Posted.TryDequeue(out Action a)) Guard(a);
+            for (int n = Posted.Count; n > 0 && Posted.TryDequeue(out Action a); n--) Guard(a);
         }
 
         private static void Guard(Action a)

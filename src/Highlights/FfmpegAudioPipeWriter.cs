@@ -7,8 +7,8 @@ using UnityEngine;
 namespace JalriTor.Highlights
 {
     /// <summary>
-    /// Windows named-pipe server that feeds raw interleaved float samples to FFmpeg as its second
-    /// input.
+    /// Named-pipe server (a Unix domain socket off Windows) that feeds raw interleaved float
+    /// samples to FFmpeg as its second input.
     /// </summary>
     public class FfmpegAudioPipeWriter : IDisposable
     {
@@ -19,7 +19,7 @@ namespace JalriTor.Highlights
         private bool _isStopping;
 
         public string PipeName => _pipeName;
-        public string PipePath => @"\\.\pipe\" + _pipeName;
+        public string PipePath => OperatingSystem.IsWindows() ? @"\\.\pipe\" + _pipeName : "unix:" + Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + _pipeName);
         public bool IsRunning => _pipeStream != null && !_isStopping;
         public bool IsConnected => _pipeStream != null && _pipeStream.IsConnected;
 

@@ -811,11 +811,11 @@ namespace JalriTor.Highlights
             double now = GetCurrentClipTimelineSeconds();
 
             // The pending list is taken before the loop below changes any status, so it holds
-            // every record whose post-roll has passed and that is not yet "SubmittedToServer",
-            // whether its status is "PendingPostRoll", "PendingSubmission" or an earlier failure.
+            // every record whose post-roll has passed and that the server has not yet "Saved",
+            // whatever its upload status, so a later YouTube upload does not make it pending again.
             var pending = _library.GetAll()
                 .Where(r => r != null &&
-                            !string.Equals(r.uploadStatus, "SubmittedToServer", StringComparison.OrdinalIgnoreCase) &&
+                            !string.Equals(r.remoteProcessingStatus, "Saved", StringComparison.OrdinalIgnoreCase) &&
                             r.clipEndSeconds <= now)
                 .ToList();
 
@@ -993,7 +993,7 @@ namespace JalriTor.Highlights
 
             // A record counts as saved only if the server lists its id in accepted. Ids missing
             // from both lists are marked Failed with a generic message, and since their status is
-            // not "SubmittedToServer" they are retried on the next run.
+            // not "Saved" they are retried on the next run.
             foreach (var record in pending)
             {
                 if (acceptedIds.Contains(record.id))
@@ -1117,7 +1117,7 @@ namespace JalriTor.Highlights
             var list = new List<string>();
 
             // A name appearing in both roles is listed once because AddIfPresent skips duplicates.
-            AddIfPresent(list, TryGetContextString(ctx, "primaryPlayerName", "batterName", "strikerName", "playerName", "primaryPlayer"));
+            AddIfPresent(list, TryGetContextString(ctx, "primaryPlayerName", "batsmanName", "strikerName", "playerName", "primaryPlayer"));
             AddIfPresent(list, TryGetContextString(ctx, "secondaryPlayerName", "bowlerName", "nonStrikerName", "secondaryPlayer"));
 
             return list;
@@ -1147,7 +1147,7 @@ namespace JalriTor.Highlights
 
         private static string BuildDescription(MatchContextSnapshot ctx)
         {
-            string primaryPlayer = TryGetContextString(ctx, "primaryPlayerName", "batterName", "strikerName", "playerName", "primaryPlayer");
+            string primaryPlayer = TryGetContextString(ctx, "primaryPlayerName", "batsmanName", "strikerName", "playerName", "primaryPlayer");
             string secondaryPlayer = TryGetContextString(ctx, "secondaryPlayerName", "bowlerName", "nonStrikerName", "secondaryPlayer");
 
             // Blank parts are dropped, so no empty segments appear between the separators.

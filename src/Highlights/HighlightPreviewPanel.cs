@@ -312,9 +312,9 @@ namespace JalriTor.Highlights
                 return;
             }
 
-            // When a local player is assigned, it always takes precedence. A missing local file
-            // aborts playback instead of falling back to the web view.
-            if (localVideoPlayerController != null)
+            // When a local player is assigned, it takes precedence for a clip on disk. A record
+            // without one goes to the web view, or aborts playback when there is none.
+            if (localVideoPlayerController != null && (webViewPlayerController == null || File.Exists(_current.videoFilePath)))
             {
                 if (string.IsNullOrWhiteSpace(_current.videoFilePath) || !File.Exists(_current.videoFilePath))
                 {

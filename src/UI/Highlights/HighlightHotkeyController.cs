@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using JalriTor.Core.Model;
 using JalriTor.Core.Services;
@@ -185,6 +186,9 @@ namespace JalriTor.UI.Highlights
                 durationSeconds = actualDurationSeconds
             };
 
+            // A clip with no file gives the aggregate library no index to write to, so it goes to
+            // the active match's own index.
+            _library = new HighlightsLibraryService(HighlightsPathUtility.GetIndexFilePath("Match_" + match.MatchId));
             _library.AddClip(clip, true);
 
             _lastSaveTime = Time.unscaledTime;
@@ -311,7 +315,7 @@ namespace JalriTor.UI.Highlights
             {
                 GetMemberValue(match, "CurrentStriker", "currentStriker", "Striker", "striker"),
                 GetMemberValue(match, "CurrentBatsman", "currentBatsman", "Batsman", "batsman"),
-                GetNestedMemberValue(match, new[] { "CurrentInnings", "currentInnings" }, new[] { "Striker", "striker" }),
+                FindPlayer(match, GetNestedMemberValue(match, new[] { "CurrentInnings", "currentInnings" }, new[] { "StrikerId" })),
                 GetNestedMemberValue(match, new[] { "CurrentInnings", "currentInnings" }, new[] { "CurrentStriker", "currentStriker" }),
                 GetNestedMemberValue(match, new[] { "CurrentState", "currentState" }, new[] { "Striker", "striker" }),
                 GetNestedMemberValue(match, new[] { "CurrentState", "currentState" }, new[] { "CurrentBatsman", "currentBatsman" })
@@ -332,7 +336,7 @@ namespace JalriTor.UI.Highlights
             object[] candidates =
             {
                 GetMemberValue(match, "CurrentBowler", "currentBowler", "Bowler", "bowler"),
-                GetNestedMemberValue(match, new[] { "CurrentInnings", "currentInnings" }, new[] { "CurrentBowler", "currentBowler" }),
+                FindPlayer(match, GetNestedMemberValue(match, new[] { "CurrentInnings", "currentInnings" }, new[] { "CurrentBowlerId" })),
                 GetNestedMemberValue(match, new[] { "CurrentState", "currentState" }, new[] { "CurrentBowler", "currentBowler" })
             };
 
@@ -355,14 +359,14 @@ namespace JalriTor.UI.Highlights
         {
             object lastBallValue =
                 GetMemberValue(match, "LastBall", "lastBall", "LastDelivery", "lastDelivery")
-                ?? GetNestedMemberValue(match, new[] { "CurrentInnings", "currentInnings" }, new[] { "LastBall", "lastBall", "LastDelivery", "lastDelivery" })
+                ?? (GetNestedMemberValue(match, new[] { "CurrentInnings", "currentInnings" }, new[] { "Deliveries" }) as IEnumerable<object>)?.LastOrDefault()
                 ?? GetNestedMemberValue(match, new[] { "CurrentState", "currentState" }, new[] { "LastBall", "lastBall", "LastDelivery", "lastDelivery" });
 
             if (lastBallValue == null)
                 return "Highlight";
 
             bool isWicket = ReadBool(lastBallValue, "IsWicket", "isWicket", "Wicket", "wicket");
-            int runs = ReadInt(lastBallValue, "Runs", "runs", "TotalRuns", "totalRuns", "RunsScored", "runsScored");
+            int runs = ReadInt(lastBallValue, "RunsOffBat", "Runs", "runs", "TotalRuns", "totalRuns", "RunsScored", "runsScored");
             bool isWinningBall =
                 ReadBool(lastBallValue, "IsWinningBall", "isWinningBall", "IsMatchWinningBall", "isMatchWinningBall")
                 || ReadBool(lastBallValue, "WonMatch", "wonMatch", "MatchWon", "matchWon");
@@ -386,6 +390,14 @@ namespace JalriTor.UI.Highlights
                 return runs + " Runs Scored";
 
             return "Last Ball";
+        }
+
+        /// <summary>
+        /// Innings hold player ids; the player with that id in either team is returned.
+        /// </summary>
+        private static object FindPlayer(Match match, object playerId)
+        {
+            return playerId is string id ? match.TeamA?.FindPlayerById(id) ?? match.TeamB?.FindPlayerById(id) : null;
         }
 
         private static object GetNestedMemberValue(object target, string[] parentNames, string[] childNames)

@@ -312,6 +312,7 @@ namespace UnityEngine
             foreach (Behaviour b in Live.ToArray())
                 if (b.m_EnabledActive && b.m_Started && !b.m_Destroyed) SendMessage(b, "LateUpdate");
             Coroutines.Tick(true);
+            AudioMix.SetSources(Live.OfType<AudioSource>().ToArray());
 
             foreach ((Object obj, float at) in DestroyQueue.Where(d => d.at <= Time.time).ToList())
             {

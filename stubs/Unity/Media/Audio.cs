@@ -1,11 +1,14 @@
 // Engine stand-in for audio: AudioClip holds samples, AudioSource holds its play state (nothing is heard),
 // AudioSettings holds the configuration, and Microphone is a plain device: the names in JALRITOR_MIC_DEVICES
 // (separated by ';'), else "Stand-in Microphone"; a recording is a clip of silence whose position moves with real time.
-// OnAudioFilterRead is not called: there is no audio mix.
+// The audio thread's filter pass: OnAudioFilterRead on the components of an object with an enabled AudioSource
+// gets that source's output in blocks of 1024 stereo frames as real time passes; nothing is mixed, so it is silence.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using UnityEngine.Audio;
 
 namespace UnityEngine.Audio
@@ -178,5 +181,39 @@ namespace UnityEngine
 
         private static long Written(Recording r)
             => (long)(Stopwatch.GetElapsedTime(r.startedAt).TotalSeconds * r.clip.frequency);
+    }
+
+    // The audio thread: each frame the loop hands it the enabled sources' filters, and it calls them as real time passes.
+    internal static class AudioMix
+    {
+        private const int Frames = 1024, Channels = 2;
+        private static (MonoBehaviour, MethodInfo)[] s_Filters = Array.Empty<(MonoBehaviour, MethodInfo)>();
+        private static Thread s_Thread;
+
+        internal static void SetSources(IEnumerable<AudioSource> sources)
+        {
+            s_Filters = sources.SelectMany(s => s.GetComponents<MonoBehaviour>()).Where(mb => mb.enabled)
+                .Select(mb => (mb, mb.GetType().GetMethod("OnAudioFilterRead", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)))
+                .Where(f => f.Item2 != null).ToArray();
+            if (s_Filters.Length == 0 || s_Thread != null) return;
+            s_Thread = new Thread(Run) { IsBackground = true, Name = "Audio" };
+            s_Thread.Start();
+        }
+
+        private static void Run()
+        {
+            double period = (double)Frames / AudioSettings.GetConfiguration().sampleRate, next = 0;
+            var clock = Stopwatch.StartNew();
+            while (true)
+            {
+                // A stall over a second is skipped, not caught up.
+                next = Math.Max(next + period, clock.Elapsed.TotalSeconds - 1);
+                int wait = (int)((next - clock.Elapsed.TotalSeconds) * 1000);
+                if (wait > 0) Thread.Sleep(wait);
+                foreach ((MonoBehaviour mb, MethodInfo m) in s_Filters)
+                    try { m.Invoke(mb, new object[] { new float[Frames * Channels], Channels }); }
+                    catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            }
+        }
     }
 }

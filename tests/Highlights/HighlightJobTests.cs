@@ -2,13 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.RegularExpressions;
 using JalriTor.App;
 using JalriTor.Core.Model;
 using JalriTor.Core.Services;
 using JalriTor.Highlights;
 using JalriTor.UI.Scoring;
 using JalriTor.Video;
+using UnityEngine;
 using Xunit;
+using Match = JalriTor.Core.Model.Match;
 using MatchType = JalriTor.Core.Model.MatchType;
 
 namespace JalriTor.Tests.Highlights
@@ -16,7 +21,7 @@ namespace JalriTor.Tests.Highlights
     /// <summary>The highlight jobs, run by typed input in the app's scenes against the services stand-in.</summary>
     public class HighlightJobTests : AppTest
     {
-        private const string S = "Pages/PageScoring";
+        private const string S = "Pages/PageScoring", Page = "AppRoot/MenuCanvas/HighlightManagerPage";
 
         public HighlightJobTests() : base(withServices: true) { }
 
@@ -24,8 +29,8 @@ namespace JalriTor.Tests.Highlights
             => Directory.GetFiles(Path.Combine(folder), "index.json", SearchOption.AllDirectories)
                 .SelectMany(f => HighlightsJsonUtility.LoadFromFile<HighlightIndex>(f).records).ToArray();
 
-        /// <summary>A match made and opened as the wizard leaves it, Ann and Bob on strike to Xan.</summary>
-        private Match OpenMatch()
+        /// <summary>A match made as the wizard leaves it, Lions batting.</summary>
+        private static Match NewMatch()
         {
             var match = MatchRepository.CreateNewMatch(MatchType.LimitedOvers, "Oval", new DateTime(2025, 6, 1), "Lions",
                 new List<string> { "Ann", "Bob", "Cal" }, "Tigers", new List<string> { "Xan", "Yul", "Zed" }, 20, "", "", "", "");
@@ -33,13 +38,18 @@ namespace JalriTor.Tests.Highlights
             match.SetCurrentInningsIndex(0);
             MatchRepository.SaveImmediate(match);
             ActiveMatchService.SetActive(match.MatchId);
+            return match;
+        }
+
+        /// <summary>Opens the active match on the scoring page, Ann and Bob on strike to Xan.</summary>
+        private void OpenMatch()
+        {
             StartApp(Scenes.Cricket);
             Do("click Pages/PageEmptyState/btnResumeLast");
             // The scoring page's scene parts come with the match jobs' branch: its innings prompt starts hidden.
             Find<ScoringView>().nextInningsPanel.SetActive(false);
             Do($"pick {S}/setupOnFieldPanel/nonStrikerDropdown 1");
             Do($"click {S}/setupOnFieldPanel/setOnFieldButton");
-            return match;
         }
 
         private void GoLive()
@@ -60,7 +70,8 @@ namespace JalriTor.Tests.Highlights
         [Fact]
         public void MarksWhileLiveAreRecordedCutWithFfmpegAndSynced()
         {
-            Match match = OpenMatch();
+            Match match = NewMatch();
+            OpenMatch();
             Do("pick Highlights/highlightClipPresetDropdown 0");
             GoLive();
             // The bootstrap reports each highlight when it is marked and again when its clip is built.
@@ -81,6 +92,101 @@ namespace JalriTor.Tests.Highlights
             Assert.All(marked, r => Assert.True(new FileInfo(r.thumbnailFilePath).Length > 0 && new FileInfo(r.videoFilePath).Length > 0));
             Assert.All(marked, r => Assert.StartsWith(ServicesProcess.Url + "/files/thumbnails/" + r.id, r.remoteThumbnailUrl));
             Assert.Equal(("Xan to Ann — 6 Runs", "Ann"), (hotkey.description, hotkey.players[0]));
+        }
+    
+        private static void Post(string path, string json)
+        {
+            using var http = new HttpClient();
+            http.PostAsync(ServicesProcess.Url + path, new StringContent(json, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+        }
+
+        /// <summary>The titles on the highlight manager's cards, in order.</summary>
+        private string Cards(string command)
+        {
+            Do(command);
+            EngineHost.RunUntil(null, 0.3f);
+            return string.Join(",", Regex.Matches(Show(), @"cardPrefab\(Clone\)(\[\d+\])?/titleText text=""([^""]*)""").Select(m => m.Groups[2].Value));
+        }
+
+        private void SetBrowserMode(int mode)
+        {
+            var browser = Find<HighlightsBrowserController>();
+            var field = typeof(HighlightsBrowserController).GetField("browserMode", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            field.SetValue(browser, Enum.ToObject(field.FieldType, mode));
+        }
+
+        [Fact]
+        public void TheManagerPageListsLocalRemoteAndMergedHighlightsFilteredSearchedAndSorted()
+        {
+            var local = new HighlightsLibraryService(Path.Combine(DataPath, "JalriTorData", "Matches", "Match_1", "Highlights", "index.json"));
+            local.AddOrUpdate(new HighlightRecord { id = "l1", highlightId = "h1", title = "Catch", sportType = SportType.Cricket, eventType = "Wicket",
+                createdUtc = "2025-01-02T10:00:00Z", durationSeconds = 12, teamA = "Lions", players = { "Ann" }, description = "a sharp catch" });
+            local.AddOrUpdate(new HighlightRecord { id = "l2", title = "Goal", sportType = SportType.Football, eventType = "Goal",
+                createdUtc = "2025-01-03T10:00:00Z", durationSeconds = 30, teamA = "Rovers" });
+            Post("/api/matches/register", "{\"matchId\":\"m1\"}");
+            Post("/api/highlights/save", "{\"matchId\":\"m1\",\"highlights\":[{\"highlightId\":\"h1\",\"title\":\"Catch\",\"sport\":\"Cricket\",\"startSeconds\":10,\"endSeconds\":22}]}");
+            Post("/api/highlights/save", "{\"matchId\":\"m1\",\"highlights\":[{\"highlightId\":\"h3\",\"title\":\"Appeal\",\"sport\":\"Cricket\",\"startSeconds\":0,\"endSeconds\":5}]}");
+            StartApp();
+            Do("pick AppRoot/MenuCanvas/Menu/menuRoot/menuDropdown 1");
+
+            string[] sorted = new[] { 1, 2, 3, 4, 5, 6, 0 }.Select(i => Cards($"pick {Page}/sortDropdown {i}")).ToArray();
+            SetBrowserMode(1);
+            string remote = Cards($"pick {Page}/sortDropdown 3");
+            SetBrowserMode(0);
+            string localOnly = Cards($"pick {Page}/sortDropdown 2");
+            string football = Cards($"pick {Page}/FilterPanel/sportDropdown 2");
+            string lions = Cards($"pick {Page}/FilterPanel/sportDropdown 0") + "|" + Cards($"type {Page}/FilterPanel/teamInput lions");
+            SetBrowserMode(2);
+            string searched = Cards($"click {Page}/FilterPanel/clearFiltersButton") + "|" + Cards($"type {Page}/searchInput app");
+
+            Assert.Equal(new[] { "Goal,Catch,Appeal", "Appeal,Catch,Goal", "Goal,Catch,Appeal", "Appeal,Catch,Goal", "Goal,Catch,Appeal", "Appeal,Catch,Goal", "Appeal,Catch,Goal" }, sorted);
+            Assert.Equal(("Appeal,Catch,Goal|Appeal", "Appeal,Catch", "Catch,Goal", "Goal", "Catch,Goal|Catch"), (searched, remote, localOnly, football, lions));
+            Assert.Contains($"{Page}/resultsCountText text=\"1 highlight(s)\"", Show());
+        }
+    
+        private string Clip(string name)
+        {
+            string path = Path.Combine(DataPath, "JalriTorData", "Matches", "Match_1", "Highlights", "clips", name + ".mp4");
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            var ffmpeg = System.Diagnostics.Process.Start(Scenes.FfmpegPath, $"-loglevel error -f lavfi -i testsrc=size=320x180:rate=15 -t 2 -pix_fmt yuv420p \"{path}\"");
+            ffmpeg.WaitForExit();
+            return path;
+        }
+
+        [Fact]
+        public void HighlightsPlayLocallyThroughAvProRemotelyThroughTheWebViewAndAsAReplayOnTheScoringPage()
+        {
+            Match match = NewMatch();
+            var local = new HighlightsLibraryService(Path.Combine(DataPath, "JalriTorData", "Matches", "Match_1", "Highlights", "index.json"));
+            local.AddOrUpdate(new HighlightRecord { id = "l1", title = "Catch", matchId = match.MatchId, videoFilePath = Clip("l1"), durationSeconds = 2, players = { "Ann" } });
+            local.AddOrUpdate(new HighlightRecord { id = "l2", title = "Other match", matchId = "another", videoFilePath = Clip("l2"), durationSeconds = 2 });
+            Post("/api/matches/register", "{\"matchId\":\"m1\"}");
+            Post("/api/highlights/save", "{\"matchId\":\"m1\",\"sourceVideoId\":\"vid123\",\"highlights\":[{\"highlightId\":\"h3\",\"title\":\"Appeal\",\"startSeconds\":4,\"endSeconds\":9}]}");
+            OpenMatch();
+            string list = Show();
+            Do($"click {S}/replayHighlightsContent/replayHighlightItemPrefab(Clone)");
+            Do($"click {S}/replayHighlightsContent/replayHighlightItemPrefab(Clone)");
+            string replaying = Show();
+            var provider = Find<AvProSourceProvider>();
+            string replaySource = provider.SourceUrl;
+
+            Do("pick AppRoot/MenuCanvas/Menu/menuRoot/menuDropdown 3");
+            Cards($"pick {Page}/sortDropdown 2");
+            string first = Cards($"click {Page}/cardsContainer/cardPrefab(Clone)[1]/button");
+            RunUntil(() => Show().Contains($"{Page}/PreviewPanel/LocalPlayer/durationText text=\"00:02\""), 5, "the local clip playing");
+            Do($"click {Page}/cardsContainer/cardPrefab(Clone)[0]/button");
+            var web = Find<WebViewHighlightPlayerController>();
+            var lastUrl = typeof(WebViewHighlightPlayerController).GetField("_lastPlaybackUrl", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            RunUntil(() => lastUrl.GetValue(web) != null, 5, "the web view loading");
+            // The player's playback kickoff runs on for a moment on the frame loop.
+            EngineHost.RunUntil(null, 2f);
+
+            Assert.Contains("replayHighlightItemPrefab(Clone)/titleText text=\"Catch\"", list);
+            Assert.DoesNotContain("Other match", list);
+            Assert.Contains("REPLAY", replaying);
+            Assert.Equal(local.GetById("l1").videoFilePath, replaySource);
+            Assert.Equal("Appeal,Catch,Other match", first);
+            Assert.StartsWith(ServicesProcess.Url + "/highlight-player.html?videoId=vid123&start=4&end=9&", (string)lastUrl.GetValue(web));
         }
     }
 }

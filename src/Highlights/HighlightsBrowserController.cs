@@ -773,8 +773,9 @@ namespace JalriTor.Highlights
         }
 
         /// <summary>
-        /// Returns the record unchanged when it already has a clip file on disk or when no local
-        /// match exists; otherwise it returns a merged copy.
+        /// Returns the record unchanged when it is a local one with a clip file on disk or when no
+        /// local match exists; otherwise it returns a merged copy. A remote row whose clip came
+        /// from the merge still takes the local ids.
         /// </summary>
         private HighlightRecord ResolvePreferredLocalRecord(HighlightRecord record)
         {
@@ -783,7 +784,7 @@ namespace JalriTor.Highlights
                 return null;
             }
 
-            if (HasUsableLocalClip(record))
+            if (HasUsableLocalClip(record) && !record.isRemoteRecord)
             {
                 return record;
             }

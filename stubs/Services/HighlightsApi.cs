@@ -118,7 +118,7 @@ namespace StandInServices
                         return J(new { success = false, highlightId = id, error = "Highlight not found." }, 404);
                 }
 
-                foreach (string f in new[] { ".jpg", ".png" }.Select(x => Path.Combine(DataDir, "thumbnails", ClubApi.Safe(id) + x)))
+                foreach (string f in new[] { ".jpg", ".png" }.Select(x => Path.Combine(DataDir, "thumbnails", ClubApi.Safe(id) + x)).Where(File.Exists))
                     File.Delete(f);
                 return J(new { success = true, highlightId = id });
             });

@@ -188,5 +188,47 @@ namespace JalriTor.Tests.Highlights
             Assert.Equal("Appeal,Catch,Other match", first);
             Assert.StartsWith(ServicesProcess.Url + "/highlight-player.html?videoId=vid123&start=4&end=9&", (string)lastUrl.GetValue(web));
         }
+    
+        private static string Get(string path)
+        {
+            using var http = new HttpClient();
+            return http.GetStringAsync(ServicesProcess.Url + path).Result;
+        }
+
+        [Fact]
+        public void AnUploadedHighlightIsRegisteredFeaturedAndThenDeletedFromYouTubeTheServerAndTheDevice()
+        {
+            const string Preview = Page + "/PreviewPanel", Modal = Preview + "/UploadDetails";
+            var local = new HighlightsLibraryService(Path.Combine(DataPath, "JalriTorData", "Matches", "Match_1", "Highlights", "index.json"));
+            local.AddOrUpdate(new HighlightRecord { id = "l1", highlightId = "h1", title = "Catch", videoFilePath = Clip("l1"), remoteSubmittedUtc = "2025-01-02T10:00:00Z" });
+            Post("/api/matches/register", "{\"matchId\":\"m1\"}");
+            Post("/api/highlights/save", "{\"matchId\":\"m1\",\"highlights\":[{\"highlightId\":\"h1\",\"title\":\"Catch\",\"startSeconds\":4,\"endSeconds\":9}]}");
+            StartApp();
+            Do("pick AppRoot/MenuCanvas/Menu/menuRoot/menuDropdown 1");
+            Cards($"pick {Page}/sortDropdown 1");
+            Do($"click {Page}/cardsContainer/cardPrefab(Clone)/button");
+            Do($"click {Preview}/uploadToMyYouTubeButton");
+            Do($"type {Modal}/titleInput Great catch");
+            Do($"type {Modal}/descriptionInput Ann at slip");
+            Do($"pick {Modal}/privacyDropdown 2");
+            Do($"click {Modal}/confirmUploadButton");
+            RunUntil(() => Show().Contains("Upload Status: Uploaded"), 20, "the upload");
+            HighlightRecord uploaded = local.GetById("l1");
+            string registry = Get("/api/videos/search?q=Great");
+            Do($"click {Preview}/requestPriveNorFeatureButton");
+            RunUntil(() => Show().Contains("Feature Status: pending"), 10, "the feature request");
+            string video = Path.Combine(ServicesProcess.DataPath, "videos", uploaded.youtubeVideoId + ".mp4");
+            bool videoStored = File.Exists(video);
+
+            Do($"click {Preview}/deleteButton");
+            RunUntil(() => local.GetById("l1") == null, 10, "the delete");
+
+            Assert.Equal(("Great catch", "Ann at slip", "public", true), (uploaded.title, uploaded.description, uploaded.youtubePrivacyStatus, videoStored));
+            Assert.Contains($"\"youtubeVideoId\":\"{uploaded.youtubeVideoId}\"", registry);
+            Assert.Contains($"\"recordId\":\"{uploaded.serverRegistryId}\"", registry);
+            Assert.Contains("\"featureRequestStatus\":\"pending\"", Get("/api/videos/search?q=Great"));
+            Assert.False(File.Exists(video) || File.Exists(uploaded.videoFilePath));
+            Assert.DoesNotContain("h1", Get("/api/highlights/search?matchId=m1&q="));
+        }
     }
 }

@@ -230,5 +230,28 @@ namespace JalriTor.Tests.Highlights
             Assert.False(File.Exists(video) || File.Exists(uploaded.videoFilePath));
             Assert.DoesNotContain("h1", Get("/api/highlights/search?matchId=m1&q="));
         }
+    
+        [Fact]
+        public void TheExampleClassesSaveRegisterAndFeatureAgainstTheServices()
+        {
+            const string Examples = Page + "/Examples";
+            StartApp();
+            Do("pick AppRoot/MenuCanvas/Menu/menuRoot/menuDropdown 1");
+            Do($"click {Examples}/SaveCricketHighlight");
+            HighlightRecord saved = Index(Path.Combine(DataPath, "JalriTorData", "Matches", "Match_Examples")).Single();
+            Do($"type {Examples}/highlightId {saved.id}");
+            Do($"click {Examples}/TestRegisterFakeUpload");
+            var library = new HighlightsLibraryService();
+            RunUntil(() => library.GetById(saved.id).uploadStatus == "Uploaded", 10, "the fake upload registered");
+            Do($"click {Examples}/TestRequestFeature");
+            RunUntil(() => library.GetById(saved.id).featureRequestStatus == "pending", 10, "the feature request");
+            Do($"click {Examples}/RegisterCompletedMatch");
+            EngineHost.RunUntil(null, 1f);
+
+            Assert.Equal(("Ann hits a six", "Ann"), (saved.title, saved.players[0]));
+            Assert.Contains($"\"recordId\":\"{library.GetById(saved.id).serverRegistryId}\"", Get("/api/videos/search?q=Ann"));
+            Assert.Contains("\"youtubeVideoId\":\"fake_video_123\"", Get("/api/videos/search?q=Ann"));
+            Post("/api/highlights/save", "{\"matchId\":\"example_match_001\"}");
+        }
     }
 }

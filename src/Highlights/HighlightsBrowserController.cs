@@ -810,6 +810,7 @@ namespace JalriTor.Highlights
             // value is blank.
             merged.id = string.IsNullOrWhiteSpace(localMatch.id) ? merged.id : localMatch.id;
             merged.highlightId = string.IsNullOrWhiteSpace(localMatch.highlightId) ? merged.highlightId : localMatch.highlightId;
+            merged.serverRegistryId = string.IsNullOrWhiteSpace(localMatch.serverRegistryId) ? merged.serverRegistryId : localMatch.serverRegistryId;
             merged.matchId = string.IsNullOrWhiteSpace(merged.matchId) ? localMatch.matchId : merged.matchId;
             merged.matchTitle = string.IsNullOrWhiteSpace(merged.matchTitle) ? localMatch.matchTitle : merged.matchTitle;
             merged.eventType = string.IsNullOrWhiteSpace(merged.eventType) ? localMatch.eventType : merged.eventType;

@@ -13,7 +13,7 @@ using JalriTor.UI.Scoring;
 using JalriTor.Video;
 using UnityEngine;
 using Xunit;
-using Match = JalriTor.Core.Model.Match;
+using Match = System.Text.RegularExpressions.Match;
 using MatchType = JalriTor.Core.Model.MatchType;
 
 namespace JalriTor.Tests.Highlights
@@ -23,14 +23,20 @@ namespace JalriTor.Tests.Highlights
     {
         private const string S = "Pages/PageScoring", Page = "AppRoot/MenuCanvas/HighlightManagerPage";
 
-        public HighlightJobTests() : base(withServices: true) { }
+        public HighlightJobTests() : base(withServices: true)
+        {
+            // The services run once for all tests: each starts with no highlights on the server.
+            using var http = new HttpClient();
+            foreach (Match id in Regex.Matches(Get("/api/highlights/search?matchId=&q="), "\"highlight_id\":\"([^\"]+)\""))
+                http.DeleteAsync(ServicesProcess.Url + "/api/highlights/" + id.Groups[1].Value).Wait();
+        }
 
         private static HighlightRecord[] Index(string folder)
             => Directory.GetFiles(Path.Combine(folder), "index.json", SearchOption.AllDirectories)
                 .SelectMany(f => HighlightsJsonUtility.LoadFromFile<HighlightIndex>(f).records).ToArray();
 
         /// <summary>A match made as the wizard leaves it, Lions batting.</summary>
-        private static Match NewMatch()
+        private static JalriTor.Core.Model.Match NewMatch()
         {
             var match = MatchRepository.CreateNewMatch(MatchType.LimitedOvers, "Oval", new DateTime(2025, 6, 1), "Lions",
                 new List<string> { "Ann", "Bob", "Cal" }, "Tigers", new List<string> { "Xan", "Yul", "Zed" }, 20, "", "", "", "");
@@ -70,7 +76,7 @@ namespace JalriTor.Tests.Highlights
         [Fact]
         public void MarksWhileLiveAreRecordedCutWithFfmpegAndSynced()
         {
-            Match match = NewMatch();
+            var match = NewMatch();
             OpenMatch();
             Do("pick Highlights/highlightClipPresetDropdown 0");
             GoLive();
@@ -156,7 +162,7 @@ namespace JalriTor.Tests.Highlights
         [Fact]
         public void HighlightsPlayLocallyThroughAvProRemotelyThroughTheWebViewAndAsAReplayOnTheScoringPage()
         {
-            Match match = NewMatch();
+            var match = NewMatch();
             var local = new HighlightsLibraryService(Path.Combine(DataPath, "JalriTorData", "Matches", "Match_1", "Highlights", "index.json"));
             local.AddOrUpdate(new HighlightRecord { id = "l1", title = "Catch", matchId = match.MatchId, videoFilePath = Clip("l1"), durationSeconds = 2, players = { "Ann" } });
             local.AddOrUpdate(new HighlightRecord { id = "l2", title = "Other match", matchId = "another", videoFilePath = Clip("l2"), durationSeconds = 2 });
@@ -213,6 +219,7 @@ namespace JalriTor.Tests.Highlights
             Do($"pick {Modal}/privacyDropdown 2");
             Do($"click {Modal}/confirmUploadButton");
             RunUntil(() => Show().Contains("Upload Status: Uploaded"), 20, "the upload");
+            EngineHost.RunUntil(null, 0.5f);
             HighlightRecord uploaded = local.GetById("l1");
             string registry = Get("/api/videos/search?q=Great");
             Do($"click {Preview}/requestPriveNorFeatureButton");

@@ -1,6 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using JalriTor.App;
+using JalriTor.Core.Model;
+using JalriTor.Core.Services;
+using JalriTor.Core.Utils;
 using JalriTor.UI.Broadcast;
 using JalriTor.Video;
 using UnityEngine;
@@ -159,7 +163,7 @@ namespace JalriTor.Tests.Broadcast
             Assert.Contains("Broadcast/btnStop button", streaming);
             Assert.DoesNotContain("confirmModalText", streaming);
             Assert.Empty(BroadcastSettingsStore.Load().youtubeBroadcastId);
-            RunUntil(() => File.Exists(Path.Combine(ServicesProcess.DataPath, "rtmp", key + "-1.flv")) || Directory.GetFiles(Path.Combine(ServicesProcess.DataPath, "rtmp"), key + "-*.flv").Length > 0, 10f, "the ingest's recording");
+            RunUntil(() => Directory.GetFiles(Path.Combine(ServicesProcess.DataPath, "rtmp"), key + "-*.flv").Length > 0, 10f, "the ingest's recording");
         }
 
         [Fact]
@@ -188,6 +192,30 @@ namespace JalriTor.Tests.Broadcast
             Assert.Empty(PlayerPrefs.GetString("BroadcastRecoveryState", ""));
         }
 
+        [Theory]
+        [InlineData(5, true)]
+        [InlineData(7, false)]
+        public void ABroadcastInterruptedUnderSixHoursAgoIsResumedAndAnOlderOneStartsAfresh(int hoursAgo, bool resumed)
+        {
+            UseCamera();
+            StartApp(Scenes.Cricket);
+            ConnectYouTube();
+            StartBroadcast();
+            WaitFor("Transition=live", 30f);
+            EngineHost.Reset();
+            var record = JsonUtility.FromJson<BroadcastRecoveryState>(PlayerPrefs.GetString("BroadcastRecoveryState", ""));
+            record.startedUtcTicks = DateTime.UtcNow.AddHours(-hoursAgo).Ticks;
+            PlayerPrefs.SetString("BroadcastRecoveryState", JsonUtility.ToJson(record));
+            Scenes.Register();
+            StartApp(Scenes.Cricket);
+            StartBroadcast();
+            WaitFor("Streamer=Connected");
+            long started = JsonUtility.FromJson<BroadcastRecoveryState>(PlayerPrefs.GetString("BroadcastRecoveryState", "")).startedUtcTicks;
+            StopBroadcast();
+
+            Assert.Equal(resumed, started == record.startedUtcTicks);
+        }
+
         [Fact]
         public void WithoutALicenceYouTubeStreamingStopsAfterTheTrialTime()
         {
@@ -200,6 +228,97 @@ namespace JalriTor.Tests.Broadcast
 
             WaitFor("YouTube streaming trial for this session has ended.", 10f);
             Assert.Contains("Broadcast/btnStart button", Show());
+        }
+
+        [Fact]
+        public void TheScoreOverlayShowsTheLiveScoreOfTheMatchBeingScored()
+        {
+            var match = MatchRepository.CreateNewMatch(JalriTor.Core.Model.MatchType.LimitedOvers, "Oval", DateTime.Today,
+                "Lions", Enumerable.Range(1, 11).Select(i => "Lion " + i).ToList(), "Tigers", Enumerable.Range(1, 11).Select(i => "Tiger " + i).ToList(), 20);
+            match.AddInnings(new Innings(match.TeamA.Id, match.TeamB.Id));
+            match.SetCurrentInningsIndex(0);
+            match.MarkLive();
+            MatchRepository.SaveImmediate(match);
+            ActiveMatchService.SetActive(match.MatchId);
+            MatchContext.SetCurrent(match.MatchId);
+            StartApp(Scenes.Cricket);
+            Do("click Pages/PageEmptyState/btnResumeLast");
+            Do("pick Pages/PageScoring/setupOnFieldPanel/nonStrikerDropdown 1");
+            Do("click Pages/PageScoring/setupOnFieldPanel/setOnFieldButton");
+            Do("click Pages/PageScoring/btn4");
+            Do("click Pages/PageScoring/btn1");
+            WaitFor("ScoreOverlay/teamScoreText text=\"Lions 5/0\"", 5f);
+            string overlay = Show();
+
+            Assert.Contains("ScoreOverlay/scoreText text=\"5-0\"", overlay);
+            Assert.Contains("ScoreOverlay/strikerScoreText text=\"5 (2)\"", overlay);
+            Assert.Contains("ScoreOverlay/oversText[0] text=\"0.2 OVER\"", overlay);
+            Assert.Contains("ScoreOverlay/bowlerFiguresText text=\"5-0   0.2\"", overlay);
+            Assert.Contains("ScoreOverlay/ballTickerRoot/Ball2 text=\"1\"", overlay);
+            Assert.Contains("ScoreOverlay/battersText text=\"Lion 2* 0(0)   Lion 1 5(2)\"", overlay);
+        }
+
+        [Fact]
+        public void TheMicrophonePickedOnTheSettingsCanvasIsCapturedWhileTheMicIsOn()
+        {
+            StartApp(Scenes.Cricket);
+            Do("click Broadcast/btnSettings");
+            Do($"click {Window}Tabs/micsTabButton");
+            Do($"pick {Window}micsTabRoot/micSourceDropdown1 1");
+            Do($"click {Window}saveButton");
+            Do("toggle Broadcast/micToggle on");
+            string on = Show();
+            bool recording = Microphone.IsRecording("Stand-in Microphone");
+            Do("toggle Broadcast/micToggle off");
+
+            Assert.Contains("Broadcast/statusText text=\"Microphone enabled.\"", on);
+            Assert.True(recording);
+            Assert.False(Microphone.IsRecording("Stand-in Microphone"));
+            Assert.Contains("Broadcast/statusText text=\"Microphone disabled.\"", Show());
+        }
+
+        [Fact]
+        public void ThreeSourcesSetInTheSourceModalAreSwitchedLiveWithTheQuickSelect()
+        {
+            string clip = Path.Combine(DataPath, "clip.mp4");
+            System.Diagnostics.Process.Start("/usr/bin/ffmpeg", $"-loglevel error -f lavfi -i testsrc=duration=1:size=320x240:rate=10 -pix_fmt yuv420p {clip}").WaitForExit();
+            const string Modal = "Broadcast/SourceSettings/";
+            StartApp(Scenes.Cricket);
+            WithoutSettingsCanvas();
+            Do("click Broadcast/btnSourceSettings");
+            foreach ((int n, string name, string url) in new[] { (1, "Main", RtspUrl("stream")), (2, "Clip", clip), (3, "Wide", RtspUrl("wide")) })
+            {
+                Do($"type {Modal}source{n}NameInput {name}");
+                Do($"type {Modal}source{n}UrlInput {url}");
+            }
+            Do($"click {Modal}applyButton");
+            string sources = Show();
+            Do("pick Sources/SourceQuickSelect/sourceDropdown 1");
+            WaitFor($"Sources/SourceQuickSelect/statusText text=\"Playing {clip}\"");
+            string clipUrl = Find<AvProSourceProvider>().SourceUrl;
+            Do("pick Sources/SourceQuickSelect/sourceDropdown 2");
+            WaitFor("Sources/SourceQuickSelect/statusText text=\"Playing 127.0.0.1\"");
+            EngineHost.RunUntil(null, 2f);
+
+            Assert.Contains("Sources/SourceQuickSelect/sourceDropdown dropdown=[*0:\"Main\", 1:\"Clip\", 2:\"Wide\"]", sources);
+            Assert.Equal(clip, clipUrl);
+            Assert.Equal(RtspUrl("wide"), Find<AvProSourceProvider>().SourceUrl);
+            Assert.True(Find<FfmpegRtspAudioRelay>().IsRunning);
+            Assert.Equal(2, SourceConfigStore.Load().selectedIndex);
+        }
+
+        [Fact]
+        public void SavingSettingsAgainWhileTheSourcePlaysLeavesTheQuickSelectFree()
+        {
+            UseCamera();
+            StartApp(Scenes.Cricket);
+            for (int save = 0; save < 2; save++)
+            {
+                Do("click Broadcast/btnSettings");
+                Do($"click {Window}saveButton");
+                WaitFor("Sources/SourceQuickSelect/statusText text=\"Playing 127.0.0.1\"", 10f);
+            }
+            Assert.DoesNotContain("sourceDropdown dropdown=[*0:\"Source 1\", 1:\"Source 2\", 2:\"Source 3\"] (disabled)", Show());
         }
     }
 }

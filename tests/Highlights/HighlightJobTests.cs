@@ -184,8 +184,6 @@ namespace JalriTor.Tests.Highlights
             var web = Find<WebViewHighlightPlayerController>();
             var lastUrl = typeof(WebViewHighlightPlayerController).GetField("_lastPlaybackUrl", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
             RunUntil(() => lastUrl.GetValue(web) != null, 5, "the web view loading");
-            // The player's playback kickoff runs on for a moment on the frame loop.
-            EngineHost.RunUntil(null, 2f);
 
             Assert.Contains("replayHighlightItemPrefab(Clone)/titleText text=\"Catch\"", list);
             Assert.DoesNotContain("Other match", list);

@@ -32,8 +32,47 @@ namespace JalriTor.Tests.Highlights
         }
 
         private static HighlightRecord[] Index(string folder)
-            => Directory.GetFiles(Path.Combine(folder), "index.json", SearchOption.AllDirectories)
+            => Directory.GetFiles(folder, "index.json", SearchOption.AllDirectories)
                 .SelectMany(f => HighlightsJsonUtility.LoadFromFile<HighlightIndex>(f).records).ToArray();
+
+        private static string Get(string path)
+        {
+            using var http = new HttpClient();
+            return http.GetStringAsync(ServicesProcess.Url + path).Result;
+        }
+
+        private static void Post(string path, string json)
+        {
+            using var http = new HttpClient();
+            http.PostAsync(ServicesProcess.Url + path, new StringContent(json, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+        }
+
+        private HighlightsLibraryService LocalIndex()
+            => new HighlightsLibraryService(Path.Combine(DataPath, "JalriTorData", "Matches", "Match_1", "Highlights", "index.json"));
+
+        private string Clip(string name)
+        {
+            string path = Path.Combine(DataPath, "JalriTorData", "Matches", "Match_1", "Highlights", "clips", name + ".mp4");
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            var ffmpeg = System.Diagnostics.Process.Start(Scenes.FfmpegPath, $"-nostdin -loglevel error -f lavfi -i testsrc=size=320x180:rate=15 -t 2 -pix_fmt yuv420p \"{path}\"");
+            ffmpeg.WaitForExit();
+            return path;
+        }
+
+        /// <summary>The titles on the highlight manager's cards, in order.</summary>
+        private string Cards(string command)
+        {
+            Do(command);
+            EngineHost.RunUntil(null, 0.3f);
+            return string.Join(",", Regex.Matches(Show(), @"cardPrefab\(Clone\)(\[\d+\])?/titleText text=""([^""]*)""").Select(m => m.Groups[2].Value));
+        }
+
+        private void SetBrowserMode(int mode)
+        {
+            var browser = Find<HighlightsBrowserController>();
+            var field = typeof(HighlightsBrowserController).GetField("browserMode", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            field.SetValue(browser, Enum.ToObject(field.FieldType, mode));
+        }
 
         /// <summary>A match made as the wizard leaves it, Lions batting.</summary>
         private static JalriTor.Core.Model.Match NewMatch()
@@ -99,32 +138,11 @@ namespace JalriTor.Tests.Highlights
             Assert.All(marked, r => Assert.StartsWith(ServicesProcess.Url + "/files/thumbnails/" + r.id, r.remoteThumbnailUrl));
             Assert.Equal(("Xan to Ann — 6 Runs", "Ann"), (hotkey.description, hotkey.players[0]));
         }
-    
-        private static void Post(string path, string json)
-        {
-            using var http = new HttpClient();
-            http.PostAsync(ServicesProcess.Url + path, new StringContent(json, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
-        }
-
-        /// <summary>The titles on the highlight manager's cards, in order.</summary>
-        private string Cards(string command)
-        {
-            Do(command);
-            EngineHost.RunUntil(null, 0.3f);
-            return string.Join(",", Regex.Matches(Show(), @"cardPrefab\(Clone\)(\[\d+\])?/titleText text=""([^""]*)""").Select(m => m.Groups[2].Value));
-        }
-
-        private void SetBrowserMode(int mode)
-        {
-            var browser = Find<HighlightsBrowserController>();
-            var field = typeof(HighlightsBrowserController).GetField("browserMode", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            field.SetValue(browser, Enum.ToObject(field.FieldType, mode));
-        }
 
         [Fact]
         public void TheManagerPageListsLocalRemoteAndMergedHighlightsFilteredSearchedAndSorted()
         {
-            var local = new HighlightsLibraryService(Path.Combine(DataPath, "JalriTorData", "Matches", "Match_1", "Highlights", "index.json"));
+            var local = LocalIndex();
             local.AddOrUpdate(new HighlightRecord { id = "l1", highlightId = "h1", title = "Catch", sportType = SportType.Cricket, eventType = "Wicket",
                 createdUtc = "2025-01-02T10:00:00Z", durationSeconds = 12, teamA = "Lions", players = { "Ann" }, description = "a sharp catch" });
             local.AddOrUpdate(new HighlightRecord { id = "l2", title = "Goal", sportType = SportType.Football, eventType = "Goal",
@@ -149,21 +167,12 @@ namespace JalriTor.Tests.Highlights
             Assert.Equal(("Appeal,Catch,Goal|Appeal", "Appeal,Catch", "Catch,Goal", "Goal", "Catch,Goal|Catch"), (searched, remote, localOnly, football, lions));
             Assert.Contains($"{Page}/resultsCountText text=\"1 highlight(s)\"", Show());
         }
-    
-        private string Clip(string name)
-        {
-            string path = Path.Combine(DataPath, "JalriTorData", "Matches", "Match_1", "Highlights", "clips", name + ".mp4");
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            var ffmpeg = System.Diagnostics.Process.Start(Scenes.FfmpegPath, $"-loglevel error -f lavfi -i testsrc=size=320x180:rate=15 -t 2 -pix_fmt yuv420p \"{path}\"");
-            ffmpeg.WaitForExit();
-            return path;
-        }
 
         [Fact]
         public void HighlightsPlayLocallyThroughAvProRemotelyThroughTheWebViewAndAsAReplayOnTheScoringPage()
         {
             var match = NewMatch();
-            var local = new HighlightsLibraryService(Path.Combine(DataPath, "JalriTorData", "Matches", "Match_1", "Highlights", "index.json"));
+            var local = LocalIndex();
             local.AddOrUpdate(new HighlightRecord { id = "l1", title = "Catch", matchId = match.MatchId, videoFilePath = Clip("l1"), durationSeconds = 2, players = { "Ann" } });
             local.AddOrUpdate(new HighlightRecord { id = "l2", title = "Other match", matchId = "another", videoFilePath = Clip("l2"), durationSeconds = 2 });
             Post("/api/matches/register", "{\"matchId\":\"m1\"}");
@@ -173,8 +182,7 @@ namespace JalriTor.Tests.Highlights
             Do($"click {S}/replayHighlightsContent/replayHighlightItemPrefab(Clone)");
             Do($"click {S}/replayHighlightsContent/replayHighlightItemPrefab(Clone)");
             string replaying = Show();
-            var provider = Find<AvProSourceProvider>();
-            string replaySource = provider.SourceUrl;
+            string replaySource = Find<AvProSourceProvider>().SourceUrl;
 
             Do("pick AppRoot/MenuCanvas/Menu/menuRoot/menuDropdown 3");
             Cards($"pick {Page}/sortDropdown 2");
@@ -192,18 +200,12 @@ namespace JalriTor.Tests.Highlights
             Assert.Equal("Appeal,Catch,Other match", first);
             Assert.StartsWith(ServicesProcess.Url + "/highlight-player.html?videoId=vid123&start=4&end=9&", (string)lastUrl.GetValue(web));
         }
-    
-        private static string Get(string path)
-        {
-            using var http = new HttpClient();
-            return http.GetStringAsync(ServicesProcess.Url + path).Result;
-        }
 
         [Fact]
         public void AnUploadedHighlightIsRegisteredFeaturedAndThenDeletedFromYouTubeTheServerAndTheDevice()
         {
             const string Preview = Page + "/PreviewPanel", Modal = Preview + "/UploadDetails";
-            var local = new HighlightsLibraryService(Path.Combine(DataPath, "JalriTorData", "Matches", "Match_1", "Highlights", "index.json"));
+            var local = LocalIndex();
             local.AddOrUpdate(new HighlightRecord { id = "l1", highlightId = "h1", title = "Catch", videoFilePath = Clip("l1"), remoteSubmittedUtc = "2025-01-02T10:00:00Z" });
             Post("/api/matches/register", "{\"matchId\":\"m1\"}");
             Post("/api/highlights/save", "{\"matchId\":\"m1\",\"highlights\":[{\"highlightId\":\"h1\",\"title\":\"Catch\",\"startSeconds\":4,\"endSeconds\":9}]}");
@@ -235,7 +237,7 @@ namespace JalriTor.Tests.Highlights
             Assert.False(File.Exists(video) || File.Exists(uploaded.videoFilePath));
             Assert.DoesNotContain("h1", Get("/api/highlights/search?matchId=m1&q="));
         }
-    
+
         [Fact]
         public void TheExampleClassesSaveRegisterAndFeatureAgainstTheServices()
         {

@@ -206,7 +206,7 @@ namespace UnityEngine
             var clock = Stopwatch.StartNew();
             while (true)
             {
-                // A stall over a second is skipped, not caught up.
+                // After a stall at most a second is caught up.
                 next = Math.Max(next + period, clock.Elapsed.TotalSeconds - 1);
                 int wait = (int)((next - clock.Elapsed.TotalSeconds) * 1000);
                 if (wait > 0) Thread.Sleep(wait);

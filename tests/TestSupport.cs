@@ -20,6 +20,7 @@ namespace JalriTor.Tests
             Directory.CreateDirectory(DataPath);
             Environment.SetEnvironmentVariable("JALRITOR_DATA", DataPath);
             EngineHost.Reset();
+            JalriTor.Core.ClubTeam.ClubTeamRepository.ClearCache();
             JalriTor.Beta.Networking.LicenseRuntime.ResetValidationState(true);
         }
 

@@ -21,7 +21,7 @@ namespace JalriTor.Tests.Club
         private readonly string _club = "Club " + Guid.NewGuid().ToString("N").Substring(0, 8);
         private static readonly HttpClient Http = new HttpClient();
 
-        public ClubManagerTests() : base(withServices: true) => Repo.ClearCache();
+        public ClubManagerTests() : base(withServices: true) { }
 
         private string Text(string path)
         {

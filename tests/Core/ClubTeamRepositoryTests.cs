@@ -8,11 +8,6 @@ namespace JalriTor.Tests.Core
 {
     public class ClubTeamRepositoryTests : EngineTest
     {
-        public ClubTeamRepositoryTests()
-        {
-            Repo.ClearCache();
-        }
-
         private static PlayerRosterEntryDraft Draft(string name) => new PlayerRosterEntryDraft { displayName = name };
 
         private static ClubTeamDatabase Reloaded()

@@ -12,11 +12,6 @@ namespace JalriTor.Tests.Core
 {
     public class ExportTests : EngineTest
     {
-        public ExportTests()
-        {
-            ClubTeamRepository.ClearCache();
-        }
-
         // Lions 18/1 in 1.1 overs: extras Wd 1, NB 1, LB 1; Bob bowled by Xan, who bowls the first over.
         private static Match KnownMatch()
         {

@@ -13,11 +13,6 @@ namespace JalriTor.Tests.Core
 {
     public class MatchRepositoryTests : EngineTest
     {
-        public MatchRepositoryTests()
-        {
-            ClubTeamRepository.ClearCache();
-        }
-
         // As SetupWizardController creates and stores a match.
         private static Match NewMatch(string venue = "Oval")
         {

@@ -25,11 +25,6 @@ namespace JalriTor.Tests.Core
   <Player Name='Cat'/>
 </Players>";
 
-        public TcsImportTests()
-        {
-            Repo.ClearCache();
-        }
-
         private string Write(string xml)
         {
             string path = Path.Combine(DataPath, Guid.NewGuid().ToString("N") + ".xml");

@@ -22,7 +22,6 @@ namespace JalriTor.Tests.Scoring
 
         protected MatchAppTest()
         {
-            ClubTeamRepository.ClearCache();
             var club = ClubTeamRepository.CreateClub("Kent CC", "", "");
             foreach (string team in new[] { "Lions", "Tigers" })
             {

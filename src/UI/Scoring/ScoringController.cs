@@ -198,14 +198,7 @@ namespace JalriTor.UI.Scoring
             lastLoadedMatchId = match.MatchId;
             EnsureSessionMarkedLiveForScoring();
 
-            awaitingNewBowler = false;
-            inningsComplete = false;
-            awaitingMatchCompleteConfirm = false;
-            pendingResultText = "";
-            wicketDialogNoBattersAvailable = false;
-
-            _undoStack.Clear();
-            _redoStack.Clear();
+            ResetPendingScoringState();
             ResetLiveHighlightHints();
 
             BuildHeader();
@@ -503,14 +496,7 @@ namespace JalriTor.UI.Scoring
             lastLoadedMatchId = id;
             EnsureSessionMarkedLiveForScoring();
 
-            awaitingNewBowler = false;
-            inningsComplete = false;
-            awaitingMatchCompleteConfirm = false;
-            pendingResultText = "";
-            wicketDialogNoBattersAvailable = false;
-
-            _undoStack.Clear();
-            _redoStack.Clear();
+            ResetPendingScoringState();
 
             // Keep MatchContext coherent for Stats/Highlights, but only write the
             // persistent active match for live matches.
@@ -2118,6 +2104,22 @@ namespace JalriTor.UI.Scoring
                 runs += d.TotalRunsThisBall;
             }
             return runs;
+        }
+
+        /// <summary>
+        /// Clears what belonged to the match loaded before: pending prompts, the result text and
+        /// the undo/redo history.
+        /// </summary>
+        private void ResetPendingScoringState()
+        {
+            awaitingNewBowler = false;
+            inningsComplete = false;
+            awaitingMatchCompleteConfirm = false;
+            pendingResultText = "";
+            wicketDialogNoBattersAvailable = false;
+
+            _undoStack.Clear();
+            _redoStack.Clear();
         }
 
         // ---------------- UI REFRESH ----------------

@@ -233,9 +233,6 @@ namespace UnityEngine
         internal static void ScheduleInvoke(MonoBehaviour target, string method, float delay)
             => Invokes.Add(new PendingInvoke { Target = target, Method = method, Time = (float)Time.time + delay });
 
-        internal static void CancelInvoke(MonoBehaviour target, string method)
-            => Invokes.RemoveAll(i => i.Target == (object)target && (method == null || i.Method == method));
-
         internal static void RunNextFrame(Action action)
         {
             lock (NextFrame) NextFrame.Add(action);
@@ -262,7 +259,6 @@ namespace UnityEngine
                 foreach (GameObject go in RootsOf(old)) DestroyNow(go);
                 Roots.Remove(old.handle);
                 LoadedScenes.Remove(old);
-                SceneManager.RaiseUnloaded(old);
             }
             ActiveScene = new Scene(s_NextSceneHandle++, sceneName);
             LoadedScenes.Add(ActiveScene);
@@ -351,7 +347,6 @@ namespace UnityEngine
         {
             EnsureMainThread();
             foreach (GameObject root in AllRoots()) DestroyNow(root);
-            foreach (Scene scene in LoadedScenes) SceneManager.RaiseUnloaded(scene);
             Roots.Clear();
             LoadedScenes.Clear();
             Live.Clear();

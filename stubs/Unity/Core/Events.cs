@@ -16,8 +16,6 @@ namespace UnityEngine.Events
 
         public void RemoveAllListeners() => m_Listeners.Clear();
 
-        public int GetPersistentEventCount() => 0;
-
         protected void Add(Delegate d) { if (d != null) m_Listeners.Add(d); }
 
         protected void Remove(Delegate d) { m_Listeners.Remove(d); }

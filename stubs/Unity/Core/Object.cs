@@ -22,8 +22,6 @@ namespace UnityEngine
             set => m_Name = value ?? "";
         }
 
-        public int GetInstanceID() => m_InstanceId;
-
         internal static bool IsNull(Object o) => ReferenceEquals(o, null) || o.m_Destroyed;
 
         public static bool operator ==(Object a, Object b)
@@ -92,13 +90,6 @@ namespace UnityEngine
 
         public static Object FindFirstObjectByType(Type type, FindObjectsInactive findObjectsInactive)
             => Engine.FindInScenes(type, findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
-
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
-            => FindFirstObjectByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude);
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
 

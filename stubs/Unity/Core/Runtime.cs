@@ -15,14 +15,12 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; private set; }
-        public static double timeAsDouble => time;
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static double unscaledTimeAsDouble => unscaledTime;
         public static float unscaledDeltaTime { get; private set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
+        private const float MaximumDeltaTime = 0.3333333f;
         public static float realtimeSinceStartup => (float)Engine.Realtime;
         public static double realtimeSinceStartupAsDouble => Engine.Realtime;
 
@@ -31,7 +29,7 @@ namespace UnityEngine
             frameCount++;
             unscaledDeltaTime = unscaled;
             unscaledTime += unscaled;
-            deltaTime = Math.Min(unscaled, maximumDeltaTime) * timeScale;
+            deltaTime = Math.Min(unscaled, MaximumDeltaTime) * timeScale;
             time += deltaTime;
         }
     }
@@ -48,32 +46,21 @@ namespace UnityEngine
 
         public static void Log(object message) => Write("", message, null);
         public static void Log(object message, Object context) => Write("", message, context);
-        public static void LogFormat(string format, params object[] args) => Write("", string.Format(format, args), null);
         public static void LogWarning(object message) => Write("Warning: ", message, null);
         public static void LogWarning(object message, Object context) => Write("Warning: ", message, context);
-        public static void LogWarningFormat(string format, params object[] args) => Write("Warning: ", string.Format(format, args), null);
         public static void LogError(object message) => Write("Error: ", message, null);
         public static void LogError(object message, Object context) => Write("Error: ", message, context);
-        public static void LogErrorFormat(string format, params object[] args) => Write("Error: ", string.Format(format, args), null);
         public static void LogException(Exception exception) => Write("Exception: ", exception, null);
         public static void LogException(Exception exception, Object context) => Write("Exception: ", exception, context);
     }
-
-    public enum RuntimePlatform { WindowsPlayer, WindowsEditor, OSXPlayer, OSXEditor, LinuxPlayer, LinuxEditor }
 
     public static class Application
     {
         private static readonly HttpClient Browser = new HttpClient();
 
         public static bool isPlaying => true;
-        public static bool isEditor => false;
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static string productName => "JalriTor";
-        public static string companyName => "JalriTor";
-        public static string version => "1.0";
-        public static string unityVersion => "stand-in";
 
         public static string persistentDataPath
         {
@@ -91,13 +78,9 @@ namespace UnityEngine
 
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
 
-        public static string temporaryCachePath => Path.GetTempPath();
-
         public static bool CanStreamedLevelBeLoaded(string levelName) => Engine.SceneBuilders.ContainsKey(levelName);
 
         public static void Quit() => Engine.QuitRequested = true;
-
-        public static void Quit(int exitCode) => Quit();
 
         /// <summary>Logs the URL; for http(s) the stand-in browser fetches it, following redirects.</summary>
         public static void OpenURL(string url)
@@ -136,19 +119,14 @@ namespace UnityEngine
 
         public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void DeleteKey(string key) => Values.Remove(key);
-        public static void DeleteAll() => Values.Clear();
         public static void SetString(string key, string value) => Values[key] = value ?? "";
         public static void SetInt(string key, int value) => Values[key] = (long)value;
-        public static void SetFloat(string key, float value) => Values[key] = (double)value;
 
         public static string GetString(string key, string defaultValue = "")
             => Values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
 
         public static int GetInt(string key, int defaultValue = 0)
             => Values.TryGetValue(key, out object v) && (v is long || v is int) ? Convert.ToInt32(v) : defaultValue;
-
-        public static float GetFloat(string key, float defaultValue = 0f)
-            => Values.TryGetValue(key, out object v) && (v is double || v is long) ? Convert.ToSingle(v) : defaultValue;
 
         public static void Save()
         {
@@ -172,10 +150,6 @@ namespace UnityEngine
                 return Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(seed))).ToLowerInvariant();
             }
         }
-
-        public static string deviceName => Environment.MachineName;
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static int processorCount => Environment.ProcessorCount;
     }
 
     public static class QualitySettings
@@ -183,36 +157,15 @@ namespace UnityEngine
         public static int vSyncCount { get; set; }
     }
 
-    public static class Screen
-    {
-        public static int width => 1920;
-        public static int height => 1080;
-        public static float dpi => 96f;
-    }
-
     public static class Input
     {
         private static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
 
         /// <summary>The start's typed `key` command: down this frame, up the next.</summary>
-        internal static void Press(KeyCode key)
-        {
-            Down.Add(key);
-            Held.Add(key);
-        }
+        internal static void Press(KeyCode key) => Down.Add(key);
 
-        internal static void EndFrame()
-        {
-            Held.ExceptWith(Down);
-            Down.Clear();
-        }
+        internal static void EndFrame() => Down.Clear();
 
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKey(KeyCode key) => Down.Contains(key) || Held.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => false;
-        public static bool anyKeyDown => Down.Count > 0;
-        public static Vector3 mousePosition => Vector3.zero;
-        public static bool GetMouseButtonDown(int button) => false;
     }
 }

@@ -19,12 +19,7 @@ namespace UnityEngine.SceneManagement
 
         public int handle { get; }
         public string name { get; }
-        public string path => name == null ? "" : $"Assets/Scenes/{name}.unity";
-        public int buildIndex => name == null ? -1 : Engine.SceneBuilders.Keys.ToList().IndexOf(name);
-        public bool isLoaded { get { int h = handle; return IsValid() && Engine.Scenes.Any(s => s.handle == h); } }
         public bool IsValid() => handle != 0;
-        public int rootCount => Engine.RootsOf(this).Count;
-        public GameObject[] GetRootGameObjects() => Engine.RootsOf(this).ToArray();
         public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
         public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
         public override bool Equals(object o) => o is Scene s && s.handle == handle;
@@ -34,26 +29,15 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
-
-        public static int sceneCount => Engine.Scenes.Count() - 1;
 
         public static Scene GetActiveScene() => Engine.ActiveScene;
-
-        public static Scene GetSceneByName(string name) => Engine.Scenes.FirstOrDefault(s => s.name == name);
 
         /// <summary>Loads at the end of this frame, as the engine does.</summary>
         public static void LoadScene(string sceneName) => Engine.RequestLoad(sceneName);
 
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => Engine.RequestLoad(sceneName);
-
         public static AsyncOperation LoadSceneAsync(string sceneName) => Engine.RequestLoad(sceneName);
 
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Engine.RequestLoad(sceneName);
-
         internal static void RaiseLoaded(Scene scene, LoadSceneMode mode) => sceneLoaded?.Invoke(scene, mode);
-
-        internal static void RaiseUnloaded(Scene scene) => sceneUnloaded?.Invoke(scene);
     }
 }
 

@@ -1,7 +1,6 @@
-// The start: registers the app's scenes, loads the splash scene and runs the frame loop, with
-// standard input standing in for the screen, mouse and keyboard (see TypedInput.cs).
+// The start: registers the app's scenes, loads the splash scene and runs the frame loop, paced as the
+// engine paces it, with standard input standing in for the screen, mouse and keyboard (see TypedInput.cs).
 using System;
-using System.Threading;
 using UnityEngine;
 
 namespace JalriTor.App
@@ -21,7 +20,7 @@ namespace JalriTor.App
             {
                 EngineHost.Frame();
                 console.Step();
-                Thread.Sleep(15);
+                EngineHost.WaitForNextFrame();
             }
             return 0;
         }

@@ -166,6 +166,9 @@ namespace JalriTor.App
         private static void Click(GameObject go)
         {
             RequireInteractable(go);
+            // The press selects the Selectable under the pointer, or clears the selection where there is none, as the engine's input module does.
+            Selectable selectable = go.GetComponent<Selectable>();
+            if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(selectable != null ? selectable.gameObject : null);
             var pointer = new PointerEventData(EventSystem.current);
             IPointerDownHandler[] pressed = go.GetComponents<IPointerDownHandler>();
             foreach (IPointerDownHandler h in pressed) h.OnPointerDown(pointer);

@@ -464,6 +464,15 @@ namespace JalriTor.Highlights
             if (string.IsNullOrWhiteSpace(remoteRecord.uploadError) && !string.IsNullOrWhiteSpace(localRecord.uploadError))
                 remoteRecord.uploadError = localRecord.uploadError;
 
+            if (!remoteRecord.featureRequestedOnPriveNor && localRecord.featureRequestedOnPriveNor)
+                remoteRecord.featureRequestedOnPriveNor = true;
+
+            if (string.IsNullOrWhiteSpace(remoteRecord.featureRequestedUtc) && !string.IsNullOrWhiteSpace(localRecord.featureRequestedUtc))
+                remoteRecord.featureRequestedUtc = localRecord.featureRequestedUtc;
+
+            if (string.IsNullOrWhiteSpace(remoteRecord.featureRequestStatus) && !string.IsNullOrWhiteSpace(localRecord.featureRequestStatus))
+                remoteRecord.featureRequestStatus = localRecord.featureRequestStatus;
+
             remoteRecord.isLocalRecord = remoteRecord.isLocalRecord || localRecord.isLocalRecord;
         }
 

@@ -106,6 +106,8 @@ namespace JalriTor.Tests.Highlights
             Do("pick GlobalSettingsCanvas/Settings/liveTabRoot/rtmpConnectionModeDropdown 1");
             Do("click GlobalSettingsCanvas/Settings/liveTabRoot/connectYouTubeButton");
             RunUntil(() => Show().Contains("YouTube RTMP connected and applied."), 20, "YouTube connected");
+            // A field typed into is left by the next click, so the H key marks again afterwards.
+            Do("type GlobalSettingsCanvas/Settings/liveTabRoot/fpsInput 30");
             Do("click GlobalSettingsCanvas/Settings/saveButton");
             RunUntil(() => Show().Contains("Broadcast/btnStart button\n"), 20, "start button");
             Do("click Broadcast/btnStart");
@@ -117,8 +119,10 @@ namespace JalriTor.Tests.Highlights
         {
             var match = NewMatch();
             OpenMatch();
-            Do("pick Highlights/highlightClipPresetDropdown 0");
+            Do("pick Highlights/highlightClipPresetDropdown 2");
             GoLive();
+            // The 30 s clips' 25 s before the mark are recorded first.
+            EngineHost.RunUntil(null, 25f);
             // The bootstrap reports each highlight when it is marked and again when its clip is built.
             var reported = new List<string>();
             Action<HighlightRecord> onReport = r => reported.Add(r.id);
@@ -136,6 +140,9 @@ namespace JalriTor.Tests.Highlights
             Assert.All(marked, r => Assert.StartsWith("Ann hits a six | Xan to Ann | Lions vs Tigers", r.title));
             Assert.All(marked, r => Assert.True(new FileInfo(r.thumbnailFilePath).Length > 0 && new FileInfo(r.videoFilePath).Length > 0));
             Assert.All(marked, r => Assert.StartsWith(ServicesProcess.Url + "/files/thumbnails/" + r.id, r.remoteThumbnailUrl));
+            // Each clip lasts its marked time, as the program output keeps the broadcast's frame rate.
+            Assert.All(marked, r => Assert.InRange(double.Parse(HighlightRulesTests.Ffmpeg($"-show_entries format=duration -of csv=p=0 \"{r.videoFilePath}\"", "ffprobe"),
+                System.Globalization.CultureInfo.InvariantCulture), 24, 32));
             Assert.Equal(("Xan to Ann — 6 Runs", "Ann"), (hotkey.description, hotkey.players[0]));
         }
 
@@ -152,6 +159,7 @@ namespace JalriTor.Tests.Highlights
             Post("/api/highlights/save", "{\"matchId\":\"m1\",\"highlights\":[{\"highlightId\":\"h3\",\"title\":\"Appeal\",\"sport\":\"Cricket\",\"startSeconds\":0,\"endSeconds\":5}]}");
             StartApp();
             Do("pick AppRoot/MenuCanvas/Menu/menuRoot/menuDropdown 1");
+            string refreshed = Cards($"click {Page}/RefreshButton");
 
             string[] sorted = new[] { 1, 2, 3, 4, 5, 6, 0 }.Select(i => Cards($"pick {Page}/sortDropdown {i}")).ToArray();
             SetBrowserMode(1);
@@ -163,6 +171,7 @@ namespace JalriTor.Tests.Highlights
             SetBrowserMode(2);
             string searched = Cards($"click {Page}/FilterPanel/clearFiltersButton") + "|" + Cards($"type {Page}/searchInput app");
 
+            Assert.Equal("Appeal,Catch,Goal", refreshed);
             Assert.Equal(new[] { "Goal,Catch,Appeal", "Appeal,Catch,Goal", "Goal,Catch,Appeal", "Appeal,Catch,Goal", "Goal,Catch,Appeal", "Appeal,Catch,Goal", "Appeal,Catch,Goal" }, sorted);
             Assert.Equal(("Appeal,Catch,Goal|Appeal", "Appeal,Catch", "Catch,Goal", "Goal", "Catch,Goal|Catch"), (searched, remote, localOnly, football, lions));
             Assert.Contains($"{Page}/resultsCountText text=\"1 highlight(s)\"", Show());
@@ -224,6 +233,8 @@ namespace JalriTor.Tests.Highlights
             string registry = Get("/api/videos/search?q=Great");
             Do($"click {Preview}/requestPriveNorFeatureButton");
             RunUntil(() => Show().Contains("Feature Status: pending"), 10, "the feature request");
+            EngineHost.RunUntil(null, 0.5f);
+            string requested = Show();
             string video = Path.Combine(ServicesProcess.DataPath, "videos", uploaded.youtubeVideoId + ".mp4");
             bool videoStored = File.Exists(video);
 
@@ -234,6 +245,8 @@ namespace JalriTor.Tests.Highlights
             Assert.Contains($"\"youtubeVideoId\":\"{uploaded.youtubeVideoId}\"", registry);
             Assert.Contains($"\"recordId\":\"{uploaded.serverRegistryId}\"", registry);
             Assert.Contains("\"featureRequestStatus\":\"pending\"", Get("/api/videos/search?q=Great"));
+            Assert.Contains("Feature Status: pending", requested);
+            Assert.Contains($"{Preview}/requestPriveNorFeatureButton button (disabled)", requested);
             Assert.False(File.Exists(video) || File.Exists(uploaded.videoFilePath));
             Assert.DoesNotContain("h1", Get("/api/highlights/search?matchId=m1&q="));
         }

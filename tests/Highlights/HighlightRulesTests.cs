@@ -14,7 +14,7 @@ namespace JalriTor.Tests.Highlights
     {
         public HighlightRulesTests() : base(withServices: true) { }
 
-        private static string Ffmpeg(string args, string tool = "ffmpeg")
+        internal static string Ffmpeg(string args, string tool = "ffmpeg")
         {
             var psi = new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(Scenes.FfmpegPath), tool), "-v error " + args) { RedirectStandardOutput = true };
             using Process p = Process.Start(psi);

@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using JalriTor.Core.Model;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace JalriTor.Tests.Scoring
@@ -159,6 +160,39 @@ namespace JalriTor.Tests.Scoring
             Run($"click {S}/nextInningsPanel/exportSummaryButton");
             Assert.Equal("Match summary exported ✅", Text($"{S}/statusText"));
             Assert.Contains(result, File.ReadAllText(Path.Combine(reports, id + "_summary.html")));
+        }
+
+        [Fact]
+        public void LeavingForTheStartSceneAsksFirstWhileTheSectionHasUnsavedChanges()
+        {
+            const string Prompt = "AppRoot/MenuCanvas/Menu/leavePromptRoot/";
+            void Leave(string choice = null)
+            {
+                Settle();
+                Run("click TopBar/HomeButton");
+                if (choice != null) Run($"click {Prompt}{choice}");
+                RunUntil(() => SceneManager.GetActiveScene().name == "Start", 10f, "the start scene");
+                Run("click StartScreen/CricketButton");
+                RunUntil(() => SceneManager.GetActiveScene().name == "Cricket", 10f, "the Cricket scene");
+                RunFrames(3);
+            }
+            CreateMatch();
+            OnField(0, 1, 0);
+            Balls("1");
+            Run("click TopBar/HomeButton");
+            Assert.Equal(("Leave Cricket Scoring?", "Save & Leave"), (Text(Prompt + "leavePromptTitleText"), Text(Prompt + "saveAndLeaveButton/Text")));
+            Run($"click {Prompt}cancelLeaveButton");
+            RunFrames(3);
+            Assert.Equal("Cricket", SceneManager.GetActiveScene().name);
+
+            Leave("leaveWithoutSavingButton");
+            Assert.False(PlayerPrefs.HasKey("jalritor_cricket_section_save"));
+            Leave();
+            Run("click Pages/PageEmptyState/btnResumeLast");
+            Balls("2");
+            string id = MatchId;
+            Leave("saveAndLeaveButton");
+            Assert.Contains(id, PlayerPrefs.GetString("jalritor_cricket_section_save", ""));
         }
 
         [Fact]

@@ -11,6 +11,7 @@ using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using UnityEngine;
@@ -238,6 +239,12 @@ namespace AdmiraalIT.Video
                 int sy = y * sh / _height;
                 int row = (vFlip ? sy : sh - 1 - sy) * sw;
                 int o = y * _width * 4;
+                if (sw == _width)
+                {
+                    MemoryMarshal.AsBytes(pixels.AsSpan(row, sw)).CopyTo(_captureBuffer.AsSpan(o));
+                    continue;
+                }
+
                 for (int x = 0; x < _width; x++, o += 4)
                 {
                     Color32 c = pixels[row + x * sw / _width];

@@ -55,7 +55,7 @@ namespace UnityEngine
         private static int s_NextSceneHandle = 2;
         private static (string name, AsyncOperation op) s_PendingLoad;
         private static int s_Suspended;
-        private static double s_LastFrame;
+        internal static double s_LastFrame;
         internal static bool QuitRequested;
         internal static Scene DontDestroyScene = new Scene(1, "DontDestroyOnLoad");
         internal static Scene ActiveScene;

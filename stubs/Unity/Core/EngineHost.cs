@@ -47,17 +47,29 @@ namespace UnityEngine
         /// <summary>Destroys every object and forgets scenes and prefabs, as a new session would start.</summary>
         public static void Reset() => Engine.Reset();
 
-        /// <summary>Runs frames until the condition holds or the time passes; true when the condition held.</summary>
-        public static bool RunUntil(Func<bool> condition, float seconds, int frameMilliseconds = 10)
+        /// <summary>Runs frames until the condition holds or the time passes (the last frame at its end); true when the condition held.</summary>
+        public static bool RunUntil(Func<bool> condition, float seconds)
         {
             double end = Engine.Realtime + seconds;
-            while (Engine.Realtime < end && !Engine.HasQuit)
+            while (!Engine.HasQuit)
             {
                 Frame();
                 if (condition != null && condition()) return true;
-                System.Threading.Thread.Sleep(frameMilliseconds);
+                if (Engine.Realtime >= end) return false;
+                WaitForNextFrame();
             }
             return condition != null && condition();
+        }
+
+        /// <summary>
+        /// Sleeps out the rest of the last frame: the engine paces its frames by Application.targetFrameRate,
+        /// 60 a second (the display's) while none is set.
+        /// </summary>
+        public static void WaitForNextFrame()
+        {
+            int rate = Application.targetFrameRate > 0 ? Application.targetFrameRate : 60;
+            double rest = Engine.s_LastFrame + 1.0 / rate - Engine.Realtime;
+            if (rest > 0) System.Threading.Thread.Sleep((int)Math.Ceiling(rest * 1000));
         }
 
         public static void PressKey(KeyCode key) => Input.Press(key);

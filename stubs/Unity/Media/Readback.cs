@@ -1,6 +1,7 @@
 // Engine stand-in for UnityEngine.Rendering.AsyncGPUReadback and Unity.Collections.NativeArray:
 // a readback returns the texture's pixels (RGBA32, rows bottom-up) to the callback.
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Unity.Collections;
 
@@ -32,30 +33,33 @@ namespace UnityEngine.Rendering
         public NativeArray<T> GetData<T>() where T : struct
         {
             if (m_Data == null) throw new InvalidOperationException("Cannot access the data as it is not available");
-            return new NativeArray<T>(MemoryMarshal.Cast<byte, T>(m_Data).ToArray());
+            return new NativeArray<T>(m_Data as T[] ?? MemoryMarshal.Cast<byte, T>(m_Data).ToArray());
         }
     }
 
     public static class AsyncGPUReadback
     {
+        // The data lives only while the callback runs, as in the engine; its buffer then serves the next request.
+        private static readonly Stack<byte[]> s_Buffers = new Stack<byte[]>();
+
         // The pixels are taken now, as the GPU would at this point of the frame; the callback runs on the next frame.
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback)
         {
             byte[] data = null;
             if (src != null && mipIndex == 0 && dstFormat == TextureFormat.RGBA32 && !(src is RenderTexture rt && !rt.IsCreated()))
             {
-                Color32[] pixels = src.Pixels;
-                data = new byte[pixels.Length * 4];
-                for (int i = 0; i < pixels.Length; i++)
-                {
-                    data[i * 4] = pixels[i].r;
-                    data[i * 4 + 1] = pixels[i].g;
-                    data[i * 4 + 2] = pixels[i].b;
-                    data[i * 4 + 3] = pixels[i].a;
-                }
+                Span<byte> pixels = MemoryMarshal.AsBytes(src.Pixels.AsSpan());
+                lock (s_Buffers)
+                    data = s_Buffers.Count > 0 && s_Buffers.Peek().Length == pixels.Length ? s_Buffers.Pop() : new byte[pixels.Length];
+                pixels.CopyTo(data);
             }
             var request = new AsyncGPUReadbackRequest(data);
-            if (callback != null) Engine.RunNextFrame(() => callback(request));
+            if (callback != null)
+                Engine.RunNextFrame(() =>
+                {
+                    callback(request);
+                    if (data != null) lock (s_Buffers) s_Buffers.Push(data);
+                });
             return request;
         }
     }

@@ -46,25 +46,23 @@ namespace UnityEngine
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
-        // Copies a rectangle of RenderTexture.active to (destX, destY); there is no screen to read without one.
+        // Copies a rectangle of RenderTexture.active to (destX, destY), a row at a time; there is no screen to read without one.
         public void ReadPixels(Rect source, int destX, int destY)
         {
             RenderTexture rt = RenderTexture.active;
             if (rt == null) return;
             Color32[] src = rt.Pixels, dst = Pixels;
             int sx0 = (int)source.x, sy0 = (int)source.y;
+            int x0 = Math.Max(0, Math.Max(-sx0, -destX)), x1 = Math.Min((int)source.width, Math.Min(rt.width - sx0, width - destX));
+            if (x1 <= x0) return;
             for (int y = 0; y < (int)source.height; y++)
             {
                 int sy = sy0 + y, dy = destY + y;
                 if (sy < 0 || sy >= rt.height || dy < 0 || dy >= height) continue;
-                for (int x = 0; x < (int)source.width; x++)
-                {
-                    int sx = sx0 + x, dx = destX + x;
-                    if (sx < 0 || sx >= rt.width || dx < 0 || dx >= width) continue;
-                    Color32 c = src[sy * rt.width + sx];
-                    if (format == TextureFormat.RGB24) c.a = 255;
-                    dst[dy * width + dx] = c;
-                }
+                int d = dy * width + destX + x0;
+                Array.Copy(src, sy * rt.width + sx0 + x0, dst, d, x1 - x0);
+                if (format == TextureFormat.RGB24)
+                    for (int i = d; i < d + x1 - x0; i++) dst[i].a = 255;
             }
         }
     }
@@ -124,6 +122,7 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, Vector2.one, Vector2.zero);
 
         // Samples source at uv * scale + offset for each pixel of dest (nearest); dest becomes the active target.
+        // The source columns are worked out once; where they are the row as it stands, the row is copied whole.
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset)
         {
             RenderTexture.active = dest;
@@ -131,14 +130,23 @@ namespace UnityEngine
             Color32[] src = source.Pixels, dst = dest.Pixels;
             if (ReferenceEquals(source, dest)) src = (Color32[])src.Clone();
             int sw = source.width, sh = source.height, dw = dest.width, dh = dest.height;
+            int[] columns = new int[dw];
+            bool wholeRows = sw == dw;
+            for (int x = 0; x < dw; x++)
+            {
+                columns[x] = Wrap((int)Math.Floor(((x + 0.5f) / dw * scale.x + offset.x) * sw), sw, source.wrapMode);
+                wholeRows &= columns[x] == x;
+            }
             for (int y = 0; y < dh; y++)
             {
                 int sy = Wrap((int)Math.Floor(((y + 0.5f) / dh * scale.y + offset.y) * sh), sh, source.wrapMode);
-                for (int x = 0; x < dw; x++)
+                if (wholeRows)
                 {
-                    int sx = Wrap((int)Math.Floor(((x + 0.5f) / dw * scale.x + offset.x) * sw), sw, source.wrapMode);
-                    dst[y * dw + x] = src[sy * sw + sx];
+                    Array.Copy(src, sy * sw, dst, y * dw, dw);
+                    continue;
                 }
+                for (int x = 0; x < dw; x++)
+                    dst[y * dw + x] = src[sy * sw + columns[x]];
             }
         }
 

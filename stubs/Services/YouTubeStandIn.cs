@@ -1,7 +1,8 @@
 // Stand-in for the Google sign-in (OAuth 2.0 with optional PKCE) and the YouTube Data API parts the
 // app uses: liveStreams, liveBroadcasts (insert, bind, transition, list), resumable video upload
 // and delete, plus a hosted player page for the uploaded videos. Paths mirror the real ones.
-// A stream turns "active" only while the RTMP ingest receives data for its stream name.
+// A stream turns "active" only while the RTMP ingest receives data for its stream name. The ingestion
+// address names YouTube's ingest host at the stand-in ingest's port (see Streamer.cs).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -38,7 +39,9 @@ namespace StandInServices
 
         public YouTubeStandIn(int rtmpPort)
         {
-            _ingestAddress = "rtmp://127.0.0.1:" + rtmpPort + "/live2";
+            // The ingest host name the real service gives, at the stand-in ingest's port: the streamer
+            // stand-in pushes for that host to this machine's ingest, without resolving the name.
+            _ingestAddress = "rtmp://a.rtmp.youtube.com:" + rtmpPort + "/live2";
         }
 
         public void Map(WebApplication app)

@@ -108,7 +108,7 @@ namespace JalriTor.Tests.Broadcast
         [Fact]
         public void ConnectingYouTubeSignsInThroughTheBrowserAndAppliesTheNewBroadcastsIngestUrl()
         {
-            string ingest = $"rtmp://127.0.0.1:{ServicesProcess.RtmpPort}/live2/";
+            string ingest = $"rtmp://a.rtmp.youtube.com:{ServicesProcess.RtmpPort}/live2/";
             StartApp(Scenes.Cricket);
             ConnectYouTube();
             BroadcastSettings saved = BroadcastSettingsStore.Load();
@@ -136,11 +136,29 @@ namespace JalriTor.Tests.Broadcast
             Do("click Broadcast/btnStart");
         }
 
+        /// <summary>Start on a YouTube ingest asks first, as it makes a new broadcast and watch URL.</summary>
+        private void StartNewYouTubeBroadcast()
+        {
+            StartBroadcast();
+            WaitFor("Doing this will create a NEW YouTube Live URL.");
+            Do("click Broadcast/confirmModalRoot/confirmModalContinue");
+        }
+
         private void StopBroadcast()
         {
             Do("click Broadcast/btnStop");
             Do("click Broadcast/confirmModalRoot/confirmModalContinue");
             WaitFor("Broadcast/statusText text=\"Ready to start broadcast.\"");
+            AssertOfflineAfterPolls();
+        }
+
+        /// <summary>The top bar and the panel stay off LIVE once the YouTube polls still running at the stop come back.</summary>
+        private void AssertOfflineAfterPolls()
+        {
+            EngineHost.RunUntil(null, 1f);
+            string shown = Show();
+            Assert.Contains("streamStatusText text=\"<color=#9CA3AF>STREAM:</color> <color=#9CA3AF>OFFLINE</color>\"", shown);
+            Assert.DoesNotContain("YT life=live", shown);
         }
 
         [Fact]
@@ -172,12 +190,17 @@ namespace JalriTor.Tests.Broadcast
             UseCamera();
             StartApp(Scenes.Cricket);
             ConnectYouTube();
-            string watchUrl = BroadcastSettingsStore.Load().youtubeWatchUrl;
-            StartBroadcast();
+            StartNewYouTubeBroadcast();
             WaitFor("Transition=live", 30f);
             string live = Show();
+            string watchUrl = BroadcastSettingsStore.Load().youtubeWatchUrl;
             Do("click Broadcast/shareButtonObject");
             string shared = GUIUtility.systemCopyBuffer;
+            StopBroadcast();
+            StartNewYouTubeBroadcast();
+            RunUntil(() => BroadcastSettingsStore.Load().youtubeWatchUrl is string url && url.Length > 0 && url != watchUrl, 30f, "the new broadcast");
+            WaitFor("Broadcast/statusText text=\"LIVE • ", 30f);
+            string second = BroadcastSettingsStore.Load().youtubeWatchUrl;
 
             Restart();
             StartBroadcast();
@@ -188,7 +211,8 @@ namespace JalriTor.Tests.Broadcast
             Assert.Contains($"Broadcast/youtubeUrlText text=\"{watchUrl}\"", live);
             Assert.Equal(watchUrl, shared);
             Assert.Contains("Streamer=Connected", resumed);
-            Assert.Contains($"Broadcast/youtubeUrlText text=\"{watchUrl}\"", resumed);
+            Assert.Contains($"Broadcast/youtubeUrlText text=\"{second}\"", resumed);
+            Assert.NotEqual(watchUrl, second);
             Assert.Empty(PlayerPrefs.GetString("BroadcastRecoveryState", ""));
         }
 
@@ -200,7 +224,7 @@ namespace JalriTor.Tests.Broadcast
             UseCamera();
             StartApp(Scenes.Cricket);
             ConnectYouTube();
-            StartBroadcast();
+            StartNewYouTubeBroadcast();
             WaitFor("Transition=live", 30f);
             EngineHost.Reset();
             var record = JsonUtility.FromJson<BroadcastRecoveryState>(PlayerPrefs.GetString("BroadcastRecoveryState", ""));
@@ -208,7 +232,8 @@ namespace JalriTor.Tests.Broadcast
             PlayerPrefs.SetString("BroadcastRecoveryState", JsonUtility.ToJson(record));
             Scenes.Register();
             StartApp(Scenes.Cricket);
-            StartBroadcast();
+            if (resumed) StartBroadcast();
+            else StartNewYouTubeBroadcast();
             WaitFor("Streamer=Connected");
             long started = JsonUtility.FromJson<BroadcastRecoveryState>(PlayerPrefs.GetString("BroadcastRecoveryState", "")).startedUtcTicks;
             StopBroadcast();
@@ -223,10 +248,13 @@ namespace JalriTor.Tests.Broadcast
             StartApp(Scenes.Cricket);
             SetTrialSeconds(2f);
             ConnectYouTube();
-            StartBroadcast();
-            WaitFor("Streamer=Connected");
-
-            WaitFor("YouTube streaming trial for this session has ended.", 10f);
+            for (int start = 0; start < 2; start++)
+            {
+                StartNewYouTubeBroadcast();
+                WaitFor("Streamer=Connected");
+                WaitFor("YouTube streaming trial for this session has ended.", 10f);
+                AssertOfflineAfterPolls();
+            }
             Assert.Contains("Broadcast/btnStart button", Show());
         }
 

@@ -97,32 +97,44 @@ namespace JalriTor.Tests.Highlights
             Do($"click {S}/setupOnFieldPanel/setOnFieldButton");
         }
 
-        private void GoLive()
+        /// <summary>Goes live on YouTube, or on the standard RTMP URL given.</summary>
+        private void GoLive(string standardRtmpUrl = null)
         {
             var sources = SourceConfigStore.Load();
             sources.sources[0].url = $"rtsp://127.0.0.1:{ServicesProcess.RtspPort}/stream";
             SourceConfigStore.Save(sources);
             Do("click Broadcast/btnSettings");
-            Do("pick GlobalSettingsCanvas/Settings/liveTabRoot/rtmpConnectionModeDropdown 1");
-            Do("click GlobalSettingsCanvas/Settings/liveTabRoot/connectYouTubeButton");
-            RunUntil(() => Show().Contains("YouTube RTMP connected and applied."), 20, "YouTube connected");
+            if (standardRtmpUrl == null)
+            {
+                Do("pick GlobalSettingsCanvas/Settings/liveTabRoot/rtmpConnectionModeDropdown 1");
+                Do("click GlobalSettingsCanvas/Settings/liveTabRoot/connectYouTubeButton");
+                RunUntil(() => Show().Contains("YouTube RTMP connected and applied."), 20, "YouTube connected");
+            }
             // A field typed into is left by the next click, so the H key marks again afterwards.
-            Do("type GlobalSettingsCanvas/Settings/liveTabRoot/fpsInput 30");
+            Do(standardRtmpUrl == null ? "type GlobalSettingsCanvas/Settings/liveTabRoot/fpsInput 30" : "type GlobalSettingsCanvas/Settings/liveTabRoot/rtmpUrlInput " + standardRtmpUrl);
+            if (standardRtmpUrl != null) Do("click GlobalSettingsCanvas/Settings/liveTabRoot/connectYouTubeButton");
             Do("click GlobalSettingsCanvas/Settings/saveButton");
             RunUntil(() => Show().Contains("Broadcast/btnStart button\n"), 20, "start button");
             Do("click Broadcast/btnStart");
+            if (standardRtmpUrl == null)
+            {
+                RunUntil(() => Show().Contains("Doing this will create a NEW YouTube Live URL."), 20, "the new broadcast's question");
+                Do("click Broadcast/confirmModalRoot/confirmModalContinue");
+            }
             RunUntil(() => Show().Contains("Streamer=Connected"), 30, "streaming");
         }
+
+        private static double Seconds(string video)
+            => double.TryParse(HighlightRulesTests.Ffmpeg($"-show_entries format=duration -of csv=p=0 \"{video}\"", "ffprobe"),
+                System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double seconds) ? seconds : 0;
 
         [Fact]
         public void MarksWhileLiveAreRecordedCutWithFfmpegAndSynced()
         {
             var match = NewMatch();
             OpenMatch();
-            Do("pick Highlights/highlightClipPresetDropdown 2");
+            Do("pick Highlights/highlightClipPresetDropdown 0");
             GoLive();
-            // The 30 s clips' 25 s before the mark are recorded first.
-            EngineHost.RunUntil(null, 25f);
             // The bootstrap reports each highlight when it is marked and again when its clip is built.
             var reported = new List<string>();
             Action<HighlightRecord> onReport = r => reported.Add(r.id);
@@ -140,10 +152,32 @@ namespace JalriTor.Tests.Highlights
             Assert.All(marked, r => Assert.StartsWith("Ann hits a six | Xan to Ann | Lions vs Tigers", r.title));
             Assert.All(marked, r => Assert.True(new FileInfo(r.thumbnailFilePath).Length > 0 && new FileInfo(r.videoFilePath).Length > 0));
             Assert.All(marked, r => Assert.StartsWith(ServicesProcess.Url + "/files/thumbnails/" + r.id, r.remoteThumbnailUrl));
-            // Each clip lasts its marked time, as the program output keeps the broadcast's frame rate.
-            Assert.All(marked, r => Assert.InRange(double.Parse(HighlightRulesTests.Ffmpeg($"-show_entries format=duration -of csv=p=0 \"{r.videoFilePath}\"", "ffprobe"),
-                System.Globalization.CultureInfo.InvariantCulture), 24, 32));
             Assert.Equal(("Xan to Ann — 6 Runs", "Ann"), (hotkey.description, hotkey.players[0]));
+        }
+
+        [Fact]
+        public void AClipLastsItsMarkedTimeAndTheIngestRecordsTheStreamForAllTheTimeLive()
+        {
+            string key = "clip-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            NewMatch();
+            OpenMatch();
+            Do("pick Highlights/highlightClipPresetDropdown 1");
+            GoLive($"rtmp://127.0.0.1:{ServicesProcess.RtmpPort}/live2/{key}");
+            var live = System.Diagnostics.Stopwatch.StartNew();
+            // The 20 s clip's 15 s before the mark are recorded first.
+            EngineHost.RunUntil(null, 15f);
+            Do("click Broadcast/saveHighlightButtonObject");
+            string matches = Path.Combine(DataPath, "JalriTorData", "Matches");
+            RunUntil(() => Index(matches).Any(r => File.Exists(r.videoFilePath)), 30, "the clip");
+            Do("click Broadcast/btnStop");
+            Do("click Broadcast/confirmModalRoot/confirmModalContinue");
+            double liveSeconds = live.Elapsed.TotalSeconds;
+
+            HighlightRecord clip = Index(matches).Single(r => File.Exists(r.videoFilePath));
+            // The program output keeps the broadcast's frame rate, so the clip and the recording last as long as they ran.
+            Assert.InRange(Seconds(clip.videoFilePath), 0.8 * (clip.clipEndSeconds - clip.clipStartSeconds), clip.clipEndSeconds - clip.clipStartSeconds + 2);
+            string recordings = Path.Combine(ServicesProcess.DataPath, "rtmp");
+            RunUntil(() => Directory.GetFiles(recordings, key + "-*.flv").Any(f => Seconds(f) >= 0.8 * liveSeconds), 10, "the ingest's recording");
         }
 
         [Fact]

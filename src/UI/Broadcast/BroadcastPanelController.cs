@@ -2990,6 +2990,10 @@ namespace JalriTor.UI.Broadcast
                 streamStatus = await youtubeApi.GetStreamStatusAsync(sid, System.Threading.CancellationToken.None);
                 life = await youtubeApi.GetBroadcastLifeCycleAsync(bid, System.Threading.CancellationToken.None);
 
+                // A poll that resumes after Stop leaves the live state as Stop left it.
+                if (!_userRequestedStreaming)
+                    return;
+
                 _lastYoutubeStreamStatus = streamStatus ?? string.Empty;
                 _lastYoutubeLife = life ?? string.Empty;
 

@@ -3,7 +3,8 @@
 // frames over ffmpeg's standard input at the set frame rate (black until a frame is captured; there
 // is no screen to grab), audio queued with QueueExternalAudio as 48 kHz stereo float PCM over a
 // loopback socket (silence when none). The status follows the ffmpeg process. It pushes only to a
-// loopback address.
+// loopback address: a push for YouTube's ingest host (as the services' YouTube stand-in names it) goes
+// to this machine at the same port.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -31,6 +32,7 @@ namespace AdmiraalIT.Video
     public class Streamer : MonoBehaviour
     {
         private const int AudioRate = 48000;
+        private const string YouTubeIngestHost = "a.rtmp.youtube.com";
         private static readonly object s_AudioLock = new object();
         private static readonly Queue<float> s_Audio = new Queue<float>();
 
@@ -63,7 +65,6 @@ namespace AdmiraalIT.Video
         private int _fps;
         private byte[] _frame;
         private byte[] _captureBuffer;
-        private Texture2D _readback;
 
         /// <summary>
         /// Takes interleaved samples at 48 kHz; mono is doubled, channels past two are dropped. At most
@@ -115,7 +116,10 @@ namespace AdmiraalIT.Video
             }
 
             string url = (serverAddress ?? string.Empty).Trim();
-            if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri) || !uri.IsLoopback)
+            // A push for YouTube's ingest host goes to this machine at the same port and path; the name is never resolved.
+            if (Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && uri.Host.Equals(YouTubeIngestHost, StringComparison.OrdinalIgnoreCase))
+                url = new UriBuilder(uri) { Host = "127.0.0.1" }.Uri.ToString();
+            if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || !uri.IsLoopback)
             {
                 Fail("The stand-in streams only to a loopback address: " + url);
                 return;
@@ -145,7 +149,7 @@ namespace AdmiraalIT.Video
                 "-hide_banner -loglevel error -nostats -progress pipe:2 " +
                 $"-thread_queue_size 512 -f rawvideo -pix_fmt rgba -s {_width}x{_height} -framerate {_fps} -i - " +
                 $"-thread_queue_size 512 -f f32le -ar {AudioRate} -ac 2 -i tcp://127.0.0.1:{audioPort} " +
-                "-map 0:v -map 1:a -c:v libx264 -preset veryfast -tune zerolatency -pix_fmt yuv420p " +
+                "-map 0:v -map 1:a -c:v libx264 -preset ultrafast -tune zerolatency -pix_fmt yuv420p " +
                 $"-b:v {videoBitrate} -maxrate {videoBitrate} -bufsize {videoBitrate * 2L} -g {gop} -keyint_min {gop} " +
                 $"-c:a aac -b:a {audioBitrate} -ar {AudioRate} -f flv -flvflags no_duration_filesize";
             foreach (string arg in args.Split(' '))
@@ -215,7 +219,7 @@ namespace AdmiraalIT.Video
         }
 
         /// <summary>
-        /// Reads the texture back and keeps it, scaled to the stream size, as the frame to send.
+        /// Reads the texture as the GPU holds it and keeps it, scaled to the stream size, as the frame to send.
         /// </summary>
         public void Capture(RenderTexture source)
         {
@@ -224,14 +228,7 @@ namespace AdmiraalIT.Video
 
             int sw = source.width;
             int sh = source.height;
-            if (_readback == null || _readback.width != sw || _readback.height != sh)
-                _readback = new Texture2D(sw, sh, TextureFormat.RGBA32, false);
-
-            RenderTexture previous = RenderTexture.active;
-            RenderTexture.active = source;
-            _readback.ReadPixels(new Rect(0, 0, sw, sh), 0, 0);
-            RenderTexture.active = previous;
-            Color32[] pixels = _readback.GetPixels32();
+            Color32[] pixels = source.Pixels;
 
             // Texture rows run bottom-up and ffmpeg's top-down, so rows are turned unless vFlip is set.
             for (int y = 0; y < _height; y++)

@@ -122,7 +122,8 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, Vector2.one, Vector2.zero);
 
         // Samples source at uv * scale + offset for each pixel of dest (nearest); dest becomes the active target.
-        // The source columns are worked out once; where they are the row as it stands, the row is copied whole.
+        // The source columns are worked out once; where they are the row as it stands, the row is copied whole,
+        // and a row sampled from the same source row as the one before is a copy of that one.
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset)
         {
             RenderTexture.active = dest;
@@ -137,9 +138,15 @@ namespace UnityEngine
                 columns[x] = Wrap((int)Math.Floor(((x + 0.5f) / dw * scale.x + offset.x) * sw), sw, source.wrapMode);
                 wholeRows &= columns[x] == x;
             }
-            for (int y = 0; y < dh; y++)
+            for (int y = 0, lastSy = -1; y < dh; y++)
             {
                 int sy = Wrap((int)Math.Floor(((y + 0.5f) / dh * scale.y + offset.y) * sh), sh, source.wrapMode);
+                if (sy == lastSy)
+                {
+                    Array.Copy(dst, (y - 1) * dw, dst, y * dw, dw);
+                    continue;
+                }
+                lastSy = sy;
                 if (wholeRows)
                 {
                     Array.Copy(src, sy * sw, dst, y * dw, dw);

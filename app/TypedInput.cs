@@ -1,7 +1,7 @@
 // The start's stand-in for screen, mouse and keyboard: one command a line on standard input.
 //   show                  the active objects' paths with their texts, input values, dropdown
 //                         choices, toggles and interactable state
-//   click PATH            presses and releases the pointer on the object (a button's onClick)
+//   click PATH            presses and releases the pointer on the object (a button's onClick), selecting it
 //   type PATH TEXT        types into an input field and ends the edit (\n in TEXT: a line break)
 //   pick PATH INDEX       picks a dropdown choice
 //   toggle PATH on|off    sets a toggle

@@ -34,6 +34,20 @@ namespace JalriTor.Highlights
 
         public void Start()
         {
+            // The recorder numbers each run's segments from seg_000000 again, so files left by an
+            // earlier run are removed before they can be indexed on the new timeline.
+            foreach (string stale in System.IO.Directory.GetFiles(_bufferDirectory, "seg_*.ts"))
+            {
+                try
+                {
+                    System.IO.File.Delete(stale);
+                }
+                catch (System.Exception ex)
+                {
+                    Debug.LogWarning($"[Highlights] Failed deleting old segment '{stale}': {ex.Message}");
+                }
+            }
+
             _sessionStartTime = GetNow();
             _running = true;
         }

@@ -48,7 +48,7 @@ namespace JalriTor.Tests.Highlights
         }
 
         [Fact]
-        public void TheSegmentClockIndexesNewSegmentsByDiscoveryAndDropsExpiredAndMissingOnes()
+        public void TheSegmentClockIndexesNewSegmentsByDiscoveryAndDropsStaleExpiredAndMissingOnes()
         {
             string dir = Path.Combine(DataPath, "buffer");
             Directory.CreateDirectory(dir);
@@ -56,9 +56,10 @@ namespace JalriTor.Tests.Highlights
             var index = new SegmentIndexService();
             double now = 100;
             var clock = new SegmentClockService(2, 30, dir, index, () => now);
-            Seg(0); Seg(1);
+            Seg(5);
             clock.Tick(now);
             clock.Start();
+            Seg(0); Seg(1);
             clock.Tick(now);
             string late = Seg(2), gone = Seg(3);
             clock.Tick(now = 101);

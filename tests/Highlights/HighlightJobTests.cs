@@ -104,15 +104,19 @@ namespace JalriTor.Tests.Highlights
             sources.sources[0].url = $"rtsp://127.0.0.1:{ServicesProcess.RtspPort}/stream";
             SourceConfigStore.Save(sources);
             Do("click Broadcast/btnSettings");
+            // A field typed into is left by the next click, so the H key marks again afterwards.
             if (standardRtmpUrl == null)
             {
                 Do("pick GlobalSettingsCanvas/Settings/liveTabRoot/rtmpConnectionModeDropdown 1");
                 Do("click GlobalSettingsCanvas/Settings/liveTabRoot/connectYouTubeButton");
                 RunUntil(() => Show().Contains("YouTube RTMP connected and applied."), 20, "YouTube connected");
+                Do("type GlobalSettingsCanvas/Settings/liveTabRoot/fpsInput 30");
             }
-            // A field typed into is left by the next click, so the H key marks again afterwards.
-            Do(standardRtmpUrl == null ? "type GlobalSettingsCanvas/Settings/liveTabRoot/fpsInput 30" : "type GlobalSettingsCanvas/Settings/liveTabRoot/rtmpUrlInput " + standardRtmpUrl);
-            if (standardRtmpUrl != null) Do("click GlobalSettingsCanvas/Settings/liveTabRoot/connectYouTubeButton");
+            else
+            {
+                Do("type GlobalSettingsCanvas/Settings/liveTabRoot/rtmpUrlInput " + standardRtmpUrl);
+                Do("click GlobalSettingsCanvas/Settings/liveTabRoot/connectYouTubeButton");
+            }
             Do("click GlobalSettingsCanvas/Settings/saveButton");
             RunUntil(() => Show().Contains("Broadcast/btnStart button\n"), 20, "start button");
             Do("click Broadcast/btnStart");

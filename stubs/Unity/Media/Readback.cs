@@ -49,8 +49,10 @@ namespace UnityEngine.Rendering
             if (src != null && mipIndex == 0 && dstFormat == TextureFormat.RGBA32 && !(src is RenderTexture rt && !rt.IsCreated()))
             {
                 Span<byte> pixels = MemoryMarshal.AsBytes(src.Pixels.AsSpan());
+                // A buffer of another size is dropped, so the stack holds no more than the requests in flight.
                 lock (s_Buffers)
-                    data = s_Buffers.Count > 0 && s_Buffers.Peek().Length == pixels.Length ? s_Buffers.Pop() : new byte[pixels.Length];
+                    data = s_Buffers.Count > 0 ? s_Buffers.Pop() : null;
+                if (data == null || data.Length != pixels.Length) data = new byte[pixels.Length];
                 pixels.CopyTo(data);
             }
             var request = new AsyncGPUReadbackRequest(data);

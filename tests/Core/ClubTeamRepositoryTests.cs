@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using JalriTor.Core.ClubTeam;
 using Xunit;
@@ -80,6 +81,22 @@ namespace JalriTor.Tests.Core
             Assert.Equal((1, 0), (back.reactivatedPlayers, back.deactivatedPlayers));
             Assert.Equal(3, Reloaded().players.Count(p => p.isActive));
             Assert.Throws<InvalidOperationException>(() => Repo.UpsertTeamRoster(club.id, sent.teamId, "1st XI", "K1", "Cricket", new[] { Draft(" ") }));
+            Assert.Throws<InvalidOperationException>(() => Repo.UpsertTeamRoster(club.id, "", "Colts", "", "Cricket", new[] { Draft(" ") }));
+            Repo.CreateClub("Surrey CC", "", "");
+            Assert.DoesNotContain(Reloaded().teams, t => t.name == "Colts");
+        }
+
+        [Fact]
+        public void AnUnreadableFileIsCopiedAsideBeforeTheNextSaveReplacesIt()
+        {
+            Repo.CreateClub("Kent CC", "", "");
+            string path = Repo.GetFilePath(), stored = File.ReadAllText(path);
+            File.WriteAllText(path, stored.Substring(0, stored.Length / 2));
+            Repo.ClearCache();
+
+            Repo.CreateClub("Surrey CC", "", "");
+            Assert.Equal(stored.Substring(0, stored.Length / 2), File.ReadAllText(path + ".unreadable"));
+            Assert.Equal("Surrey CC", Reloaded().clubs.Single().name);
         }
 
         [Fact]

@@ -20,6 +20,8 @@ namespace JalriTor.Core.ClubTeam
         /// then writes the whole file.
         /// </summary>
         private static ClubTeamDatabase _cache;
+        // Set while the file could be neither read nor copied aside; saves leave it alone then.
+        private static bool _unreadableFileNotCopied;
 
         /// <summary>
         /// Raised after a save unless the caller passes notify false. Handlers run on the calling
@@ -59,11 +61,27 @@ namespace JalriTor.Core.ClubTeam
             }
             catch (Exception ex)
             {
-                // Load errors are logged and swallowed. The next save then replaces the bad file
-                // with the empty database.
+                // Load errors are logged and swallowed. The bad file is first copied aside, since
+                // the next save replaces it with the empty database.
                 Debug.LogWarning("ClubTeamRepository: failed to load database from '" + path + "'. " + ex.Message);
-                _cache = CreateEmptyDatabase();
+                ClubTeamDatabase empty = CreateEmptyDatabase();
+                try
+                {
+                    File.Copy(path, path + ".unreadable", true);
+                }
+                catch (Exception copyEx)
+                {
+                    // When the file cannot be copied, the empty database is not cached, so the
+                    // next call reads the file again, and no save overwrites the file until then.
+                    Debug.LogWarning("ClubTeamRepository: failed to copy unreadable database. " + copyEx.Message);
+                    _unreadableFileNotCopied = true;
+                    return empty;
+                }
+
+                _cache = empty;
             }
+
+            _unreadableFileNotCopied = false;
 
             // Runs on every load path, including the file-missing path, so lists are never null
             // and owner fields are filled before any query.
@@ -77,6 +95,12 @@ namespace JalriTor.Core.ClubTeam
         /// </summary>
         public static void SaveDatabase(ClubTeamDatabase database, bool notify = true)
         {
+            if (_unreadableFileNotCopied && File.Exists(GetFilePath()))
+            {
+                Debug.LogWarning("ClubTeamRepository: the database file could not be read or copied aside, so it is not overwritten.");
+                return;
+            }
+
             _cache = database ?? CreateEmptyDatabase();
             NormalizeDatabase(_cache);
             // Round-trip "o" format in UTC, for example 2024-01-05T10:30:00.0000000Z, so the stamp
@@ -435,6 +459,14 @@ namespace JalriTor.Core.ClubTeam
                 throw new InvalidOperationException("Selected club no longer exists.");
             }
 
+            // Empty drafts are rejected before the team is created or changed in memory, so a
+            // rejected call leaves the cache as it was.
+            List<PlayerRosterEntryDraft> draftList = NormalizeRosterDrafts(playerDrafts).ToList();
+            if (draftList.Count <= 0)
+            {
+                throw new InvalidOperationException("Add at least one player to the roster.");
+            }
+
             // A blank or unknown teamId is not an error. The name lookup below lets a roster be
             // re-sent without an id and still land on the same team.
             TeamRecord team = db.teams.FirstOrDefault(t => t != null && string.Equals(t.id, normalizedTeamId, StringComparison.OrdinalIgnoreCase));
@@ -484,15 +516,6 @@ namespace JalriTor.Core.ClubTeam
                 team.ownerClubId = normalizedClubId;
                 team.isOwnedByClubOwner = true;
                 team.isActive = true;
-            }
-
-            // Empty drafts are rejected only after the team was created or changed in memory. The
-            // throw skips the save, but the cached copy still holds those changes until the next
-            // save or ClearCache.
-            List<PlayerRosterEntryDraft> draftList = NormalizeRosterDrafts(playerDrafts).ToList();
-            if (draftList.Count <= 0)
-            {
-                throw new InvalidOperationException("Add at least one player to the roster.");
             }
 
             TeamRosterUpsertResult result = new TeamRosterUpsertResult
@@ -619,6 +642,13 @@ namespace JalriTor.Core.ClubTeam
                 throw new InvalidOperationException("Player not found.");
             }
 
+            // The check comes before the fields are set, so a throw leaves the cached record as it was.
+            PlayerRecord nameCheck = new PlayerRecord { firstName = Safe(firstName), lastName = Safe(lastName), displayName = Safe(displayName) };
+            if (string.IsNullOrWhiteSpace(nameCheck.GetResolvedDisplayName()))
+            {
+                throw new InvalidOperationException("Player name is required.");
+            }
+
             player.clubId = Safe(clubId);
             player.teamId = Safe(teamId);
             player.sport = NormalizeSport(sport);
@@ -629,13 +659,6 @@ namespace JalriTor.Core.ClubTeam
             player.isActive = isActive;
             EnsurePlayerSportsList(player);
             AddPlayerSport(player, player.sport);
-
-            // The check comes after the fields are set. A throw here leaves the cached record
-            // changed but unsaved.
-            if (string.IsNullOrWhiteSpace(player.GetResolvedDisplayName()))
-            {
-                throw new InvalidOperationException("Player name is required.");
-            }
 
             SaveDatabase(db);
             return player;

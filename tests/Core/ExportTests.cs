@@ -48,11 +48,11 @@ namespace JalriTor.Tests.Core
 
             Assert.Contains("<b>Result:</b> In progress", html);
             Assert.Contains("<tr><td>Lions</td><td><b>18/1</b></td><td>1.1</td><td>3 (Wd 1, NB 1, B 0, LB 1, P 0)</td></tr>", html);
-            Assert.Contains("<td class='num'><b>7</b></td><td class='num'>3</td><td class='num'>1</td><td class='num'>0</td><td class='num'>233.3</td>", html);
+            Assert.Contains("<td class='num'><b>7</b></td><td class='num'>4</td><td class='num'>1</td><td class='num'>0</td><td class='num'>175.0</td>", html);
             Assert.Contains("<td>Bob</td><td class='muted'>b Xan</td><td class='num'><b>6</b></td><td class='num'>2</td><td class='num'>0</td><td class='num'>1</td><td class='num'>300.0</td>", html);
             Assert.Contains("<td>Cat</td><td class='muted'>not out</td><td class='num'><b>2</b></td><td class='num'>2</td>", html);
             Assert.Contains("<td>Xan</td><td class='num'>1.0</td><td class='num'>0</td><td class='num'>14</td><td class='num'><b>1</b></td><td class='num'>1</td><td class='num'>0</td><td class='num'>14.00</td>", html);
-            Assert.Contains("<td>Yul</td><td class='num'>0.1</td>", html);
+            Assert.Contains("<td>Yul</td><td class='num'>0.1</td><td class='num'>0</td><td class='num'>3</td>", html);
             Assert.Contains("12/1 (Bob, 0.4)", html);
         }
 
@@ -66,11 +66,11 @@ namespace JalriTor.Tests.Core
 
             Assert.Contains("<b>Result:</b> In progress", html);
             Assert.Contains("<tr><td>Lions</td><td>18/1</td><td>1.1</td><td>3 (W 1, NB 1, B 0, LB 1)</td></tr>", html);
-            Assert.Contains("<tr><td>Ann</td><td>7</td><td>3</td><td>1</td><td>0</td><td>233.3</td></tr>", html);
+            Assert.Contains("<tr><td>Ann</td><td>7</td><td>4</td><td>1</td><td>0</td><td>175.0</td></tr>", html);
             Assert.Contains("<tr><td>Bob</td><td>6</td><td>2</td><td>0</td><td>1</td><td>300.0</td></tr>", html);
             Assert.Contains("<tr><td>Cat</td><td>2</td><td>2</td><td>0</td><td>0</td><td>100.0</td></tr>", html);
             Assert.Contains("<tr><td>Xan</td><td>1.0</td><td>14</td><td>1</td><td>14.00</td></tr>", html);
-            Assert.Contains("<tr><td>Yul</td><td>0.1</td>", html);
+            Assert.Contains("<tr><td>Yul</td><td>0.1</td><td>3</td>", html);
 
             match.MarkCompleted("Lions won");
             Assert.Contains("<b>Result:</b> Lions won", ReadFlat(MatchSummaryExporter.ExportHtml(match)));

@@ -78,7 +78,7 @@ namespace JalriTor.Tests.Scoring
             Assert.Equal("Nb4", Text($"{S}/ballByBallContent/ballChipPrefab(Clone)[3]/Text"));
             string batter = $"{S}/battingContent/batsmanRowPrefab(Clone)[1]/", bowler = $"{S}/bowlingContent/bowlerRowPrefab(Clone)";
             Assert.Equal(("L02", "b T01", "8"), (Text(batter + "nameText"), Text(batter + "dismissalText"), Text(batter + "rText")));
-            Assert.Equal(("T01", "1.0", "22", "1"), (Text(bowler + "[0]/nameText"), Text(bowler + "[0]/oText"), Text(bowler + "[0]/rText"), Text(bowler + "[0]/wText")));
+            Assert.Equal(("T01", "1.0", "18", "1"), (Text(bowler + "[0]/nameText"), Text(bowler + "[0]/oText"), Text(bowler + "[0]/rText"), Text(bowler + "[0]/wText")));
             Assert.Equal(("T03 *", "0.1"), (Text(bowler + "[1]/nameText"), Text(bowler + "[1]/oText")));
         }
 

@@ -213,9 +213,9 @@ namespace JalriTor.Core.Services
                     // Negative bat runs count as zero so a bad entry cannot lower a total.
                     row.Runs += Mathf.Max(0, d.RunsOffBat);
 
-                    // Only legal deliveries add to balls faced, so a wide is not counted as a
-                    // ball.
-                    if (d.IsLegalDelivery) row.Balls++;
+                    // Legal deliveries and no-balls add to balls faced, so a wide is not counted
+                    // as a ball.
+                    if (d.IsLegalDelivery || d.ExtrasType == ExtrasType.NoBall) row.Balls++;
 
                     // Boundaries are inferred from the exact bat runs: exactly 4 or 6 off the bat
                     // counts as a four or six.
@@ -297,9 +297,12 @@ namespace JalriTor.Core.Services
                 if (!stats.TryGetValue(d.BowlerId, out var row))
                     row = new BowlerRow();
 
-                // Bowler runs use the full total of each ball, so byes and leg byes are charged to
-                // the bowler as well.
-                row.Runs += Mathf.Max(0, d.TotalRunsThisBall);
+                // Bowler runs use the total of each ball less byes, leg byes and penalty runs,
+                // which are not charged to the bowler.
+                int bowlerRuns = Mathf.Max(0, d.TotalRunsThisBall);
+                if (d.ExtrasType == ExtrasType.Byes || d.ExtrasType == ExtrasType.LegByes || d.ExtrasType == ExtrasType.Penalty)
+                    bowlerRuns = Mathf.Max(0, bowlerRuns - Mathf.Max(0, d.ExtrasRuns));
+                row.Runs += bowlerRuns;
 
                 // Extras logic:
                 // If this delivery is a wide/noball, ExtrasRuns holds the extra-run penalty you award to bowler
@@ -315,7 +318,7 @@ namespace JalriTor.Core.Services
 
                 // Maiden overs: track runs per over (by bowler)
                 if (!row.OverRuns.TryGetValue(d.OverNumber, out int curOverRuns)) curOverRuns = 0;
-                curOverRuns += Mathf.Max(0, d.TotalRunsThisBall);
+                curOverRuns += bowlerRuns;
                 row.OverRuns[d.OverNumber] = curOverRuns;
 
                 stats[d.BowlerId] = row;

@@ -36,9 +36,6 @@ namespace JalriTor.Core.Services
             // again.
             string pathsc = MatchScorecardExporter.ExportHtml(match);
 
-            // Open it
-            MatchScorecardExporter.OpenHtmlInBrowser(pathsc);
-
             // The flag is saved right away so a restart does not repeat the export.
             PlayerPrefs.SetInt(key, 1);
             PlayerPrefs.Save();

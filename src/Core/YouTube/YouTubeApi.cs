@@ -265,16 +265,16 @@ namespace JalriTor.Core.YouTube
 
         private static string GetYouTubeResolutionTag(int width, int height)
         {
-            // The larger of width and height picks the tag, so portrait and landscape sizes map
-            // alike. Example: 480x360 gives 480, which is "480p".
-            int maxHeight = Mathf.Max(width, height);
+            // The smaller of width and height picks the tag, so portrait and landscape sizes map
+            // alike. Example: 480x360 gives 360, which is "360p".
+            int shortSide = Mathf.Min(width, height);
 
-            if (maxHeight >= 2160) return "2160p";
-            if (maxHeight >= 1440) return "1440p";
-            if (maxHeight >= 1080) return "1080p";
-            if (maxHeight >= 720) return "720p";
-            if (maxHeight >= 480) return "480p";
-            if (maxHeight >= 360) return "360p";
+            if (shortSide >= 2160) return "2160p";
+            if (shortSide >= 1440) return "1440p";
+            if (shortSide >= 1080) return "1080p";
+            if (shortSide >= 720) return "720p";
+            if (shortSide >= 480) return "480p";
+            if (shortSide >= 360) return "360p";
             return "240p";
         }
 

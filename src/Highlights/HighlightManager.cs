@@ -94,7 +94,7 @@ namespace JalriTor.Highlights
             // them.
             var segments = _segmentIndex.GetSegmentsForRange(job.clipStartTime, job.clipEndTime);
 
-            if (segments.Count > 1)
+            if (segments.Count > 0)
             {
                 var lastSegment = segments[segments.Count - 1];
                 // The last segment ended less than half a second ago, so it may still be written;

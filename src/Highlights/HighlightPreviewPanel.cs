@@ -421,13 +421,8 @@ namespace JalriTor.Highlights
             RefreshPublishUI();
             _onRecordChanged?.Invoke();
 
-            // Only one upload routine is tracked; a new confirmation stops the previous routine
-            // before starting another.
-            if (_uploadCoroutine != null)
-            {
-                StopCoroutine(_uploadCoroutine);
-            }
-
+            // Only the latest upload routine is tracked; an earlier routine keeps running so its
+            // record is still uploaded and registered.
             _uploadCoroutine = StartCoroutine(UploadToYouTubeRoutine(freshRecord));
         }
 
@@ -452,7 +447,7 @@ namespace JalriTor.Highlights
                     // have changed the stored copy.
                     HighlightsLibraryService library = new HighlightsLibraryService();
                     HighlightRecord fresh = library.GetById(requestedId, true);
-                    if (fresh != null)
+                    if (fresh != null && _current != null && _current.id == requestedId)
                     {
                         _current = fresh;
                     }
@@ -850,7 +845,7 @@ namespace JalriTor.Highlights
                 {
                     HighlightsLibraryService library = new HighlightsLibraryService();
                     HighlightRecord fresh = library.GetById(highlight.id, true);
-                    if (fresh != null)
+                    if (fresh != null && _current != null && _current.id == highlight.id)
                     {
                         _current = fresh;
                     }
@@ -866,7 +861,10 @@ namespace JalriTor.Highlights
                         fresh.uploadStatus = "Failed";
                         fresh.uploadError = msg ?? "Failed to register uploaded highlight.";
                         library.AddOrUpdate(fresh, true);
-                        _current = fresh;
+                        if (_current != null && _current.id == fresh.id)
+                        {
+                            _current = fresh;
+                        }
                         RefreshPublishUI();
                     }
 
@@ -892,7 +890,10 @@ namespace JalriTor.Highlights
                 fresh.uploadStatus = "Failed";
                 fresh.uploadError = string.IsNullOrWhiteSpace(error) ? "Upload failed." : error.Trim();
                 library.AddOrUpdate(fresh, true);
-                _current = fresh;
+                if (_current != null && _current.id == highlightId)
+                {
+                    _current = fresh;
+                }
             }
 
             RefreshVisibleTextFromCurrent();

@@ -386,9 +386,9 @@ namespace JalriTor.Highlights
                     if (_avProDisplayObject != null && !_shouldKeepDisplayVisible)
                         _avProDisplayObject.SetActive(false);
 
-                    // Closing ends AVPro mode; FinishedPlaying keeps it so the last frame and
-                    // controls remain.
-                    _usingAvPro = eventType != MediaPlayerEvent.EventType.Closing && _usingAvPro;
+                    // Closing ends AVPro mode unless a new clip is being opened; FinishedPlaying
+                    // keeps it so the last frame and controls remain.
+                    _usingAvPro = (eventType != MediaPlayerEvent.EventType.Closing || _shouldKeepDisplayVisible) && _usingAvPro;
                     UpdatePlayPauseLabel();
                     break;
 

@@ -92,7 +92,14 @@ namespace JalriTor.Highlights
 
                 // JsonUtility maps only fields present in the reply; missing ones keep their
                 // defaults.
-                TRes parsed = JsonUtility.FromJson<TRes>(text);
+                TRes parsed = null;
+                try
+                {
+                    parsed = JsonUtility.FromJson<TRes>(text);
+                }
+                catch (ArgumentException)
+                {
+                }
 
                 // Falling back to a new instance means callbacks never receive null.
                 if (parsed == null)
@@ -133,7 +140,14 @@ namespace JalriTor.Highlights
                     Debug.Log($"[PriveNorAPI] Response: {text}");
                 }
 
-                TRes parsed = JsonUtility.FromJson<TRes>(text);
+                TRes parsed = null;
+                try
+                {
+                    parsed = JsonUtility.FromJson<TRes>(text);
+                }
+                catch (ArgumentException)
+                {
+                }
 
                 if (parsed == null)
                 {

@@ -460,9 +460,8 @@ namespace JalriTor.Highlights
                 {
                     programRenderTexture.Create();
                 }
-                // An inspector-assigned texture is treated as not owned, so it is never destroyed
+                // An inspector-assigned texture stays not owned, so it is never destroyed
                 // here.
-                _ownsRenderTexture = false;
                 ConfigureTexture(programRenderTexture);
                 return;
             }
@@ -487,6 +486,12 @@ namespace JalriTor.Highlights
             // In composite mode the camera's target is left untouched; it is pointed at the
             // program texture only for the manual Render call.
             if (useCompositeCameraOutput)
+            {
+                return;
+            }
+
+            // A shared source texture bound directly is never made the camera's target.
+            if (ReferenceEquals(programRenderTexture, externalSharedRenderTexture))
             {
                 return;
             }

@@ -160,6 +160,7 @@ namespace JalriTor.Highlights.Remote
 
                 _pendingHighlights.RemoveAll(h =>
                     h != null &&
+                    draftsToSend.Exists(d => ReferenceEquals(d, h)) &&
                     !string.IsNullOrWhiteSpace(h.highlightId) &&
                     acceptedIds.Contains(h.highlightId));
             }

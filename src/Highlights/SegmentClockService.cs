@@ -83,10 +83,11 @@ namespace JalriTor.Highlights
                 existing.Add(System.IO.Path.GetFullPath(info.filePath));
             }
 
-            // Segments are timed by discovery instead of file timestamps: each newly
-            // found file is indexed as ending now and spanning one segment length.
+            // Segments are timed by discovery instead of file timestamps: the newest
+            // found file is indexed as ending now and each spans one segment length.
             double effectiveEnd = GetNow();
 
+            List<string> newFiles = new List<string>();
             foreach (string file in files)
             {
                 string fullPath = System.IO.Path.GetFullPath(file);
@@ -95,19 +96,27 @@ namespace JalriTor.Highlights
                     continue;
                 }
 
-                // Every file found in the same scan gets the same window; three new files at now =
-                // 100 with 2 s segments all become 98 -> 100.
-                double effectiveStart = effectiveEnd - _segmentSeconds;
+                newFiles.Add(fullPath);
+            }
+
+            for (int i = 0; i < newFiles.Count; i++)
+            {
+                string fullPath = newFiles[i];
+
+                // Files found in the same scan are laid back to back, oldest first; three new files
+                // at now = 100 with 2 s segments become 94 -> 96, 96 -> 98 and 98 -> 100.
+                double segmentEnd = effectiveEnd - (newFiles.Count - 1 - i) * (double)_segmentSeconds;
+                double effectiveStart = segmentEnd - _segmentSeconds;
 
                 _segmentIndex.AddSegment(new SegmentInfo
                 {
                     filePath = fullPath,
                     startTime = effectiveStart,
-                    endTime = effectiveEnd,
+                    endTime = segmentEnd,
                     duration = _segmentSeconds
                 });
 
-                Debug.Log($"[Highlights] Indexed segment by discovery time: {fullPath} [{effectiveStart:F3} -> {effectiveEnd:F3}]");
+                Debug.Log($"[Highlights] Indexed segment by discovery time: {fullPath} [{effectiveStart:F3} -> {segmentEnd:F3}]");
             }
         }
 

@@ -59,17 +59,17 @@ namespace JalriTor.Tests.Highlights
             Seg(5);
             clock.Tick(now);
             clock.Start();
-            Seg(0); Seg(1);
+            Seg(0); string kept = Seg(1);
             clock.Tick(now);
-            string late = Seg(2), gone = Seg(3);
+            Seg(2); string gone = Seg(3);
             clock.Tick(now = 101);
             File.Delete(gone);
             clock.Tick(now = 102);
             string after = string.Join(" ", index.Segments.Select(s => $"{Path.GetFileName(s.filePath)}:{s.startTime}-{s.endTime}"));
 
-            Assert.Equal("seg_000000.ts:98-100 seg_000001.ts:98-100 seg_000002.ts:99-101", after);
-            clock.Tick(now = 130.5);
-            Assert.Equal(new[] { late, late }, Directory.GetFiles(dir).Concat(index.Segments.Select(s => s.filePath)));
+            Assert.Equal("seg_000000.ts:96-98 seg_000002.ts:97-99 seg_000001.ts:98-100", after);
+            clock.Tick(now = 129.5);
+            Assert.Equal(new[] { kept, kept }, Directory.GetFiles(dir).Concat(index.Segments.Select(s => s.filePath)));
         }
     
         private (FfmpegHighlightAssembler, HighlightJob, string work) Assembler(string ffmpeg)

@@ -347,7 +347,11 @@ namespace JalriTor.Highlights
             // The group is cached through the ref field, so it is looked up or added only once per
             // prefab.
             if (canvasGroup == null)
-                canvasGroup = target.GetComponent<CanvasGroup>() ?? target.AddComponent<CanvasGroup>();
+            {
+                canvasGroup = target.GetComponent<CanvasGroup>();
+                if (canvasGroup == null)
+                    canvasGroup = target.AddComponent<CanvasGroup>();
+            }
 
             canvasGroup.alpha = visible ? 1f : 0f;
             canvasGroup.interactable = visible;
@@ -587,10 +591,12 @@ namespace JalriTor.Highlights
             var video = document.getElementById('highlightVideo');
             if (!video) return;
 
+            var keepMuted = " + (shouldMute ? "true" : "false") + @";
+
             function kickPlay() {
                 try {
-                    video.muted = " + (shouldMute ? "true" : "false") + @";
-                    video.volume = " + (shouldMute ? "0" : "1") + @";
+                    video.muted = keepMuted;
+                    video.volume = keepMuted ? 0 : 1;
                     video.play().catch(function() {});
                 } catch (e) {}
             }
@@ -603,6 +609,7 @@ namespace JalriTor.Highlights
 
             if (" + (shouldMute && enableAudioAfterStart ? "true" : "false") + @") {
                 setTimeout(function() {
+                    keepMuted = false;
                     try {
                         video.muted = false;
                         video.volume = 1;

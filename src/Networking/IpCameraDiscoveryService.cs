@@ -253,7 +253,9 @@ namespace JalriTor.Networking
 
             var builder = new UriBuilder(string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase) ? Uri.UriSchemeHttps : Uri.UriSchemeHttp, host);
             builder.Path = "/onvif/device_service";
-            if (!uri.IsDefaultPort && uri.Port > 0)
+            bool isHttpScheme = string.Equals(uri.Scheme, Uri.UriSchemeHttp, StringComparison.OrdinalIgnoreCase) ||
+                                string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase);
+            if (isHttpScheme && !uri.IsDefaultPort && uri.Port > 0)
             {
                 builder.Port = uri.Port;
             }
@@ -425,6 +427,11 @@ namespace JalriTor.Networking
                             {
                                 await ProbeRtspEndpointAsync(host, port, results, syncRoot, ct);
                             }
+                            catch (Exception) when (!ct.IsCancellationRequested)
+                            {
+                                // A host that drops the connection is skipped; only cancellation
+                                // ends the sweep.
+                            }
                             finally
                             {
                                 gate.Release();
@@ -433,8 +440,8 @@ namespace JalriTor.Networking
                     }
                 }
 
-                // Any probe that throws makes this await throw, and DiscoverAsync then updates
-                // neither the cache nor its result.
+                // A probe cancelled through the token makes this await throw, and DiscoverAsync
+                // then updates neither the cache nor its result.
                 await Task.WhenAll(tasks);
             }
         }

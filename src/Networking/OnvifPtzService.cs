@@ -76,7 +76,7 @@ namespace JalriTor.Networking
                             ProfileToken = profileToken.Trim(),
                         };
                     }
-                    catch (OperationCanceledException)
+                    catch (OperationCanceledException) when (ct.IsCancellationRequested)
                     {
                         // Cancellation must escape the loop; the bare catch below would otherwise
                         // swallow it and keep probing.

@@ -79,7 +79,7 @@ namespace JalriTor.UI.Broadcast
             // Prefer exact "Start..." method with one string param
             foreach (var mname in StartMethodNames)
             {
-                MethodInfo mi = t.GetMethod(mname, BindingFlags.Public | BindingFlags.Instance);
+                MethodInfo mi = t.GetMethod(mname, BindingFlags.Public | BindingFlags.Instance, null, new[] { typeof(string) }, null);
                 if (mi == null) continue;
 
                 ParameterInfo[] ps = mi.GetParameters();
@@ -108,7 +108,7 @@ namespace JalriTor.UI.Broadcast
             // Then try start method without args if present
             foreach (var mname in StartMethodNames)
             {
-                MethodInfo mi = t.GetMethod(mname, BindingFlags.Public | BindingFlags.Instance);
+                MethodInfo mi = t.GetMethod(mname, BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null);
                 if (mi == null) continue;
 
                 ParameterInfo[] ps = mi.GetParameters();
@@ -140,7 +140,7 @@ namespace JalriTor.UI.Broadcast
 
             foreach (var mname in StopMethodNames)
             {
-                MethodInfo mi = t.GetMethod(mname, BindingFlags.Public | BindingFlags.Instance);
+                MethodInfo mi = t.GetMethod(mname, BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null);
                 if (mi == null) continue;
 
                 try

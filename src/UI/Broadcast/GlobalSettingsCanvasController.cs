@@ -460,7 +460,7 @@ namespace JalriTor.UI.Broadcast
         public void CloseOnly()
         {
             SetStatus("Global settings closed.");
-            CloseInternal(invokeClosed: false);
+            CloseInternal(invokeClosed: true);
         }
 
         /// <summary>
@@ -1536,6 +1536,7 @@ namespace JalriTor.UI.Broadcast
                 source3NameInput.text = data.sources[2].displayName ?? "Source 3";
             }
 
+            _forceCameraSelectionFromConfig = true;
             EnsureCameraSourceDropdowns();
             RefreshCameraSourceDropdowns();
         }

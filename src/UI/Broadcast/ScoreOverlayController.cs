@@ -279,10 +279,10 @@ namespace JalriTor.UI.Broadcast
             SafeSet(view.bowlerFiguresText,
                 $"{bowlerLine.Item3}-{bowlerLine.Item4}   {bowlerLine.Item1}.{bowlerLine.Item2}");
             // Photo lookup uses the roster Name when a team exists, falling back to the display
-            // label. Only the striker's photo is fetched, not the top-row batter's.
+            // label. The batter photo is the top-row batter's, matching the name beside it.
             UpdateProfileImages(
                 battingTeam?.Name ?? battingName,
-                strikerName,
+                topBatterName,
                 bowlingTeam?.Name ?? bowlingName,
                 bowlerName);
 
@@ -917,11 +917,11 @@ namespace JalriTor.UI.Broadcast
                 if (d == null) continue;
                 if (d.StrikerId != batterId) continue;
 
-                // Batter runs count only runs off the bat. Balls faced exclude wides and no-balls,
-                // which fail IsLegalDelivery.
+                // Batter runs count only runs off the bat. Balls faced exclude wides but include
+                // no-balls, although both fail IsLegalDelivery.
                 runs += Mathf.Max(0, d.RunsOffBat);
 
-                if (d.IsLegalDelivery)
+                if (d.IsLegalDelivery || d.ExtrasType == ExtrasType.NoBall)
                 {
                     balls++;
                 }
@@ -947,6 +947,10 @@ namespace JalriTor.UI.Broadcast
                 if (d.BowlerId != bowlerId) continue;
 
                 runs += d.TotalRunsThisBall;
+                if (d.ExtrasType == ExtrasType.Byes || d.ExtrasType == ExtrasType.LegByes || d.ExtrasType == ExtrasType.Penalty)
+                {
+                    runs -= Mathf.Max(0, d.ExtrasRuns);
+                }
 
                 if (d.IsLegalDelivery)
                 {
@@ -954,7 +958,7 @@ namespace JalriTor.UI.Broadcast
                 }
 
                 // Run outs and retired hurt are not credited to the bowler. Runs conceded use
-                // TotalRunsThisBall, so byes and leg byes count against the bowler here too.
+                // TotalRunsThisBall, less any byes, leg byes and penalty runs, which are not charged to the bowler.
                 if (d.IsWicket && d.WicketType != WicketType.RunOut && d.WicketType != WicketType.RetiredHurt)
                 {
                     wickets++;

@@ -191,9 +191,9 @@ namespace JalriTor.UI.Broadcast
                 // no-ball penalties count toward the team total and extras but not toward the
                 // batter's score.
                 runs += Mathf.Max(0, delivery.RunsOffBat);
-                // Only legal deliveries count as balls faced. A wide or no-ball faced by the
-                // striker does not add to the ball count.
-                if (delivery.IsLegalDelivery)
+                // Legal deliveries and no-balls count as balls faced. A wide faced by the striker
+                // does not add to the ball count.
+                if (delivery.IsLegalDelivery || delivery.ExtrasType == ExtrasType.NoBall)
                 {
                     balls++;
                 }
@@ -219,9 +219,13 @@ namespace JalriTor.UI.Broadcast
                     continue;
                 }
 
-                // The bowler's runs are the full runs of each ball, byes and leg byes included, so
-                // this figure can be higher than runs off the bat plus wides and no-balls.
+                // The bowler's runs are the full runs of each ball, byes, leg byes and penalty runs
+                // excluded, so this figure is runs off the bat plus wides and no-balls.
                 runs += delivery.TotalRunsThisBall;
+                if (delivery.ExtrasType == ExtrasType.Byes || delivery.ExtrasType == ExtrasType.LegByes || delivery.ExtrasType == ExtrasType.Penalty)
+                {
+                    runs -= Mathf.Max(0, delivery.ExtrasRuns);
+                }
                 if (delivery.IsLegalDelivery)
                 {
                     balls++;

@@ -312,6 +312,7 @@ namespace JalriTor.UI.ClubTeam
         private bool _isPickingRosterPlayerImage;
         private bool _isRestoringPlayerImageDraft;
         private bool _isPullingRemote;
+        private readonly HashSet<string> _unfetchedRemoteClubIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private PlayerImageBrowseDraft _playerImageBrowseDraft;
         private RosterPlayerRowUI _pendingRosterImageRow;
         private string _preferredClubSelectionId = string.Empty;
@@ -375,6 +376,9 @@ namespace JalriTor.UI.ClubTeam
         private void OnDisable()
         {
             ClubTeamRepository.DatabaseChanged -= HandleDatabaseChanged;
+            _isPullingRemote = false;
+            _isSyncing = false;
+            _isClaimingOwnership = false;
         }
 
         #endregion Lifecycle
@@ -1427,6 +1431,7 @@ namespace JalriTor.UI.ClubTeam
                 request.SetRequestHeader("Content-Type", "application/json");
                 request.SetRequestHeader("x-client-id", GetOrCreateLocalClientId());
                 request.SetRequestHeader("x-club-ownership-key", ownershipKey ?? string.Empty);
+                ApplyApiKeyHeader(request);
 
                 yield return request.SendWebRequest();
 
@@ -1461,7 +1466,8 @@ namespace JalriTor.UI.ClubTeam
         /// </summary>
         private ClubSyncPayload BuildSyncPayload(string clubId)
         {
-            var club = _clubs.FirstOrDefault(c => string.Equals(c.id, clubId, StringComparison.OrdinalIgnoreCase));
+            var club = _clubs.FirstOrDefault(c => string.Equals(c.id, clubId, StringComparison.OrdinalIgnoreCase))
+                ?? ClubTeamRepository.GetActiveClubs().FirstOrDefault(c => c != null && string.Equals(c.id, clubId, StringComparison.OrdinalIgnoreCase));
             var teams = ClubTeamRepository.GetTeamsForClub(clubId, string.Empty);
             var players = new List<PlayerRecord>();
 
@@ -1961,6 +1967,7 @@ namespace JalriTor.UI.ClubTeam
             }
 
             _isPullingRemote = true;
+            _unfetchedRemoteClubIds.Clear();
 
             if (showStatus)
             {
@@ -2126,6 +2133,7 @@ namespace JalriTor.UI.ClubTeam
                     if (request.result == UnityWebRequest.Result.ConnectionError ||
                         request.result == UnityWebRequest.Result.ProtocolError)
                     {
+                        _unfetchedRemoteClubIds.Add(summary.id);
                         Debug.LogWarning($"ClubTeamManager: failed to fetch remote club '{summary.id}' from '{normalizedBaseUrl}'. {request.error}");
                         continue;
                     }
@@ -2141,9 +2149,14 @@ namespace JalriTor.UI.ClubTeam
                         {
                             records.Add(details);
                         }
+                        else
+                        {
+                            _unfetchedRemoteClubIds.Add(summary.id);
+                        }
                     }
                     catch (Exception ex)
                     {
+                        _unfetchedRemoteClubIds.Add(summary.id);
                         Debug.LogWarning($"ClubTeamManager: failed to parse remote club '{summary.id}' from '{normalizedBaseUrl}'. {ex.Message}");
                     }
                 }
@@ -2153,7 +2166,8 @@ namespace JalriTor.UI.ClubTeam
         }
 
         /// <summary>
-        /// Replaces the local copy of every club the server returned, drops non-owned clubs the
+        /// Replaces the local copy of every club the server returned, except owned clubs with
+        /// unsynced changes, drops non-owned clubs the
         /// server no longer lists, and keeps locally owned clubs that are missing from the
         /// response. The database is saved without raising DatabaseChanged, so the caller must
         /// refresh the view itself.
@@ -2192,7 +2206,8 @@ namespace JalriTor.UI.ClubTeam
             // been pushed yet is absent from the server list, and removing it here would lose
             // local work.
             var removableRemoteClubIds = db.clubs
-                .Where(c => c != null && !IsOwnedByLocalClient(c) && !incomingIds.Contains(c.id ?? string.Empty))
+                .Where(c => c != null && !IsOwnedByLocalClient(c) && !incomingIds.Contains(c.id ?? string.Empty) &&
+                    !_unfetchedRemoteClubIds.Contains(c.id ?? string.Empty))
                 .Select(c => c.id)
                 .Where(id => !string.IsNullOrWhiteSpace(id))
                 .ToList();
@@ -2219,6 +2234,10 @@ namespace JalriTor.UI.ClubTeam
                 // therefore turns read-only here.
                 var incomingIsOwned = string.Equals(incoming.club.ownerClientId ?? string.Empty, localClientId, StringComparison.OrdinalIgnoreCase);
                 var existingClub = db.clubs.FirstOrDefault(c => c != null && string.Equals(c.id, clubId, StringComparison.OrdinalIgnoreCase));
+                if (existingClub != null && incomingIsOwned && IsOwnedByLocalClient(existingClub) && GetBoolField(existingClub, "isDirty", "IsDirty"))
+                {
+                    continue;
+                }
 
                 // Every row for this club is removed before the incoming rows are added, so a team
                 // or player deleted on the server does not survive locally. Ids are matched
@@ -2846,10 +2865,10 @@ namespace JalriTor.UI.ClubTeam
             SetInteractable(addRosterPlayerButton, hasTeam && isOwned);
             SetInteractable(saveRosterButton, hasTeam && isOwned && !_isPickingRosterPlayerImage);
 
-            // Roster workflow uses row-level actions (+ / delete), so keep legacy single-player action buttons disabled.
-            SetInteractable(newPlayerButton, false);
+            // Roster workflow uses row-level actions (+ / delete), so keep legacy single-player action buttons disabled unless they stand in for the roster buttons.
+            SetInteractable(newPlayerButton, newPlayerButton == addRosterPlayerButton && hasTeam && isOwned);
             SetInteractable(editPlayerButton, false);
-            SetInteractable(savePlayerButton, false);
+            SetInteractable(savePlayerButton, savePlayerButton == saveRosterButton && hasTeam && isOwned && !_isPickingRosterPlayerImage);
             SetInteractable(deletePlayerButton, false);
 
             SetInteractable(bulkRosterInput, hasClub && isOwned);

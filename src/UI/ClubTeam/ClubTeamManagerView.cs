@@ -18,6 +18,8 @@ namespace JalriTor.UI.ClubTeam {
 
         private JalriTor.Core.ClubTeam.PlayerRecord _player;
         private System.Action<JalriTor.Core.ClubTeam.PlayerRecord> _onClicked;
+        private Texture2D _loadedTexture;
+        private Sprite _loadedSprite;
 
         private void Awake() {
             if (button == null) {
@@ -83,6 +85,7 @@ namespace JalriTor.UI.ClubTeam {
             // The fallback is set before any early return. A missing, empty or unreadable file
             // therefore never leaves the sprite from a previously bound player on a reused card.
             profileImage.sprite = fallbackSprite;
+            ReleaseLoadedImage();
 
             if (string.IsNullOrWhiteSpace(imagePath)) return;
 
@@ -95,9 +98,14 @@ namespace JalriTor.UI.ClubTeam {
                 // The 2x2 size is only a starting size. LoadImage resizes the texture to the
                 // decoded image, and the rect below reads width and height after that.
                 Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                if (!texture.LoadImage(bytes)) return;
+                _loadedTexture = texture;
+                if (!texture.LoadImage(bytes)) {
+                    ReleaseLoadedImage();
+                    return;
+                }
 
                 Sprite sprite = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(0.5f, 0.5f));
+                _loadedSprite = sprite;
                 profileImage.sprite = sprite;
             }
             catch {
@@ -110,6 +118,18 @@ namespace JalriTor.UI.ClubTeam {
         /// </summary>
         private void HandleClicked() {
             _onClicked?.Invoke(_player);
+        }
+
+        private void ReleaseLoadedImage() {
+            if (_loadedSprite != null) {
+                UnityEngine.Object.Destroy(_loadedSprite);
+                _loadedSprite = null;
+            }
+
+            if (_loadedTexture != null) {
+                UnityEngine.Object.Destroy(_loadedTexture);
+                _loadedTexture = null;
+            }
         }
 
         private static string Safe(string value) {
@@ -136,14 +156,21 @@ namespace JalriTor.UI.ClubTeam {
         [UnityEngine.SerializeField] private UnityEngine.Sprite fallbackSprite;
         [UnityEngine.SerializeField] private UnityEngine.UI.Button closeButton;
 
+        private Texture2D _loadedTexture;
+        private Sprite _loadedSprite;
+        private bool _showRequested;
+
         private void Awake() {
             if (closeButton != null) {
                 closeButton.onClick.RemoveListener(Hide);
                 closeButton.onClick.AddListener(Hide);
             }
 
-            // Hiding in Awake makes the panel start closed no matter how the scene saved it.
-            Hide();
+            // Hiding in Awake makes the panel start closed no matter how the scene saved it,
+            // unless a Show activated it and so ran this Awake.
+            if (!_showRequested) {
+                Hide();
+            }
         }
 
         public void Show(JalriTor.Core.ClubTeam.PlayerRecord player, string clubName, string teamName) {
@@ -164,11 +191,24 @@ namespace JalriTor.UI.ClubTeam {
             SetText(dobText, Safe(player.dateOfBirth));
             ApplyImage(Safe(player.profileImageUrl));
 
+            _showRequested = true;
             SetVisible(true);
         }
 
         public void Hide() {
             SetVisible(false);
+        }
+
+        private void ReleaseLoadedImage() {
+            if (_loadedSprite != null) {
+                UnityEngine.Object.Destroy(_loadedSprite);
+                _loadedSprite = null;
+            }
+
+            if (_loadedTexture != null) {
+                UnityEngine.Object.Destroy(_loadedTexture);
+                _loadedTexture = null;
+            }
         }
 
         /// <summary>
@@ -194,6 +234,7 @@ namespace JalriTor.UI.ClubTeam {
             if (profileImage == null) return;
 
             profileImage.sprite = fallbackSprite;
+            ReleaseLoadedImage();
 
             if (string.IsNullOrWhiteSpace(imagePath)) return;
 
@@ -204,9 +245,14 @@ namespace JalriTor.UI.ClubTeam {
                 if (bytes == null || bytes.Length == 0) return;
 
                 Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                if (!texture.LoadImage(bytes)) return;
+                _loadedTexture = texture;
+                if (!texture.LoadImage(bytes)) {
+                    ReleaseLoadedImage();
+                    return;
+                }
 
-                profileImage.sprite = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(0.5f, 0.5f));
+                _loadedSprite = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(0.5f, 0.5f));
+                profileImage.sprite = _loadedSprite;
             }
             catch {
                 profileImage.sprite = fallbackSprite;
@@ -246,6 +292,12 @@ namespace JalriTor.UI.ClubTeam {
         private Action<RosterPlayerRowUI> _onChanged;
         private Action<RosterPlayerRowUI> _onBrowsePhoto;
         private Action<RosterPlayerRowUI> _onDelete;
+        private Texture2D _previewTexture;
+        private Sprite _previewSprite;
+
+        private void OnDestroy() {
+            ReleasePreviewImage();
+        }
 
         public void Bind(string rowKey, string existingPlayerId, string firstName, string lastName, string imagePath, bool interactable,
             Action<RosterPlayerRowUI> onChanged, Action<RosterPlayerRowUI> onBrowsePhoto, Action<RosterPlayerRowUI> onDelete) {
@@ -359,6 +411,18 @@ namespace JalriTor.UI.ClubTeam {
             _onChanged?.Invoke(this);
         }
 
+        private void ReleasePreviewImage() {
+            if (_previewSprite != null) {
+                UnityEngine.Object.Destroy(_previewSprite);
+                _previewSprite = null;
+            }
+
+            if (_previewTexture != null) {
+                UnityEngine.Object.Destroy(_previewTexture);
+                _previewTexture = null;
+            }
+        }
+
         /// <summary>
         /// The preview updates even when no label is assigned, so the label and the preview stay
         /// independent.
@@ -383,6 +447,7 @@ namespace JalriTor.UI.ClubTeam {
             }
 
             profilePhotoPreview.sprite = fallbackProfilePhotoSprite;
+            ReleasePreviewImage();
 
             if (string.IsNullOrWhiteSpace(_imagePath) || !File.Exists(_imagePath)) {
                 return;
@@ -409,6 +474,8 @@ namespace JalriTor.UI.ClubTeam {
                     new Vector2(0.5f, 0.5f)
                 );
 
+                _previewTexture = texture;
+                _previewSprite = sprite;
                 profilePhotoPreview.sprite = sprite;
             }
             catch {

@@ -1077,8 +1077,13 @@ namespace JalriTor.UI.Common
                         }
 
                         // These checks run in order. "LIVE ON YOUTUBE" is tested before the looser
-                        // substrings, and "CONNECT" also matches "CONNECTING" and "DISCONNECTED",
-                        // so a disconnected status reads as connecting.
+                        // substrings, and "DISCONNECT" is tested before "CONNECT", which would
+                        // otherwise also match "DISCONNECTED".
+                        if (raw.Contains("DISCONNECT"))
+                        {
+                            return offlineText;
+                        }
+
                         if (raw.Contains("STREAMING") || raw.Contains("CONNECTED"))
                         {
                             return connectingText;
@@ -1322,17 +1327,21 @@ namespace JalriTor.UI.Common
                     continue;
                 }
 
-                total += GetIntMember(d, "TotalRunsThisBall");
+                int ballRuns = GetIntMember(d, "TotalRunsThisBall");
 
-                // Once any earlier delivery has added runs, total is no longer zero and these
-                // fallback members are skipped for every later delivery. The fallback applies only
-                // while the running total is still zero.
-                if (total == 0)
+                // The fallback members are read per delivery, only when TotalRunsThisBall yields
+                // nothing. TotalRuns is preferred over the sum of RunsOffBat and Extras.
+                if (ballRuns == 0)
                 {
-                    total += GetIntMember(d, "TotalRuns");
-                    total += GetIntMember(d, "RunsOffBat");
-                    total += GetIntMember(d, "Extras");
+                    ballRuns = GetIntMember(d, "TotalRuns");
                 }
+
+                if (ballRuns == 0)
+                {
+                    ballRuns = GetIntMember(d, "RunsOffBat") + GetIntMember(d, "Extras");
+                }
+
+                total += ballRuns;
             }
 
             return total;

@@ -36,6 +36,8 @@ namespace JalriTor.UI.Common
         private string _dateOfBirth = string.Empty;
 
         private UnityAction<ManagedPlayerCardUI> _clickHandler;
+        private Texture2D _loadedTexture;
+        private Sprite _loadedSprite;
 
         public string PlayerId => _playerId;
         public string TeamId => _teamId;
@@ -148,6 +150,19 @@ namespace JalriTor.UI.Common
             _clickHandler?.Invoke(this);
         }
 
+        private void ReleaseLoadedSprite()
+        {
+            if (_loadedSprite != null) Destroy(_loadedSprite);
+            if (_loadedTexture != null) Destroy(_loadedTexture);
+            _loadedSprite = null;
+            _loadedTexture = null;
+        }
+
+        private void OnDestroy()
+        {
+            ReleaseLoadedSprite();
+        }
+
         private void ApplyProfileSprite(string imagePath)
         {
             if (profileImage == null)
@@ -158,6 +173,7 @@ namespace JalriTor.UI.Common
             // The fallback is set first, so a missing, empty, undecodable or unreadable file
             // leaves the fallback showing and not the previous player's picture.
             profileImage.sprite = fallbackSprite;
+            ReleaseLoadedSprite();
 
             if (string.IsNullOrWhiteSpace(imagePath) || !File.Exists(imagePath))
             {
@@ -189,6 +205,8 @@ namespace JalriTor.UI.Common
                     new Rect(0f, 0f, tex.width, tex.height),
                     new Vector2(0.5f, 0.5f));
                 profileImage.sprite = sprite;
+                _loadedTexture = tex;
+                _loadedSprite = sprite;
             }
             catch (Exception ex)
             {

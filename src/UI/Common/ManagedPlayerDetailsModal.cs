@@ -18,6 +18,8 @@ namespace JalriTor.UI.Common
         [SerializeField] private Sprite fallbackSprite;
         [SerializeField] private Button closeButton;
 
+        private bool _showRequested;
+
         private void Awake()
         {
             if (closeButton != null)
@@ -28,8 +30,12 @@ namespace JalriTor.UI.Common
                 closeButton.onClick.AddListener(Hide);
             }
 
-            // The modal starts hidden until ShowFromCard is called.
-            Hide();
+            // The modal starts hidden until ShowFromCard is called, unless ShowFromCard activated
+            // it and so ran this Awake.
+            if (!_showRequested)
+            {
+                Hide();
+            }
         }
 
         public void ShowFromCard(ManagedPlayerCardUI card)
@@ -76,6 +82,7 @@ namespace JalriTor.UI.Common
                 profileImage.sprite = fallbackSprite;
             }
 
+            _showRequested = true;
             if (root != null)
             {
                 // When no root is assigned, the whole component object is shown and hidden

@@ -21,6 +21,8 @@ namespace JalriTor.UI.Common.PlayerCards
         [SerializeField] private TMP_Text dobText;
         [SerializeField] private Button closeButton;
 
+        private bool showRequested;
+
         private void Awake()
         {
             if (closeButton != null)
@@ -29,7 +31,10 @@ namespace JalriTor.UI.Common.PlayerCards
                 closeButton.onClick.AddListener(Hide);
             }
 
-            Hide();
+            if (!showRequested)
+            {
+                Hide();
+            }
         }
 
         public void Show(PlayerCardContext context)
@@ -43,6 +48,7 @@ namespace JalriTor.UI.Common.PlayerCards
 
             // The pop-up is shown before its texts are filled in, and all of this happens in the
             // same call.
+            showRequested = true;
             if (root != null)
             {
                 root.SetActive(true);

@@ -81,6 +81,7 @@ namespace JalriTor.UI.Scoring
         {
             UnsubscribeFromProvider();
             CancelAvailabilityRefresh();
+            StopActiveMove();
             CancelMove();
         }
 
@@ -88,6 +89,7 @@ namespace JalriTor.UI.Scoring
         {
             UnsubscribeFromProvider();
             CancelAvailabilityRefresh();
+            StopActiveMove();
             CancelMove();
         }
 
@@ -171,6 +173,7 @@ namespace JalriTor.UI.Scoring
         private void HandleSourceError(string _)
         {
             // A stream error stops any move in progress before the source is checked again.
+            StopActiveMove();
             CancelMove();
             RequestAvailabilityRefresh();
         }
@@ -360,9 +363,23 @@ namespace JalriTor.UI.Scoring
 
         private void EndMove()
         {
-            // Nothing to stop when no move was accepted or the session was dropped.
-            if (!_isMoving || _session == null)
+            // Nothing to stop when no move was requested or the session was dropped.
+            if (_session == null)
             {
+                return;
+            }
+
+            if (!_isMoving)
+            {
+                if (_moveCts == null)
+                {
+                    return;
+                }
+
+                // A move still in flight is cancelled and followed by a stop in case the camera
+                // already began it.
+                CancelMove();
+                _ = EndMoveAsync(CancellationToken.None);
                 return;
             }
 
@@ -389,6 +406,14 @@ namespace JalriTor.UI.Scoring
             {
                 // Cleared even when the stop fails, so a later press is not blocked.
                 _isMoving = false;
+            }
+        }
+
+        private void StopActiveMove()
+        {
+            if (_session != null && (_isMoving || _moveCts != null))
+            {
+                _ = EndMoveAsync(CancellationToken.None);
             }
         }
 

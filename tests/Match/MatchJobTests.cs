@@ -108,6 +108,9 @@ namespace JalriTor.Tests.Scoring
             OnField(0, 1, 0);
             Balls("400000");
             Assert.Equal("Innings complete.\\nTarget for chase: 5\\nStart next innings?", Text($"{S}/nextInningsPanel/nextInningsMessageText"));
+            // The start and the last ball are undone and the ball is scored again, so the chase starts afresh.
+            Run($"click {S}/nextInningsPanel/startNextInningsButton", $"click {S}/btnUndo", $"click {S}/btnUndo");
+            Balls("0");
             Run($"click {S}/nextInningsPanel/startNextInningsButton");
             OnField(0, 1, 0);
             Assert.Equal(("Kent CC -> Tigers 0/0", "Chase: 5 to win | Need 5 off 6 balls | CRR 0.00 | RRR 5.00"),

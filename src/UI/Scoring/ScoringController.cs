@@ -478,6 +478,11 @@ namespace JalriTor.UI.Scoring
                 return;
             }
 
+            // The history belongs to the match loaded before, so it is dropped even when this load fails.
+            _undoStack.Clear();
+            _redoStack.Clear();
+            RefreshHistoryButtons();
+
             // Scoring is a live-session entry point, so it must only accept unfinished matches.
             if (!JalriTor.Core.Services.MatchRepository.TryResumeMatch(id, out match) || match == null)
             {
@@ -1664,7 +1669,7 @@ namespace JalriTor.UI.Scoring
             OpenExtrasDialog(ExtrasType.NoBall);
 
             if (view.extrasDialog.includeExtrasToggle != null)
-                view.extrasDialog.includeExtrasToggle.SetIsOnWithoutNotify(_pendingNoBallExtrasRuns != 1);
+                view.extrasDialog.includeExtrasToggle.SetIsOnWithoutNotify(_pendingNoBallExtrasRuns != 1 || _pendingNoBallRunsOffBat);
 
             UpdateExtrasRunsSelectionState();
 
@@ -2339,17 +2344,27 @@ namespace JalriTor.UI.Scoring
             {
                 // Limited overs allow only two innings. The second innings reverses the first
                 // innings' teams, whichever innings is current.
-                if (match.Innings.Count >= 2)
+                if (match.Innings.Count >= 2 && match.CurrentInningsIndex != 0)
                 {
                     view.SetStatus("Limited Overs MVP supports max 2 innings.");
                     if (view.nextInningsPanel) view.nextInningsPanel.SetActive(false);
                     return;
                 }
 
-                var first = match.Innings[0];
-                var second = new Innings(first.BowlingTeamId, first.BattingTeamId);
-                match.AddInnings(second);
-                match.SetCurrentInningsIndex(1);
+                if (match.Innings.Count >= 2)
+                {
+                    // A second innings kept in the match after an undo is reused for the chase.
+                    if (match.Innings[1].Deliveries is List<Delivery> staleDeliveries)
+                        staleDeliveries.Clear();
+                    match.SetCurrentInningsIndex(1);
+                }
+                else
+                {
+                    var first = match.Innings[0];
+                    var second = new Innings(first.BowlingTeamId, first.BattingTeamId);
+                    match.AddInnings(second);
+                    match.SetCurrentInningsIndex(1);
+                }
             }
             else
             {
@@ -2400,10 +2415,10 @@ namespace JalriTor.UI.Scoring
 
             bool canStart;
 
-            // In limited overs a next innings can only be started from the first innings while no
-            // second innings exists. Other formats always allow it.
+            // In limited overs a next innings can only be started from the first innings. Other
+            // formats always allow it.
             if (IsLimitedOversMatch)
-                canStart = (match.CurrentInningsIndex == 0 && match.Innings.Count == 1);
+                canStart = (match.CurrentInningsIndex == 0);
             else
                 canStart = true;
 
@@ -3019,8 +3034,8 @@ namespace JalriTor.UI.Scoring
                     if (d.RunsOffBat == 4) fours[d.StrikerId]++;
                     if (d.RunsOffBat == 6) sixes[d.StrikerId]++;
 
-                    // ball faced on legal deliveries
-                    if (d.IsLegalDelivery) ballsFaced[d.StrikerId]++;
+                    // ball faced on legal deliveries and no-balls
+                    if (d.IsLegalDelivery || d.ExtrasType == ExtrasType.NoBall) ballsFaced[d.StrikerId]++;
                 }
 
                 // bowling credit: runs + legal balls to bowler
@@ -3042,6 +3057,8 @@ namespace JalriTor.UI.Scoring
                         bowlNb[d.BowlerId] += d.ExtrasRuns;
                     
                     bowlRuns[d.BowlerId] += d.TotalRunsThisBall;
+                    if (d.ExtrasType == ExtrasType.Byes || d.ExtrasType == ExtrasType.LegByes || d.ExtrasType == ExtrasType.Penalty)
+                        bowlRuns[d.BowlerId] -= Mathf.Max(0, d.ExtrasRuns);
 
                     if (d.IsLegalDelivery) bowlBalls[d.BowlerId]++;
 

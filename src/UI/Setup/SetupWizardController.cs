@@ -70,6 +70,7 @@ namespace JalriTor.UI.Setup
         private readonly List<EligibleManagedTeam> eligibleManagedTeams = new();
         private bool usingManagedTeams;
         private bool isRefreshingManagedTeamsFromRemote;
+        private readonly HashSet<string> remoteListedClubIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private string pendingManagedStatusMessage = string.Empty;
 
         [Serializable]
@@ -133,6 +134,8 @@ namespace JalriTor.UI.Setup
         private void OnDisable()
         {
             ClubTeamRepository.DatabaseChanged -= HandleClubTeamDatabaseChanged;
+            StopAllCoroutines();
+            isRefreshingManagedTeamsFromRemote = false;
         }
 
         /// <summary>
@@ -905,8 +908,8 @@ namespace JalriTor.UI.Setup
                 SetManagedTeamsStatus(pendingManagedStatusMessage);
             }
 
-            // The flag is cleared only when the routine runs to its end; if the object is disabled
-            // mid-fetch the coroutine stops and later refreshes stay blocked.
+            // The flag is cleared when the routine runs to its end; if the object is disabled
+            // mid-fetch, OnDisable stops the coroutine and clears it instead.
             isRefreshingManagedTeamsFromRemote = false;
         }
 
@@ -961,6 +964,9 @@ namespace JalriTor.UI.Setup
             List<RemoteClubSummary> summaries = summaryResponse?.clubs != null
                 ? summaryResponse.clubs.Where(c => c != null && !string.IsNullOrWhiteSpace(c.id)).ToList()
                 : new List<RemoteClubSummary>();
+
+            remoteListedClubIds.Clear();
+            remoteListedClubIds.UnionWith(summaries.Select(s => s.id.Trim()));
 
             List<RemoteClubDetailsResponse> detailsList = new List<RemoteClubDetailsResponse>();
 
@@ -1018,7 +1024,8 @@ namespace JalriTor.UI.Setup
             HashSet<string> incomingIds = new HashSet<string>(
                 (remoteRecords ?? new List<RemoteClubDetailsResponse>())
                     .Where(r => r != null && r.club != null && !string.IsNullOrWhiteSpace(r.club.id))
-                    .Select(r => r.club.id),
+                    .Select(r => r.club.id)
+                    .Concat(remoteListedClubIds),
                 StringComparer.OrdinalIgnoreCase);
 
             // Only clubs the server no longer lists and that are not owned by this client are
@@ -1055,6 +1062,11 @@ namespace JalriTor.UI.Setup
                 // carried over when the server response omits one.
                 ClubRecord existingClub = database.clubs.FirstOrDefault(c =>
                     c != null && string.Equals(c.id, clubId, StringComparison.OrdinalIgnoreCase));
+                // An owned club with unsynced local changes keeps them.
+                if (existingClub != null && isOwnedByLocalClient && existingClub.isOwnedByLocalClient && existingClub.isDirty)
+                {
+                    continue;
+                }
 
                 // Each incoming club replaces its local copy wholesale: the old club, teams and
                 // players with this id are removed before the server's records are added, so no

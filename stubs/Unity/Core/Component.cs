@@ -115,6 +115,8 @@ namespace UnityEngine
 
         public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, routine);
 
+        public void StopAllCoroutines() => Coroutines.StopAll(this);
+
         public void Invoke(string methodName, float time) => Engine.ScheduleInvoke(this, methodName, time);
     }
 

@@ -182,6 +182,12 @@ namespace JalriTor.Video
 
         public void StopSource()
         {
+            if (_loadRoutine != null)
+            {
+                StopCoroutine(_loadRoutine);
+                _loadRoutine = null;
+            }
+
             _requestedStart = false;
             _isReady = false;
             _isSwitching = false;
@@ -196,6 +202,12 @@ namespace JalriTor.Video
 
         public void Clear()
         {
+            if (_loadRoutine != null)
+            {
+                StopCoroutine(_loadRoutine);
+                _loadRoutine = null;
+            }
+
             _requestedStart = false;
             _isReady = false;
             _isSwitching = false;
@@ -512,6 +524,11 @@ namespace JalriTor.Video
                 MarkReady();
             }
 
+            if (targetRawImage != null)
+            {
+                targetRawImage.texture = outputRenderTexture != null ? outputRenderTexture : texture;
+            }
+
             UpdatePreviewPresentation();
         }
 
@@ -754,9 +771,10 @@ namespace JalriTor.Video
                 return;
             }
 
-            if (_vlcPlayerMono != null)
+            if (!_usingAvPro && _vlcPlayerMono != null)
             {
                 StopBosqmodePlayback();
+                StopRtspAudioRelay();
                 UpdatePreviewPresentation();
                 Fail("RTSP source did not become ready in time.");
                 return;

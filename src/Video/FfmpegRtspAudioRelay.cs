@@ -319,7 +319,7 @@ namespace JalriTor.Video
                 while (_running && _process != null && !_process.HasExited)
                 {
                     int read = stream.Read(raw, rawUsed, raw.Length - rawUsed);
-                    if (read <= 0)
+                    if (read <= 0 || Thread.CurrentThread != _readerThread)
                     {
                         break;
                     }
@@ -372,8 +372,11 @@ namespace JalriTor.Video
             finally
             {
                 // Marks the relay as stopped however the loop ends, including when FFmpeg exits or
-                // the stream closes.
-                _running = false;
+                // the stream closes, unless a newer reader thread has replaced this one.
+                if (Thread.CurrentThread == _readerThread)
+                {
+                    _running = false;
+                }
             }
         }
 

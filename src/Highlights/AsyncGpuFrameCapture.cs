@@ -92,9 +92,12 @@ namespace JalriTor.Highlights
             if (captureTexture == null || !captureTexture.IsCreated())
                 return;
 
-            // Next capture is scheduled from now rather than from the previous deadline, so a late
-            // frame shifts the cadence instead of causing a burst of catch-up captures.
-            _nextCaptureTime = Time.unscaledTime + _captureInterval;
+            // Next capture is scheduled from the previous deadline, so frame jitter keeps the
+            // declared rate; once a deadline has passed it is scheduled from now, so a late frame
+            // shifts the cadence instead of causing a burst of catch-up captures.
+            _nextCaptureTime += _captureInterval;
+            if (_nextCaptureTime < Time.unscaledTime)
+                _nextCaptureTime = Time.unscaledTime + _captureInterval;
             _inflightRequests++;
             // Generation and texture are captured now so the callback can tell whether the capture
             // state changed meanwhile.

@@ -415,7 +415,12 @@ namespace JalriTor.Video
 
                 // The next capture time is only advanced when a readback is actually requested, so
                 // skipped frames retry on the next rendered frame.
-                _nextCaptureTime = Time.unscaledTime + _captureIntervalSeconds;
+                _nextCaptureTime += _captureIntervalSeconds;
+                if (_nextCaptureTime < Time.unscaledTime)
+                {
+                    _nextCaptureTime = Time.unscaledTime + _captureIntervalSeconds;
+                }
+
                 _inflightReadbacks++;
                 AsyncGPUReadback.Request(captureSource, 0, TextureFormat.RGBA32, OnReadbackComplete);
             }

@@ -150,9 +150,15 @@ namespace JalriTor.Navigation
             }
 
             string json = SectionSaveStore.LoadJson(SaveKey);
-            CricketSectionSaveData data = JsonUtility.FromJson<CricketSectionSaveData>(json);
-            // FromJson yields null or default fields for damaged text, and a record without an id
-            // cannot resume a match.
+            CricketSectionSaveData data = null;
+            try
+            {
+                data = JsonUtility.FromJson<CricketSectionSaveData>(json);
+            }
+            catch (ArgumentException)
+            {
+            }
+            // Damaged text leaves data null, and a record without an id cannot resume a match.
             if (data == null || string.IsNullOrWhiteSpace(data.matchId))
             {
                 Debug.LogWarning("[CricketSectionController] Saved cricket state is invalid.");
@@ -195,7 +201,14 @@ namespace JalriTor.Navigation
                 return "";
 
             string json = SectionSaveStore.LoadJson(SaveKey);
-            CricketSectionSaveData data = JsonUtility.FromJson<CricketSectionSaveData>(json);
+            CricketSectionSaveData data = null;
+            try
+            {
+                data = JsonUtility.FromJson<CricketSectionSaveData>(json);
+            }
+            catch (ArgumentException)
+            {
+            }
             if (data == null)
                 return "";
 

@@ -16,7 +16,14 @@ namespace JalriTor.Video
             string json = PlayerPrefs.GetString(PlayerPrefsKey, "");
             if (!string.IsNullOrWhiteSpace(json))
             {
-                var data = JsonUtility.FromJson<SourceConfigData>(json);
+                SourceConfigData data = null;
+                try
+                {
+                    data = JsonUtility.FromJson<SourceConfigData>(json);
+                }
+                catch (ArgumentException)
+                {
+                }
                 // Unparseable or list-less JSON falls through to the three empty default slots.
                 if (data != null && data.sources != null)
                 {

@@ -2149,9 +2149,16 @@ namespace JalriTor.UI.Broadcast
             var json = PlayerPrefs.GetString(BroadcastRecoveryPrefsKey, "");
             // An empty pref gives a fresh record with hadActiveStream false, so recovery is
             // skipped.
-            _recoveryState = !string.IsNullOrWhiteSpace(json)
-                ? JsonUtility.FromJson<BroadcastRecoveryState>(json)
-                : new BroadcastRecoveryState();
+            try
+            {
+                _recoveryState = !string.IsNullOrWhiteSpace(json)
+                    ? JsonUtility.FromJson<BroadcastRecoveryState>(json)
+                    : new BroadcastRecoveryState();
+            }
+            catch (ArgumentException)
+            {
+                _recoveryState = null;
+            }
 
             BroadcastStartUtc = _recoveryState != null && _recoveryState.startedUtcTicks > 0
                 ? new DateTime(_recoveryState.startedUtcTicks, DateTimeKind.Utc)
@@ -2881,7 +2888,13 @@ namespace JalriTor.UI.Broadcast
             var json = PlayerPrefs.GetString(BroadcastPrefsKey, "");
             if (!string.IsNullOrWhiteSpace(json))
             {
-                settings = JsonUtility.FromJson<BroadcastSettings>(json);
+                try
+                {
+                    settings = JsonUtility.FromJson<BroadcastSettings>(json);
+                }
+                catch (ArgumentException)
+                {
+                }
             }
 
             if (settings == null)

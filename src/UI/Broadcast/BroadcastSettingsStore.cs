@@ -14,7 +14,14 @@ namespace JalriTor.UI.Broadcast
             {
                 // Fields missing from older JSON keep their initializer defaults. Privacy and the
                 // mic list are repaired by Normalize.
-                var loaded = JsonUtility.FromJson<BroadcastSettings>(json);
+                BroadcastSettings loaded = null;
+                try
+                {
+                    loaded = JsonUtility.FromJson<BroadcastSettings>(json);
+                }
+                catch (System.ArgumentException)
+                {
+                }
                 if (loaded != null)
                     return Normalize(loaded);
             }

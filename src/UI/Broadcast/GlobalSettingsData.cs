@@ -52,7 +52,14 @@ namespace JalriTor.UI.Broadcast
             // A missing or blank entry falls back to defaults instead of being parsed.
             if (!string.IsNullOrWhiteSpace(json))
             {
-                var parsed = JsonUtility.FromJson<GlobalSettingsData>(json);
+                GlobalSettingsData parsed = null;
+                try
+                {
+                    parsed = JsonUtility.FromJson<GlobalSettingsData>(json);
+                }
+                catch (ArgumentException)
+                {
+                }
                 if (parsed != null)
                 {
                     return Normalize(parsed);

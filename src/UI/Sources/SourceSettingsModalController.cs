@@ -300,7 +300,14 @@ namespace JalriTor.UI.Sources
 
             if (!string.IsNullOrWhiteSpace(json))
             {
-                var parsed = JsonUtility.FromJson<Broadcast.BroadcastSettings>(json);
+                Broadcast.BroadcastSettings parsed = null;
+                try
+                {
+                    parsed = JsonUtility.FromJson<Broadcast.BroadcastSettings>(json);
+                }
+                catch (ArgumentException)
+                {
+                }
                 if (parsed != null)
                     return parsed;
             }

@@ -248,10 +248,6 @@ namespace JalriTor.UI.Broadcast
             var topBatterFigures = GetBatterLine(inn, _topBatterSlotId);
             var bottomBatterFigures = GetBatterLine(inn, _bottomBatterSlotId);
 
-            string strikerName = ResolveName(
-                battingTeam,
-                inn.StrikerId);
-
             string bowlerName = ResolveName(
                 bowlingTeam,
                 inn.CurrentBowlerId);

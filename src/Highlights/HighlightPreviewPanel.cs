@@ -62,7 +62,6 @@ namespace JalriTor.Highlights
         private HighlightRecord _current;
         private Sprite _loadedSprite;
         private Coroutine _thumbnailCoroutine;
-        private Coroutine _uploadCoroutine;
 
         private Action<HighlightRecord> _onFavoriteClicked;
         private Action<HighlightRecord> _onDeleteClicked;
@@ -421,9 +420,9 @@ namespace JalriTor.Highlights
             RefreshPublishUI();
             _onRecordChanged?.Invoke();
 
-            // Only the latest upload routine is tracked; an earlier routine keeps running so its
-            // record is still uploaded and registered.
-            _uploadCoroutine = StartCoroutine(UploadToYouTubeRoutine(freshRecord));
+            // An earlier upload routine keeps running, so its record is still uploaded and
+            // registered.
+            StartCoroutine(UploadToYouTubeRoutine(freshRecord));
         }
 
         private void OnRequestFeaturePressed()
@@ -772,7 +771,6 @@ namespace JalriTor.Highlights
             if (string.IsNullOrWhiteSpace(highlight.videoFilePath) || !File.Exists(highlight.videoFilePath))
             {
                 MarkUploadFailed(highlight.id, "Local highlight clip file is missing.");
-                _uploadCoroutine = null;
                 yield break;
             }
 
@@ -786,7 +784,6 @@ namespace JalriTor.Highlights
             if (youTubeApi == null)
             {
                 MarkUploadFailed(highlight.id, "YouTube API is not available.");
-                _uploadCoroutine = null;
                 yield break;
             }
 
@@ -809,7 +806,6 @@ namespace JalriTor.Highlights
             if (uploadTask.IsCanceled)
             {
                 MarkUploadFailed(highlight.id, "YouTube upload was cancelled.");
-                _uploadCoroutine = null;
                 yield break;
             }
 
@@ -819,7 +815,6 @@ namespace JalriTor.Highlights
                 // underlying message.
                 string error = uploadTask.Exception?.GetBaseException()?.Message ?? "YouTube upload failed.";
                 MarkUploadFailed(highlight.id, error);
-                _uploadCoroutine = null;
                 yield break;
             }
 
@@ -829,7 +824,6 @@ namespace JalriTor.Highlights
             if (uploadResult == null || !uploadResult.success || string.IsNullOrWhiteSpace(uploadResult.videoId))
             {
                 MarkUploadFailed(highlight.id, uploadResult != null ? uploadResult.error : "YouTube upload failed.");
-                _uploadCoroutine = null;
                 yield break;
             }
 
@@ -870,10 +864,6 @@ namespace JalriTor.Highlights
 
                     Debug.Log($"[HighlightPreviewPanel] Upload/Register result => ok={ok}, msg={msg}");
                 });
-
-            // The handle is cleared as soon as registration is handed off; the callback may arrive
-            // after this routine has ended.
-            _uploadCoroutine = null;
         }
 
         /// <summary>

@@ -98,14 +98,8 @@ namespace JalriTor.Video
 
         private void OnDisable()
         {
-            // The load coroutine is stopped before Clear so it cannot keep waiting on a source
-            // that has just been torn down.
-            if (_loadRoutine != null)
-            {
-                StopCoroutine(_loadRoutine);
-                _loadRoutine = null;
-            }
-
+            // Clear stops the load coroutine, so it cannot keep waiting on a source that has just
+            // been torn down.
             Clear();
         }
 
@@ -154,11 +148,7 @@ namespace JalriTor.Video
             _requestedStart = shouldStart;
 
             // Only one load may run at a time. A newer SetSource cancels the pending one.
-            if (_loadRoutine != null)
-            {
-                StopCoroutine(_loadRoutine);
-                _loadRoutine = null;
-            }
+            StopLoadRoutine();
 
             if (!shouldStart)
             {
@@ -182,11 +172,7 @@ namespace JalriTor.Video
 
         public void StopSource()
         {
-            if (_loadRoutine != null)
-            {
-                StopCoroutine(_loadRoutine);
-                _loadRoutine = null;
-            }
+            StopLoadRoutine();
 
             _requestedStart = false;
             _isReady = false;
@@ -200,13 +186,18 @@ namespace JalriTor.Video
             OnPlayingStateChanged?.Invoke(false);
         }
 
-        public void Clear()
+        private void StopLoadRoutine()
         {
             if (_loadRoutine != null)
             {
                 StopCoroutine(_loadRoutine);
                 _loadRoutine = null;
             }
+        }
+
+        public void Clear()
+        {
+            StopLoadRoutine();
 
             _requestedStart = false;
             _isReady = false;

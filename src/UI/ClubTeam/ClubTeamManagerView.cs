@@ -18,7 +18,6 @@ namespace JalriTor.UI.ClubTeam {
 
         private JalriTor.Core.ClubTeam.PlayerRecord _player;
         private System.Action<JalriTor.Core.ClubTeam.PlayerRecord> _onClicked;
-        private Texture2D _loadedTexture;
         private Sprite _loadedSprite;
 
         private void Awake() {
@@ -85,7 +84,7 @@ namespace JalriTor.UI.ClubTeam {
             // The fallback is set before any early return. A missing, empty or unreadable file
             // therefore never leaves the sprite from a previously bound player on a reused card.
             profileImage.sprite = fallbackSprite;
-            ReleaseLoadedImage();
+            ManagedPlayerCardUI.ReleaseSprite(ref _loadedSprite);
 
             if (string.IsNullOrWhiteSpace(imagePath)) return;
 
@@ -98,9 +97,8 @@ namespace JalriTor.UI.ClubTeam {
                 // The 2x2 size is only a starting size. LoadImage resizes the texture to the
                 // decoded image, and the rect below reads width and height after that.
                 Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                _loadedTexture = texture;
                 if (!texture.LoadImage(bytes)) {
-                    ReleaseLoadedImage();
+                    UnityEngine.Object.Destroy(texture);
                     return;
                 }
 
@@ -120,16 +118,15 @@ namespace JalriTor.UI.ClubTeam {
             _onClicked?.Invoke(_player);
         }
 
-        private void ReleaseLoadedImage() {
-            if (_loadedSprite != null) {
-                UnityEngine.Object.Destroy(_loadedSprite);
-                _loadedSprite = null;
-            }
-
-            if (_loadedTexture != null) {
-                UnityEngine.Object.Destroy(_loadedTexture);
-                _loadedTexture = null;
-            }
+        /// <summary>
+        /// Destroys a sprite made from a loaded photo together with its texture, and clears the
+        /// reference.
+        /// </summary>
+        internal static void ReleaseSprite(ref Sprite sprite) {
+            if (sprite == null) return;
+            if (sprite.texture != null) UnityEngine.Object.Destroy(sprite.texture);
+            UnityEngine.Object.Destroy(sprite);
+            sprite = null;
         }
 
         private static string Safe(string value) {
@@ -156,7 +153,6 @@ namespace JalriTor.UI.ClubTeam {
         [UnityEngine.SerializeField] private UnityEngine.Sprite fallbackSprite;
         [UnityEngine.SerializeField] private UnityEngine.UI.Button closeButton;
 
-        private Texture2D _loadedTexture;
         private Sprite _loadedSprite;
         private bool _showRequested;
 
@@ -199,18 +195,6 @@ namespace JalriTor.UI.ClubTeam {
             SetVisible(false);
         }
 
-        private void ReleaseLoadedImage() {
-            if (_loadedSprite != null) {
-                UnityEngine.Object.Destroy(_loadedSprite);
-                _loadedSprite = null;
-            }
-
-            if (_loadedTexture != null) {
-                UnityEngine.Object.Destroy(_loadedTexture);
-                _loadedTexture = null;
-            }
-        }
-
         /// <summary>
         /// When no separate root is assigned, this object itself is toggled. Show then only works
         /// if it is called from outside while the object is inactive.
@@ -234,7 +218,7 @@ namespace JalriTor.UI.ClubTeam {
             if (profileImage == null) return;
 
             profileImage.sprite = fallbackSprite;
-            ReleaseLoadedImage();
+            ManagedPlayerCardUI.ReleaseSprite(ref _loadedSprite);
 
             if (string.IsNullOrWhiteSpace(imagePath)) return;
 
@@ -245,9 +229,8 @@ namespace JalriTor.UI.ClubTeam {
                 if (bytes == null || bytes.Length == 0) return;
 
                 Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                _loadedTexture = texture;
                 if (!texture.LoadImage(bytes)) {
-                    ReleaseLoadedImage();
+                    UnityEngine.Object.Destroy(texture);
                     return;
                 }
 
@@ -292,11 +275,10 @@ namespace JalriTor.UI.ClubTeam {
         private Action<RosterPlayerRowUI> _onChanged;
         private Action<RosterPlayerRowUI> _onBrowsePhoto;
         private Action<RosterPlayerRowUI> _onDelete;
-        private Texture2D _previewTexture;
         private Sprite _previewSprite;
 
         private void OnDestroy() {
-            ReleasePreviewImage();
+            ManagedPlayerCardUI.ReleaseSprite(ref _previewSprite);
         }
 
         public void Bind(string rowKey, string existingPlayerId, string firstName, string lastName, string imagePath, bool interactable,
@@ -411,18 +393,6 @@ namespace JalriTor.UI.ClubTeam {
             _onChanged?.Invoke(this);
         }
 
-        private void ReleasePreviewImage() {
-            if (_previewSprite != null) {
-                UnityEngine.Object.Destroy(_previewSprite);
-                _previewSprite = null;
-            }
-
-            if (_previewTexture != null) {
-                UnityEngine.Object.Destroy(_previewTexture);
-                _previewTexture = null;
-            }
-        }
-
         /// <summary>
         /// The preview updates even when no label is assigned, so the label and the preview stay
         /// independent.
@@ -447,7 +417,7 @@ namespace JalriTor.UI.ClubTeam {
             }
 
             profilePhotoPreview.sprite = fallbackProfilePhotoSprite;
-            ReleasePreviewImage();
+            ManagedPlayerCardUI.ReleaseSprite(ref _previewSprite);
 
             if (string.IsNullOrWhiteSpace(_imagePath) || !File.Exists(_imagePath)) {
                 return;
@@ -474,7 +444,6 @@ namespace JalriTor.UI.ClubTeam {
                     new Vector2(0.5f, 0.5f)
                 );
 
-                _previewTexture = texture;
                 _previewSprite = sprite;
                 profilePhotoPreview.sprite = sprite;
             }

@@ -36,7 +36,6 @@ namespace JalriTor.UI.Common
         private string _dateOfBirth = string.Empty;
 
         private UnityAction<ManagedPlayerCardUI> _clickHandler;
-        private Texture2D _loadedTexture;
         private Sprite _loadedSprite;
 
         public string PlayerId => _playerId;
@@ -152,10 +151,10 @@ namespace JalriTor.UI.Common
 
         private void ReleaseLoadedSprite()
         {
-            if (_loadedSprite != null) Destroy(_loadedSprite);
-            if (_loadedTexture != null) Destroy(_loadedTexture);
+            if (_loadedSprite == null) return;
+            if (_loadedSprite.texture != null) Destroy(_loadedSprite.texture);
+            Destroy(_loadedSprite);
             _loadedSprite = null;
-            _loadedTexture = null;
         }
 
         private void OnDestroy()
@@ -205,7 +204,6 @@ namespace JalriTor.UI.Common
                     new Rect(0f, 0f, tex.width, tex.height),
                     new Vector2(0.5f, 0.5f));
                 profileImage.sprite = sprite;
-                _loadedTexture = tex;
                 _loadedSprite = sprite;
             }
             catch (Exception ex)

@@ -69,6 +69,27 @@ namespace JalriTor.Core.Model
             get { return Mathf.Max(0, runsOffBat) + Mathf.Max(0, extrasRuns); }
         }
 
+        /// <summary>
+        /// Every delivery but a wide is a ball faced by the striker, no-balls included.
+        /// </summary>
+        public bool CountsAsBallFaced
+        {
+            get { return extrasType != ExtrasType.Wide; }
+        }
+
+        /// <summary>
+        /// Byes, leg byes and penalty runs are not charged to the bowler, so those balls give only
+        /// the runs off the bat.
+        /// </summary>
+        public int RunsChargedToBowler
+        {
+            get
+            {
+                bool notCharged = extrasType == ExtrasType.Byes || extrasType == ExtrasType.LegByes || extrasType == ExtrasType.Penalty;
+                return notCharged ? Mathf.Max(0, runsOffBat) : TotalRunsThisBall;
+            }
+        }
+
         // ── Constructor ───────────────────────────────────────────────────────
         public Delivery(
             int        overNumber,

@@ -215,7 +215,7 @@ namespace JalriTor.Core.Services
 
                     // Legal deliveries and no-balls add to balls faced, so a wide is not counted
                     // as a ball.
-                    if (d.IsLegalDelivery || d.ExtrasType == ExtrasType.NoBall) row.Balls++;
+                    if (d.CountsAsBallFaced) row.Balls++;
 
                     // Boundaries are inferred from the exact bat runs: exactly 4 or 6 off the bat
                     // counts as a four or six.
@@ -299,9 +299,7 @@ namespace JalriTor.Core.Services
 
                 // Bowler runs use the total of each ball less byes, leg byes and penalty runs,
                 // which are not charged to the bowler.
-                int bowlerRuns = Mathf.Max(0, d.TotalRunsThisBall);
-                if (d.ExtrasType == ExtrasType.Byes || d.ExtrasType == ExtrasType.LegByes || d.ExtrasType == ExtrasType.Penalty)
-                    bowlerRuns = Mathf.Max(0, bowlerRuns - Mathf.Max(0, d.ExtrasRuns));
+                int bowlerRuns = d.RunsChargedToBowler;
                 row.Runs += bowlerRuns;
 
                 // Extras logic:

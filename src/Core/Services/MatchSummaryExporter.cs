@@ -258,7 +258,7 @@ namespace JalriTor.Core.Services
 
                 // Only runs off the bat go to the batter; extras such as byes never do.
                 cur.runs += Mathf.Max(0, d.RunsOffBat);
-                if (d.IsLegalDelivery || d.ExtrasType == ExtrasType.NoBall) cur.balls++;
+                if (d.CountsAsBallFaced) cur.balls++;
 
                 // Boundaries are counted from the run value, so four or six runs run between the
                 // wickets also count as a boundary.
@@ -303,9 +303,7 @@ namespace JalriTor.Core.Services
                     cur = (0, 0, 0);
 
                 // Bowlers are charged every run on the ball except byes, leg byes and penalty runs.
-                cur.runs += Mathf.Max(0, d.TotalRunsThisBall);
-                if (d.ExtrasType == ExtrasType.Byes || d.ExtrasType == ExtrasType.LegByes || d.ExtrasType == ExtrasType.Penalty)
-                    cur.runs -= Mathf.Max(0, d.ExtrasRuns);
+                cur.runs += d.RunsChargedToBowler;
                 if (d.IsLegalDelivery) cur.legalBalls++;
                 // Every wicket is credited to the bowler, whatever its kind.
                 if (d.IsWicket) cur.wickets++;

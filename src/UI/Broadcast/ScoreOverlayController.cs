@@ -917,7 +917,7 @@ namespace JalriTor.UI.Broadcast
                 // no-balls, although both fail IsLegalDelivery.
                 runs += Mathf.Max(0, d.RunsOffBat);
 
-                if (d.IsLegalDelivery || d.ExtrasType == ExtrasType.NoBall)
+                if (d.CountsAsBallFaced)
                 {
                     balls++;
                 }
@@ -942,11 +942,7 @@ namespace JalriTor.UI.Broadcast
                 if (d == null) continue;
                 if (d.BowlerId != bowlerId) continue;
 
-                runs += d.TotalRunsThisBall;
-                if (d.ExtrasType == ExtrasType.Byes || d.ExtrasType == ExtrasType.LegByes || d.ExtrasType == ExtrasType.Penalty)
-                {
-                    runs -= Mathf.Max(0, d.ExtrasRuns);
-                }
+                runs += d.RunsChargedToBowler;
 
                 if (d.IsLegalDelivery)
                 {
@@ -954,7 +950,7 @@ namespace JalriTor.UI.Broadcast
                 }
 
                 // Run outs and retired hurt are not credited to the bowler. Runs conceded use
-                // TotalRunsThisBall, less any byes, leg byes and penalty runs, which are not charged to the bowler.
+                // RunsChargedToBowler, which leaves out byes, leg byes and penalty runs.
                 if (d.IsWicket && d.WicketType != WicketType.RunOut && d.WicketType != WicketType.RetiredHurt)
                 {
                     wickets++;

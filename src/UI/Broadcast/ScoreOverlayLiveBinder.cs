@@ -193,7 +193,7 @@ namespace JalriTor.UI.Broadcast
                 runs += Mathf.Max(0, delivery.RunsOffBat);
                 // Legal deliveries and no-balls count as balls faced. A wide faced by the striker
                 // does not add to the ball count.
-                if (delivery.IsLegalDelivery || delivery.ExtrasType == ExtrasType.NoBall)
+                if (delivery.CountsAsBallFaced)
                 {
                     balls++;
                 }
@@ -221,11 +221,7 @@ namespace JalriTor.UI.Broadcast
 
                 // The bowler's runs are the full runs of each ball, byes, leg byes and penalty runs
                 // excluded, so this figure is runs off the bat plus wides and no-balls.
-                runs += delivery.TotalRunsThisBall;
-                if (delivery.ExtrasType == ExtrasType.Byes || delivery.ExtrasType == ExtrasType.LegByes || delivery.ExtrasType == ExtrasType.Penalty)
-                {
-                    runs -= Mathf.Max(0, delivery.ExtrasRuns);
-                }
+                runs += delivery.RunsChargedToBowler;
                 if (delivery.IsLegalDelivery)
                 {
                     balls++;

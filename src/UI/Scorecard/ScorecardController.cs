@@ -158,16 +158,14 @@ namespace JalriTor.UI.Scorecard
                 {
                     int[] b = Get(bat, d.StrikerId, 4);
                     b[0] += Mathf.Max(0, d.RunsOffBat);
-                    if (d.IsLegalDelivery || d.ExtrasType == ExtrasType.NoBall) b[1]++;
+                    if (d.CountsAsBallFaced) b[1]++;
                     if (d.RunsOffBat == 4) b[2]++;
                     if (d.RunsOffBat == 6) b[3]++;
                 }
 
                 if (!string.IsNullOrWhiteSpace(d.BowlerId))
                 {
-                    // Byes, leg byes and penalty runs are not charged to the bowler.
-                    bool notChargedToBowler = d.ExtrasType == ExtrasType.Byes || d.ExtrasType == ExtrasType.LegByes || d.ExtrasType == ExtrasType.Penalty;
-                    int bowlerRuns = notChargedToBowler ? ballRuns - extra : ballRuns;
+                    int bowlerRuns = d.RunsChargedToBowler;
                     int[] w = Get(bowl, d.BowlerId, 5);
                     if (d.IsLegalDelivery) w[0]++;
                     w[1] += bowlerRuns;

@@ -3035,7 +3035,7 @@ namespace JalriTor.UI.Scoring
                     if (d.RunsOffBat == 6) sixes[d.StrikerId]++;
 
                     // ball faced on legal deliveries and no-balls
-                    if (d.IsLegalDelivery || d.ExtrasType == ExtrasType.NoBall) ballsFaced[d.StrikerId]++;
+                    if (d.CountsAsBallFaced) ballsFaced[d.StrikerId]++;
                 }
 
                 // bowling credit: runs + legal balls to bowler
@@ -3056,9 +3056,7 @@ namespace JalriTor.UI.Scoring
                     if (d.ExtrasType == ExtrasType.NoBall)
                         bowlNb[d.BowlerId] += d.ExtrasRuns;
                     
-                    bowlRuns[d.BowlerId] += d.TotalRunsThisBall;
-                    if (d.ExtrasType == ExtrasType.Byes || d.ExtrasType == ExtrasType.LegByes || d.ExtrasType == ExtrasType.Penalty)
-                        bowlRuns[d.BowlerId] -= Mathf.Max(0, d.ExtrasRuns);
+                    bowlRuns[d.BowlerId] += d.RunsChargedToBowler;
 
                     if (d.IsLegalDelivery) bowlBalls[d.BowlerId]++;
 

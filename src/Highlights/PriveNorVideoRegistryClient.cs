@@ -3,6 +3,7 @@ using System.Collections;
 using System.Text;
 using UnityEngine;
 using UnityEngine.Networking;
+using JalriTor.Highlights.Remote;
 
 namespace JalriTor.Highlights
 {
@@ -92,14 +93,7 @@ namespace JalriTor.Highlights
 
                 // JsonUtility maps only fields present in the reply; missing ones keep their
                 // defaults.
-                TRes parsed = null;
-                try
-                {
-                    parsed = JsonUtility.FromJson<TRes>(text);
-                }
-                catch (ArgumentException)
-                {
-                }
+                TRes parsed = JsonHelper.FromJsonOrNull<TRes>(text);
 
                 // Falling back to a new instance means callbacks never receive null.
                 if (parsed == null)
@@ -140,14 +134,7 @@ namespace JalriTor.Highlights
                     Debug.Log($"[PriveNorAPI] Response: {text}");
                 }
 
-                TRes parsed = null;
-                try
-                {
-                    parsed = JsonUtility.FromJson<TRes>(text);
-                }
-                catch (ArgumentException)
-                {
-                }
+                TRes parsed = JsonHelper.FromJsonOrNull<TRes>(text);
 
                 if (parsed == null)
                 {

@@ -11,6 +11,7 @@ using JalriTor.UI.Broadcast;
 using JalriTor.Highlights;
 using JalriTor.Video;
 using UnityEngine;
+using JalriTor.Highlights.Remote;
 
 namespace JalriTor.Navigation
 {
@@ -150,14 +151,7 @@ namespace JalriTor.Navigation
             }
 
             string json = SectionSaveStore.LoadJson(SaveKey);
-            CricketSectionSaveData data = null;
-            try
-            {
-                data = JsonUtility.FromJson<CricketSectionSaveData>(json);
-            }
-            catch (ArgumentException)
-            {
-            }
+            CricketSectionSaveData data = JsonHelper.FromJsonOrNull<CricketSectionSaveData>(json);
             // Damaged text leaves data null, and a record without an id cannot resume a match.
             if (data == null || string.IsNullOrWhiteSpace(data.matchId))
             {
@@ -201,14 +195,7 @@ namespace JalriTor.Navigation
                 return "";
 
             string json = SectionSaveStore.LoadJson(SaveKey);
-            CricketSectionSaveData data = null;
-            try
-            {
-                data = JsonUtility.FromJson<CricketSectionSaveData>(json);
-            }
-            catch (ArgumentException)
-            {
-            }
+            CricketSectionSaveData data = JsonHelper.FromJsonOrNull<CricketSectionSaveData>(json);
             if (data == null)
                 return "";
 

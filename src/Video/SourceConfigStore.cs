@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using JalriTor.Highlights.Remote;
 
 namespace JalriTor.Video
 {
@@ -16,14 +17,7 @@ namespace JalriTor.Video
             string json = PlayerPrefs.GetString(PlayerPrefsKey, "");
             if (!string.IsNullOrWhiteSpace(json))
             {
-                SourceConfigData data = null;
-                try
-                {
-                    data = JsonUtility.FromJson<SourceConfigData>(json);
-                }
-                catch (ArgumentException)
-                {
-                }
+                SourceConfigData data = JsonHelper.FromJsonOrNull<SourceConfigData>(json);
                 // Unparseable or list-less JSON falls through to the three empty default slots.
                 if (data != null && data.sources != null)
                 {

@@ -39,5 +39,20 @@ namespace JalriTor.Highlights.Remote
 
             return wrapper.items;
         }
+
+        /// <summary>
+        /// Text that is not valid JSON yields null, where JsonUtility.FromJson throws.
+        /// </summary>
+        public static T FromJsonOrNull<T>(string json) where T : class
+        {
+            try
+            {
+                return JsonUtility.FromJson<T>(json);
+            }
+            catch (ArgumentException)
+            {
+                return null;
+            }
+        }
     }
 }

@@ -10,6 +10,7 @@ using JalriTor.UI.Common;
 using UnityEngine;
 using UnityEngine.UI;
 using JalriTor.UI.Sources;
+using JalriTor.Highlights.Remote;
 
 namespace JalriTor.UI.Broadcast
 {
@@ -2149,16 +2150,9 @@ namespace JalriTor.UI.Broadcast
             var json = PlayerPrefs.GetString(BroadcastRecoveryPrefsKey, "");
             // An empty pref gives a fresh record with hadActiveStream false, so recovery is
             // skipped.
-            try
-            {
-                _recoveryState = !string.IsNullOrWhiteSpace(json)
-                    ? JsonUtility.FromJson<BroadcastRecoveryState>(json)
-                    : new BroadcastRecoveryState();
-            }
-            catch (ArgumentException)
-            {
-                _recoveryState = null;
-            }
+            _recoveryState = !string.IsNullOrWhiteSpace(json)
+                ? JsonHelper.FromJsonOrNull<BroadcastRecoveryState>(json)
+                : new BroadcastRecoveryState();
 
             BroadcastStartUtc = _recoveryState != null && _recoveryState.startedUtcTicks > 0
                 ? new DateTime(_recoveryState.startedUtcTicks, DateTimeKind.Utc)
@@ -2888,13 +2882,7 @@ namespace JalriTor.UI.Broadcast
             var json = PlayerPrefs.GetString(BroadcastPrefsKey, "");
             if (!string.IsNullOrWhiteSpace(json))
             {
-                try
-                {
-                    settings = JsonUtility.FromJson<BroadcastSettings>(json);
-                }
-                catch (ArgumentException)
-                {
-                }
+                settings = JsonHelper.FromJsonOrNull<BroadcastSettings>(json) ?? settings;
             }
 
             if (settings == null)

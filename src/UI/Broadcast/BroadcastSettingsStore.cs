@@ -1,4 +1,5 @@
 using UnityEngine;
+using JalriTor.Highlights.Remote;
 
 namespace JalriTor.UI.Broadcast
 {
@@ -14,14 +15,7 @@ namespace JalriTor.UI.Broadcast
             {
                 // Fields missing from older JSON keep their initializer defaults. Privacy and the
                 // mic list are repaired by Normalize.
-                BroadcastSettings loaded = null;
-                try
-                {
-                    loaded = JsonUtility.FromJson<BroadcastSettings>(json);
-                }
-                catch (System.ArgumentException)
-                {
-                }
+                BroadcastSettings loaded = JsonHelper.FromJsonOrNull<BroadcastSettings>(json);
                 if (loaded != null)
                     return Normalize(loaded);
             }

@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using JalriTor.Highlights.Remote;
 
 namespace JalriTor.UI.Broadcast
 {
@@ -52,14 +53,7 @@ namespace JalriTor.UI.Broadcast
             // A missing or blank entry falls back to defaults instead of being parsed.
             if (!string.IsNullOrWhiteSpace(json))
             {
-                GlobalSettingsData parsed = null;
-                try
-                {
-                    parsed = JsonUtility.FromJson<GlobalSettingsData>(json);
-                }
-                catch (ArgumentException)
-                {
-                }
+                GlobalSettingsData parsed = JsonHelper.FromJsonOrNull<GlobalSettingsData>(json);
                 if (parsed != null)
                 {
                     return Normalize(parsed);

@@ -4,6 +4,7 @@ using JalriTor.Video;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using JalriTor.Highlights.Remote;
 
 namespace JalriTor.UI.Sources
 {
@@ -300,14 +301,7 @@ namespace JalriTor.UI.Sources
 
             if (!string.IsNullOrWhiteSpace(json))
             {
-                Broadcast.BroadcastSettings parsed = null;
-                try
-                {
-                    parsed = JsonUtility.FromJson<Broadcast.BroadcastSettings>(json);
-                }
-                catch (ArgumentException)
-                {
-                }
+                Broadcast.BroadcastSettings parsed = JsonHelper.FromJsonOrNull<Broadcast.BroadcastSettings>(json);
                 if (parsed != null)
                     return parsed;
             }

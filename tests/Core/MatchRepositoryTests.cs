@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using JalriTor.Core.ClubTeam;
 using JalriTor.Core.Model;
 using MatchType = JalriTor.Core.Model.MatchType;
@@ -108,6 +109,20 @@ namespace JalriTor.Tests.Core
             Assert.False(File.Exists(SaveService.GetMatchFilePath(match.MatchId)));
             Assert.False(MatchRepository.TryLoadMatch(match.MatchId, out _));
             Assert.False(MatchRepository.DeleteMatch(match.MatchId));
+
+            // Saves still queued behind others are not written after a delete or an immediate save overtakes them.
+            var others = Enumerable.Range(0, 20).Select(_ => NewMatch()).ToList();
+            var kept = NewMatch();
+            others.ForEach(MatchRepository.Save);
+            MatchRepository.Save(match);
+            MatchRepository.Save(kept);
+            MatchRepository.DeleteMatch(match.MatchId);
+            kept.CurrentInnings.AddDelivery(new Delivery(0, 0, "a", "b", "x", 6, ExtrasType.None, 0));
+            MatchRepository.SaveImmediate(kept);
+            var running = typeof(SaveService).GetField("_backgroundSaveWorkerRunning", BindingFlags.NonPublic | BindingFlags.Static);
+            RunUntil(() => !(bool)running.GetValue(null), 5, "background saves");
+            Assert.False(File.Exists(SaveService.GetMatchFilePath(match.MatchId)));
+            Assert.True(SaveService.TryLoadMatch(kept.MatchId, out Match saved) && saved.CurrentInnings.Deliveries.Count == 1);
         }
     }
 }

@@ -26,6 +26,13 @@ namespace JalriTor.Core.Services
         /// Guarded by PendingSaveLock; true while a pool thread is draining PendingSaves.
         /// </summary>
         private static bool _backgroundSaveWorkerRunning;
+        /// <summary>
+        /// Held around every write, move and delete of a match's files, and taken before
+        /// PendingSaveLock, so the worker and a save or delete on the main thread never touch the
+        /// same files at once, and a queued save that an immediate save or a delete replaces is
+        /// dropped rather than written afterwards.
+        /// </summary>
+        private static readonly object MatchFileLock = new object();
 
         private sealed class PendingSaveRequest
         {
@@ -74,12 +81,17 @@ namespace JalriTor.Core.Services
             try
             {
                 string json = JsonUtility.ToJson(match, true);
-                File.WriteAllText(tmpPath, json);
+                lock (MatchFileLock)
+                {
+                    lock (PendingSaveLock) PendingSaves.Remove(match.MatchId);
+                    File.WriteAllText(tmpPath, json);
 
-                // File.Move will not overwrite, so the old file is deleted first; between the
-                // delete and the move only the temp file exists, which TryLoadMatch falls back to.
-                if (File.Exists(finalPath)) File.Delete(finalPath);
-                File.Move(tmpPath, finalPath);
+                    // File.Move will not overwrite, so the old file is deleted first; between
+                    // the delete and the move only the temp file exists, which TryLoadMatch
+                    // falls back to.
+                    if (File.Exists(finalPath)) File.Delete(finalPath);
+                    File.Move(tmpPath, finalPath);
+                }
             }
             catch (Exception ex)
             {
@@ -227,16 +239,21 @@ namespace JalriTor.Core.Services
             {
                 bool deletedAny = false;
 
-                if (File.Exists(path))
+                lock (MatchFileLock)
                 {
-                    File.Delete(path);
-                    deletedAny = true;
-                }
+                    lock (PendingSaveLock) PendingSaves.Remove(matchId);
 
-                if (File.Exists(tmpPath))
-                {
-                    File.Delete(tmpPath);
-                    deletedAny = true;
+                    if (File.Exists(path))
+                    {
+                        File.Delete(path);
+                        deletedAny = true;
+                    }
+
+                    if (File.Exists(tmpPath))
+                    {
+                        File.Delete(tmpPath);
+                        deletedAny = true;
+                    }
                 }
 
                 return deletedAny;
@@ -254,42 +271,45 @@ namespace JalriTor.Core.Services
             {
                 PendingSaveRequest request = null;
 
-                // The running flag is cleared in the same lock that found the queue empty, so a
-                // save queued concurrently either gets taken here or starts a new worker.
-                lock (PendingSaveLock)
+                lock (MatchFileLock)
                 {
-                    string firstKey = null;
-                    foreach (string key in PendingSaves.Keys)
+                    // The running flag is cleared in the same lock that found the queue empty, so a
+                    // save queued concurrently either gets taken here or starts a new worker.
+                    lock (PendingSaveLock)
                     {
-                        firstKey = key;
-                        break;
+                        string firstKey = null;
+                        foreach (string key in PendingSaves.Keys)
+                        {
+                            firstKey = key;
+                            break;
+                        }
+
+                        if (firstKey != null)
+                        {
+                            request = PendingSaves[firstKey];
+                            PendingSaves.Remove(firstKey);
+                        }
+
+                        if (request == null)
+                        {
+                            _backgroundSaveWorkerRunning = false;
+                            break;
+                        }
                     }
 
-                    if (firstKey != null)
+                    try
                     {
-                        request = PendingSaves[firstKey];
-                        PendingSaves.Remove(firstKey);
-                    }
+                        File.WriteAllText(request.tmpPath, request.json);
 
-                    if (request == null)
+                        if (File.Exists(request.finalPath))
+                            File.Delete(request.finalPath);
+
+                        File.Move(request.tmpPath, request.finalPath);
+                    }
+                    catch (Exception ex)
                     {
-                        _backgroundSaveWorkerRunning = false;
-                        break;
+                        Debug.LogError($"Background match save failed for {request.matchId}: {ex}");
                     }
-                }
-
-                try
-                {
-                    File.WriteAllText(request.tmpPath, request.json);
-
-                    if (File.Exists(request.finalPath))
-                        File.Delete(request.finalPath);
-
-                    File.Move(request.tmpPath, request.finalPath);
-                }
-                catch (Exception ex)
-                {
-                    Debug.LogError($"Background match save failed for {request.matchId}: {ex}");
                 }
             }
         }

@@ -567,7 +567,7 @@ namespace JalriTor.Highlights
         /// A blank source or query never matches, so records with empty fields drop out of any
         /// active text filter.
         /// </summary>
-        private static bool SafeContains(string source, string value)
+        internal static bool SafeContains(string source, string value)
         {
             if (string.IsNullOrWhiteSpace(source) || string.IsNullOrWhiteSpace(value))
                 return false;

@@ -207,11 +207,13 @@ namespace JalriTor.Tests.Highlights
             string football = Cards($"pick {Page}/FilterPanel/sportDropdown 2");
             string lions = Cards($"pick {Page}/FilterPanel/sportDropdown 0") + "|" + Cards($"type {Page}/FilterPanel/teamInput lions");
             SetBrowserMode(2);
+            string mergedLions = Cards($"click {Page}/RefreshButton");
             string searched = Cards($"click {Page}/FilterPanel/clearFiltersButton") + "|" + Cards($"type {Page}/searchInput app");
 
             Assert.Equal("Appeal,Catch,Goal", refreshed);
             Assert.Equal(new[] { "Goal,Catch,Appeal", "Appeal,Catch,Goal", "Goal,Catch,Appeal", "Appeal,Catch,Goal", "Goal,Catch,Appeal", "Appeal,Catch,Goal", "Appeal,Catch,Goal" }, sorted);
             Assert.Equal(("Appeal,Catch,Goal|Appeal", "Appeal,Catch", "Catch,Goal", "Goal", "Catch,Goal|Catch"), (searched, remote, localOnly, football, lions));
+            Assert.Equal("Catch", mergedLions);
             Assert.Contains($"{Page}/resultsCountText text=\"1 highlight(s)\"", Show());
         }
 

@@ -59,6 +59,16 @@ namespace JalriTor.Tests.Broadcast
         public void SettingsSavedOnTheCanvasComeBackAfterARestart()
         {
             StartApp(Scenes.Cricket);
+            // Deactivated while its init and a stop are pending, the panel comes back, stops again and shows its state.
+            var panel = GameObject.Find("Broadcast");
+            panel.SetActive(false);
+            panel.SetActive(true);
+            Find<BroadcastPanelController>().StopBroadcastImmediately();
+            panel.SetActive(false);
+            panel.SetActive(true);
+            Find<BroadcastPanelController>().StopBroadcastImmediately();
+            RunFrames(4);
+            Assert.Contains("Broadcast/statusText text=\"Broadcast setup is required.", Show());
             Do("click Broadcast/btnSettings");
             Do($"pick {Live}rtmpConnectionModeDropdown 1");
             Do($"pick {Live}youtubePrivacyStatusRoot/youtubePrivacyStatusDropdown 2");

@@ -330,6 +330,13 @@ namespace JalriTor.UI.Broadcast
 
         private void OnDisable()
         {
+            // Deactivating the object ends the init and stop coroutines, so their flags are
+            // cleared with them; OnEnable starts the init again.
+            if (!gameObject.activeInHierarchy)
+            {
+                _isInitializingPanel = false;
+                _stopBroadcastRoutine = null;
+            }
             ResetStreamStateBlocker();
             UpdateBroadcastRuntimeState();
             if (highlightSavedAlertObject != null)

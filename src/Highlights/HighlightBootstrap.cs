@@ -820,8 +820,7 @@ namespace JalriTor.Highlights
                 .ToList();
 
             // Records whose post-roll has passed move from "PendingPostRoll" to
-            // "PendingSubmission" here. The index is not saved at this point; save: false leaves
-            // writing to whatever persists the library later.
+            // "PendingSubmission" here, and AddOrUpdate writes each move to the index.
             foreach (var r in _library.GetAll())
             {
                 if (r == null)

@@ -292,7 +292,7 @@ namespace JalriTor.Highlights
             if (!string.IsNullOrWhiteSpace(ctx.teamB))
                 record.tags.Add(ctx.teamB);
 
-            // Stored with save set to false, so this does not write the library to disk here.
+            // Stored without reloading the index first; AddOrUpdate writes the index to disk.
             _library.AddOrUpdate(record, reloadBeforeWrite: false);
 
             return record;

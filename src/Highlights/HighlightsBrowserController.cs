@@ -311,7 +311,7 @@ namespace JalriTor.Highlights
                     // The text query is checked again on the client, so remote rows are held to
                     // the same fields as PassesTextFilter whatever the server matched; the
                     // server takes no panel filters, so they are applied here.
-                    if (!PassesTextFilter(record, _filter.textQuery) || !PassesPanelFilters(record, _filter))
+                    if (!PassesTextFilter(record, _filter.textQuery) || !HighlightsLibraryService.PassesPanelFilters(record, _filter))
                     {
                         continue;
                     }
@@ -740,20 +740,6 @@ namespace JalriTor.Highlights
             }
 
             return title || eventType || teamA || teamB || players || tags || sourceVideo || description;
-        }
-
-        /// <summary>
-        /// The filter panel's criteria, held as HighlightsLibraryService.GetFiltered holds the
-        /// local rows: sport and event type exact, competition, team and player as substrings.
-        /// </summary>
-        private static bool PassesPanelFilters(HighlightRecord record, HighlightFilterState filter)
-        {
-            return (filter.sportType == SportType.Unknown || record.sportType == filter.sportType)
-                   && (string.IsNullOrWhiteSpace(filter.eventType) || string.Equals(record.eventType, filter.eventType, StringComparison.OrdinalIgnoreCase))
-                   && (string.IsNullOrWhiteSpace(filter.competitionName) || HighlightsLibraryService.SafeContains(record.competitionName, filter.competitionName))
-                   && (string.IsNullOrWhiteSpace(filter.teamQuery) || HighlightsLibraryService.SafeContains(record.teamA, filter.teamQuery) || HighlightsLibraryService.SafeContains(record.teamB, filter.teamQuery))
-                   && (string.IsNullOrWhiteSpace(filter.playerQuery) || (record.players != null && record.players.Any(p => HighlightsLibraryService.SafeContains(p, filter.playerQuery))))
-                   && (!filter.favoritesOnly || record.isFavorite);
         }
 
         private static SportType ParseSport(string value)

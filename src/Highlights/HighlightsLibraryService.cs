@@ -325,21 +325,7 @@ namespace JalriTor.Highlights
 
             if (filter != null)
             {
-                if (filter.sportType != SportType.Unknown)
-                    query = query.Where(r => r.sportType == filter.sportType);
-
-                // Exact match, ignoring case. The other text filters match substrings instead.
-                if (!string.IsNullOrWhiteSpace(filter.eventType))
-                    query = query.Where(r => string.Equals(r.eventType, filter.eventType, StringComparison.OrdinalIgnoreCase));
-
-                if (!string.IsNullOrWhiteSpace(filter.competitionName))
-                    query = query.Where(r => SafeContains(r.competitionName, filter.competitionName));
-
-                if (!string.IsNullOrWhiteSpace(filter.teamQuery))
-                    query = query.Where(r => SafeContains(r.teamA, filter.teamQuery) || SafeContains(r.teamB, filter.teamQuery));
-
-                if (!string.IsNullOrWhiteSpace(filter.playerQuery))
-                    query = query.Where(r => r.players != null && r.players.Any(p => SafeContains(p, filter.playerQuery)));
+                query = query.Where(r => PassesPanelFilters(r, filter));
 
                 if (!string.IsNullOrWhiteSpace(filter.textQuery))
                 {
@@ -354,15 +340,27 @@ namespace JalriTor.Highlights
                         (r.tags != null && r.tags.Any(t => SafeContains(t, filter.textQuery))));
                 }
 
-                if (filter.favoritesOnly)
-                    query = query.Where(r => r.isFavorite);
-
                 // Sorting is applied after every filter, so a filter with no criteria still sorts
                 // the whole list.
                 query = ApplySort(query, filter.sortMode);
             }
 
             return query.Select(CloneRecord).ToList();
+        }
+
+        /// <summary>
+        /// The filter panel's criteria, which the browser also applies to server rows: sport and
+        /// event type (ignoring case) match exactly, competition, team and player as substrings;
+        /// a blank criterion passes every record.
+        /// </summary>
+        internal static bool PassesPanelFilters(HighlightRecord r, HighlightFilterState filter)
+        {
+            return (filter.sportType == SportType.Unknown || r.sportType == filter.sportType)
+                   && (string.IsNullOrWhiteSpace(filter.eventType) || string.Equals(r.eventType, filter.eventType, StringComparison.OrdinalIgnoreCase))
+                   && (string.IsNullOrWhiteSpace(filter.competitionName) || SafeContains(r.competitionName, filter.competitionName))
+                   && (string.IsNullOrWhiteSpace(filter.teamQuery) || SafeContains(r.teamA, filter.teamQuery) || SafeContains(r.teamB, filter.teamQuery))
+                   && (string.IsNullOrWhiteSpace(filter.playerQuery) || (r.players != null && r.players.Any(p => SafeContains(p, filter.playerQuery))))
+                   && (!filter.favoritesOnly || r.isFavorite);
         }
 
         public List<string> GetDistinctEventTypes(SportType sportFilter = SportType.Unknown, bool reload = true)
@@ -567,7 +565,7 @@ namespace JalriTor.Highlights
         /// A blank source or query never matches, so records with empty fields drop out of any
         /// active text filter.
         /// </summary>
-        internal static bool SafeContains(string source, string value)
+        private static bool SafeContains(string source, string value)
         {
             if (string.IsNullOrWhiteSpace(source) || string.IsNullOrWhiteSpace(value))
                 return false;

@@ -84,7 +84,7 @@ namespace JalriTor.UI.ClubTeam {
             // The fallback is set before any early return. A missing, empty or unreadable file
             // therefore never leaves the sprite from a previously bound player on a reused card.
             profileImage.sprite = fallbackSprite;
-            ManagedPlayerCardUI.ReleaseSprite(ref _loadedSprite);
+            Common.ManagedPlayerCardUI.ReleaseSprite(ref _loadedSprite);
 
             if (string.IsNullOrWhiteSpace(imagePath)) return;
 
@@ -116,17 +116,6 @@ namespace JalriTor.UI.ClubTeam {
         /// </summary>
         private void HandleClicked() {
             _onClicked?.Invoke(_player);
-        }
-
-        /// <summary>
-        /// Destroys a sprite made from a loaded photo together with its texture, and clears the
-        /// reference.
-        /// </summary>
-        internal static void ReleaseSprite(ref Sprite sprite) {
-            if (sprite == null) return;
-            if (sprite.texture != null) UnityEngine.Object.Destroy(sprite.texture);
-            UnityEngine.Object.Destroy(sprite);
-            sprite = null;
         }
 
         private static string Safe(string value) {
@@ -218,7 +207,7 @@ namespace JalriTor.UI.ClubTeam {
             if (profileImage == null) return;
 
             profileImage.sprite = fallbackSprite;
-            ManagedPlayerCardUI.ReleaseSprite(ref _loadedSprite);
+            Common.ManagedPlayerCardUI.ReleaseSprite(ref _loadedSprite);
 
             if (string.IsNullOrWhiteSpace(imagePath)) return;
 
@@ -278,7 +267,7 @@ namespace JalriTor.UI.ClubTeam {
         private Sprite _previewSprite;
 
         private void OnDestroy() {
-            ManagedPlayerCardUI.ReleaseSprite(ref _previewSprite);
+            Common.ManagedPlayerCardUI.ReleaseSprite(ref _previewSprite);
         }
 
         public void Bind(string rowKey, string existingPlayerId, string firstName, string lastName, string imagePath, bool interactable,
@@ -417,7 +406,7 @@ namespace JalriTor.UI.ClubTeam {
             }
 
             profilePhotoPreview.sprite = fallbackProfilePhotoSprite;
-            ManagedPlayerCardUI.ReleaseSprite(ref _previewSprite);
+            Common.ManagedPlayerCardUI.ReleaseSprite(ref _previewSprite);
 
             if (string.IsNullOrWhiteSpace(_imagePath) || !File.Exists(_imagePath)) {
                 return;

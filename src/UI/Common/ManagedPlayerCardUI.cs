@@ -149,17 +149,21 @@ namespace JalriTor.UI.Common
             _clickHandler?.Invoke(this);
         }
 
-        private void ReleaseLoadedSprite()
+        /// <summary>
+        /// Destroys a sprite made from a loaded photo together with its texture, and clears the
+        /// reference.
+        /// </summary>
+        internal static void ReleaseSprite(ref Sprite sprite)
         {
-            if (_loadedSprite == null) return;
-            if (_loadedSprite.texture != null) Destroy(_loadedSprite.texture);
-            Destroy(_loadedSprite);
-            _loadedSprite = null;
+            if (sprite == null) return;
+            if (sprite.texture != null) Destroy(sprite.texture);
+            Destroy(sprite);
+            sprite = null;
         }
 
         private void OnDestroy()
         {
-            ReleaseLoadedSprite();
+            ReleaseSprite(ref _loadedSprite);
         }
 
         private void ApplyProfileSprite(string imagePath)
@@ -172,7 +176,7 @@ namespace JalriTor.UI.Common
             // The fallback is set first, so a missing, empty, undecodable or unreadable file
             // leaves the fallback showing and not the previous player's picture.
             profileImage.sprite = fallbackSprite;
-            ReleaseLoadedSprite();
+            ReleaseSprite(ref _loadedSprite);
 
             if (string.IsNullOrWhiteSpace(imagePath) || !File.Exists(imagePath))
             {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -27,6 +28,13 @@ namespace JalriTor.Tests
         /// <summary>Runs frames until the condition holds; fails the test when it doesn't within the time.</summary>
         protected static void RunUntil(Func<bool> condition, float seconds = 10f, string what = "condition")
             => Assert.True(EngineHost.RunUntil(condition, seconds), $"timed out waiting for {what}");
+
+        /// <summary>Waits for the background match saves, whose file swap would hide the match from a listing.</summary>
+        protected static void Settle()
+        {
+            var running = typeof(JalriTor.Core.Services.SaveService).GetField("_backgroundSaveWorkerRunning", BindingFlags.NonPublic | BindingFlags.Static);
+            RunUntil(() => !(bool)running.GetValue(null), 5f, "background saves");
+        }
 
         protected static void RunFrames(int count)
         {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using JalriTor.Core.ClubTeam;
 using JalriTor.Core.Model;
 using MatchType = JalriTor.Core.Model.MatchType;
@@ -119,8 +118,7 @@ namespace JalriTor.Tests.Core
             MatchRepository.DeleteMatch(match.MatchId);
             kept.CurrentInnings.AddDelivery(new Delivery(0, 0, "a", "b", "x", 6, ExtrasType.None, 0));
             MatchRepository.SaveImmediate(kept);
-            var running = typeof(SaveService).GetField("_backgroundSaveWorkerRunning", BindingFlags.NonPublic | BindingFlags.Static);
-            RunUntil(() => !(bool)running.GetValue(null), 5, "background saves");
+            Settle();
             Assert.False(File.Exists(SaveService.GetMatchFilePath(match.MatchId)));
             Assert.True(SaveService.TryLoadMatch(kept.MatchId, out Match saved) && saved.CurrentInnings.Deliveries.Count == 1);
         }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using JalriTor.Core.ClubTeam;
 using CricketMatch = JalriTor.Core.Model.Match;
@@ -101,13 +100,6 @@ namespace JalriTor.Tests.Scoring
         {
             foreach (char b in balls)
                 Run(b == 'W' ? new[] { $"click {S}/btnWkt", $"click {D}/confirmButton" } : new[] { $"click {S}/btn{b}" });
-        }
-
-        /// <summary>Waits for the background match saves, whose file swap would hide the match from a listing.</summary>
-        protected static void Settle()
-        {
-            var running = typeof(SaveService).GetField("_backgroundSaveWorkerRunning", BindingFlags.NonPublic | BindingFlags.Static);
-            RunUntil(() => !(bool)running.GetValue(null), 5f, "background saves");
         }
 
         protected void Pause()
